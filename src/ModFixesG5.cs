@@ -397,7 +397,7 @@ namespace Overdrive
             var code = new List<CodeInstruction>(instructions);
             MethodInfo rpc = AccessTools.Method(typeof(ModFixesG5), "GreenRpc");
             List<int> rpcCalls = FindCalls(code, m => m.Name == "RPC"
-                && m.DeclaringType == typeof(UnboundLib.NetworkingManager) && m.GetParameters().Length == 3);
+                && m.DeclaringType == typeof(UnboundLib.Networking.NetworkingManager) && m.GetParameters().Length == 3);
             if (rpcCalls.Count != 1 || rpc == null)
             {
                 WarnOnce("[ModFixesG5] GreenPlayer: unexpected code (" + rpcCalls.Count + "), left unchanged");
@@ -427,7 +427,7 @@ namespace Overdrive
                     break;
                 }
             }
-            UnboundLib.NetworkingManager.RPC(targetType, methodName, data);
+            UnboundLib.Networking.NetworkingManager.RPC(targetType, methodName, data);
         }
 
         // ---- RSClasses ----
@@ -760,7 +760,7 @@ namespace Overdrive
             catch { }
             // The master client ends the round with the winners and the current points and rounds.
             if (Photon.Pun.PhotonNetwork.IsMasterClient)
-                UnboundLib.NetworkingManager.RPC(rwfGameModeType, "RPCA_NextRound",
+                UnboundLib.Networking.NetworkingManager.RPC(rwfGameModeType, "RPCA_NextRound",
                     new object[] { winners.ToArray(), sbPointsField.GetValue(__instance),
                         sbRoundsField.GetValue(__instance) });
             // Every client closes the round locally, so the first check skips this branch on the

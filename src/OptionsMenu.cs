@@ -34,8 +34,8 @@ namespace Overdrive
             Toggle(menu, "Fast startup: build card previews on demand", Settings.LazyCardMenus);
             Toggle(menu, "Fast startup: batch config file writes", Settings.BatchConfigSaves);
             // GcMode is shown as a two-state switch. Any mode other than DeferDuringBattle reads
-            // as off, and switching off always stores Normal.
-            Toggle(menu, "No garbage-collector hitches during battles", Settings.Gc.Value == GcMode.DeferDuringBattle, v => Settings.Gc.Value = v ? GcMode.DeferDuringBattle : GcMode.Normal);
+            // as off, and switching off always stores Vanilla.
+            Toggle(menu, "No garbage-collector hitches during battles", Settings.Gc.Value == GcMode.DeferDuringBattle, v => Settings.Gc.Value = v ? GcMode.DeferDuringBattle : GcMode.Vanilla);
             Toggle(menu, "Fast bullet hit detection", Settings.FastBulletRaycasts);
             Toggle(menu, "Fast bullet-vs-bullet checks", Settings.FastBulletPairs);
             Toggle(menu, "Put idle card templates to sleep", Settings.SleepCardTemplates);
@@ -53,7 +53,7 @@ namespace Overdrive
             Toggle(menu, "Guards for known-broken card scripts", Settings.FixBrokenBehaviours);
             // This is the one switch here that acts at once: DisplayModeApplier.Apply runs right
             // after the value is stored.
-            Toggle(menu, "Borderless fullscreen at native resolution", Settings.Display.Value == DisplayMode.Borderless, v => { Settings.Display.Value = v ? DisplayMode.Borderless : DisplayMode.Normal; DisplayModeApplier.Apply(); });
+            Toggle(menu, "Borderless fullscreen at native resolution", Settings.Display.Value == DisplayMode.Borderless, v => { Settings.Display.Value = v ? DisplayMode.Borderless : DisplayMode.GameDefault; DisplayModeApplier.Apply(); });
             // 0 means off. Switching on stores 16:9 as 16 / 9 ≈ 1.7778.
             Toggle(menu, "Keep picked cards visible for 16:9 players", Settings.CardLayoutAspect.Value > 0f, v => Settings.CardLayoutAspect.Value = v ? 1.7778f : 0f);
             MenuHandler.CreateText(" ", menu, out _, 20);

@@ -106,7 +106,7 @@ namespace Overdrive
                 go.AddComponent<Benchmark>();
             if (Settings.NetLogging.Value || Settings.NetSendRate.Value > 0)
                 go.AddComponent<NetStats>();
-            if (StartupOn && Settings.Display.Value != Settings._DisplayMode.Off)
+            if (StartupOn && Settings.Display.Value != DisplayMode.GameDefault)
                 go.AddComponent<DisplayModeApplier>();
         }
 

@@ -1,0 +1,1 @@
+// Stand-in assembly of the card mods.

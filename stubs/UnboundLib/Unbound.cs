@@ -1,0 +1,242 @@
+// Stand-in for UnboundLib: the Unbound plugin, its card registry, custom cards, menus, levels and networking helper.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using BepInEx;
+using BepInEx.Configuration;
+using Photon.Pun;
+using TMPro;
+using UnboundLib.Utils;
+using UnboundLib.Utils.UI;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.UI;
+
+namespace UnboundLib
+{
+    [BepInPlugin("com.willis.rounds.unbound", "Rounds Unbound", "3.2.0")]
+    public class Unbound : BaseUnityPlugin
+    {
+        public static Unbound Instance;
+        public static CardInfo templateCard;
+        internal static readonly List<(string name, UnityAction onClick, Action<GameObject> build, GameObject parent, bool showInPause)> Menus =
+            new List<(string, UnityAction, Action<GameObject>, GameObject, bool)>();
+        internal static readonly List<string> Credits = new List<string>();
+
+        private void Awake()
+        {
+            Instance = this;
+            // The template every custom card is cloned from: a card with its stats and visuals, kept inactive.
+            var template = new GameObject("___CARD_TEMPLATE___");
+            template.SetActive(false);
+            templateCard = template.AddComponent<CardInfo>();
+            template.AddComponent<ApplyCardStats>();
+            template.AddComponent<Gun>();
+            template.AddComponent<Block>();
+            template.AddComponent<CharacterStatModifiers>();
+            DontDestroyOnLoad(template);
+        }
+
+        /// <summary>A mod's entry in the mod options list: clicking it opens a page that build fills.</summary>
+        public static void RegisterMenu(string name, UnityAction buttonAction, Action<GameObject> guiAction, GameObject parent, bool showInPauseMenu) =>
+            Menus.Add((name, buttonAction, guiAction, parent, showInPauseMenu));
+
+        public static void RegisterCredits(string modName, string[] credits, string[] linkTexts, string[] linkURLs) =>
+            Credits.Add(modName + ": " + string.Join(", ", credits));
+    }
+}
+
+namespace UnboundLib.Utils
+{
+    public class Card
+    {
+        public bool enabled;
+        public string category;
+        public CardInfo cardInfo;
+        public ConfigEntry<bool> config;
+        public Card(string category, ConfigEntry<bool> config, CardInfo cardInfo)
+        {
+            this.category = category;
+            this.config = config;
+            this.cardInfo = cardInfo;
+            enabled = config.Value;
+        }
+    }
+
+    /// <summary>Every registered card by name; activeCards stays sorted by card name.</summary>
+    public static class CardManager
+    {
+        public static Dictionary<string, Card> cards = new Dictionary<string, Card>();
+        public static ObservableCollection<CardInfo> activeCards = NewActive(Enumerable.Empty<CardInfo>());
+        public static List<CardInfo> inactiveCards = new List<CardInfo>();
+        public static ConfigFile config;
+
+        private static ObservableCollection<CardInfo> NewActive(IEnumerable<CardInfo> items)
+        {
+            var list = new ObservableCollection<CardInfo>(items);
+            list.CollectionChanged += CardsChanged;
+            return list;
+        }
+
+        /// <summary>Keeps the draft pool in step with the active cards.</summary>
+        public static void CardsChanged(object sender, NotifyCollectionChangedEventArgs args)
+        {
+            if (CardChoice.instance != null)
+                CardChoice.instance.cards = activeCards.ToArray();
+        }
+
+        /// <summary>Registers a built card, enabled unless its config says otherwise.</summary>
+        public static void AddCard(CardInfo cardInfo, string category)
+        {
+            config ??= new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, "com.willis.rounds.unbound.cards.cfg"), true);
+            var entry = config.Bind("Cards: " + category, cardInfo.cardName, true, "Enable " + cardInfo.cardName);
+            cards[cardInfo.cardName] = new Card(category, entry, cardInfo);
+            inactiveCards.Add(cardInfo);
+            if (entry.Value)
+                EnableCard(cardInfo, false);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void EnableCard(CardInfo cardInfo, bool saved = true)
+        {
+            if (!activeCards.Contains(cardInfo))
+            {
+                activeCards.Add(cardInfo);
+                activeCards = NewActive(activeCards.OrderBy(c => c.cardName));
+                CardsChanged(null, null);
+            }
+            inactiveCards.Remove(cardInfo);
+            if (cards.TryGetValue(cardInfo.cardName, out Card card))
+            {
+                card.enabled = true;
+                if (saved)
+                    card.config.Value = true;
+            }
+        }
+
+        public static CardInfo GetCardInfoWithName(string cardName) => cards.TryGetValue(cardName, out Card c) ? c.cardInfo : null;
+    }
+
+    public class LevelData
+    {
+        public string category;
+        public LevelData(string category) { this.category = category; }
+    }
+
+    /// <summary>Map registry: every level by name with its category, the active ones, and a switch per category.</summary>
+    public static class LevelManager
+    {
+        public static string[] defaultLevels = { "1", "2", "3", "4", "5" };
+        public static Dictionary<string, LevelData> levels = defaultLevels.ToDictionary(l => l, l => new LevelData("Default"));
+        public static List<string> activeLevels = new List<string>(defaultLevels);
+        public static List<string> inactiveLevels = new List<string>();
+        public static Dictionary<string, ConfigEntry<bool>> categoryBools = new Dictionary<string, ConfigEntry<bool>>();
+    }
+}
+
+namespace UnboundLib.Utils.UI
+{
+    public static class MenuHandler
+    {
+        public static GameObject CreateText(string text, GameObject parent, out TextMeshProUGUI uiText, int fontSize = 60, bool forceUpper = true, Color? color = null)
+        {
+            var go = new GameObject("Text", typeof(RectTransform));
+            go.transform.SetParent(parent.transform, false);
+            uiText = go.AddComponent<TextMeshProUGUI>();
+            uiText.text = forceUpper ? text.ToUpper() : text;
+            uiText.fontSize = fontSize;
+            uiText.color = color ?? Color.white;
+            return go;
+        }
+
+        public static GameObject CreateToggle(bool value, string text, GameObject parent, UnityAction<bool> onValueChangedAction = null)
+        {
+            var go = new GameObject("Toggle", typeof(RectTransform));
+            go.transform.SetParent(parent.transform, false);
+            var toggle = go.AddComponent<Toggle>();
+            toggle.isOn = value;
+            if (onValueChangedAction != null)
+                toggle.onValueChanged.AddListener(onValueChangedAction);
+            CreateText(text, go, out _, 30, false);
+            return go;
+        }
+    }
+
+    /// <summary>The card on/off menu: a toggle per card, each with a preview of the card.</summary>
+    public class ToggleCardsMenuHandler : MonoBehaviour
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void SetupCardVisuals(CardInfo cardInfo, GameObject parent)
+        {
+            new GameObject("Darken", typeof(RectTransform)).transform.SetParent(parent.transform, false);
+            new GameObject("Label", typeof(RectTransform)).transform.SetParent(parent.transform, false);
+            GameObject preview = Instantiate(cardInfo.gameObject, parent.transform);
+            preview.name = "Preview";
+            preview.SetActive(true);
+        }
+    }
+}
+
+namespace UnboundLib.Cards
+{
+    /// <summary>A mod's card: BuildCard clones Unbound's template, lets the card set itself up and registers it.</summary>
+    public abstract class CustomCard : MonoBehaviour
+    {
+        public CardInfo cardInfo;
+        public Gun gun;
+        public ApplyCardStats cardStats;
+        public CharacterStatModifiers statModifiers;
+        public Block block;
+
+        protected abstract string GetTitle();
+        protected virtual string GetDescription() => "";
+        protected virtual CardInfo.Rarity GetRarity() => CardInfo.Rarity.Common;
+        protected virtual CardThemeColor.CardThemeColorType GetTheme() => CardThemeColor.CardThemeColorType.TechWhite;
+        public virtual string GetModName() => "Modded";
+        public virtual void SetupCard(CardInfo cardInfo, Gun gun, ApplyCardStats cardStats, CharacterStatModifiers statModifiers, Block block) { }
+        public virtual void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats) { }
+        public virtual void OnRemoveCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats) { }
+
+        public static void BuildCard<T>() where T : CustomCard => BuildCard<T>(null);
+
+        public static void BuildCard<T>(Action<CardInfo> callback) where T : CustomCard
+        {
+            GameObject go = Instantiate(Unbound.templateCard.gameObject, Vector3.up * 100f, Quaternion.identity);
+            DontDestroyOnLoad(go);
+            T card = go.AddComponent<T>();
+            card.cardInfo = go.GetComponent<CardInfo>();
+            card.gun = go.GetComponent<Gun>();
+            card.cardStats = go.GetComponent<ApplyCardStats>();
+            card.statModifiers = go.GetComponent<CharacterStatModifiers>();
+            card.block = go.GetComponent<Block>();
+            card.cardInfo.cardName = card.GetTitle();
+            card.cardInfo.cardDestription = card.GetDescription();
+            card.cardInfo.rarity = card.GetRarity();
+            card.cardInfo.colorTheme = card.GetTheme();
+            go.name = "__" + card.GetModName() + "__" + card.cardInfo.cardName;
+            card.SetupCard(card.cardInfo, card.gun, card.cardStats, card.statModifiers, card.block);
+            go.SetActive(true);
+            CardManager.AddCard(card.cardInfo, card.GetModName());
+            callback?.Invoke(card.cardInfo);
+        }
+    }
+}
+
+namespace UnboundLib.Networking
+{
+    /// <summary>Unbound's RPC helper: calls a static [UnboundRPC] method of that type by name on every client (here: this one).</summary>
+    public static class NetworkingManager
+    {
+        public static void RPC(Type targetType, string methodName, params object[] data) => RPC(targetType, methodName, RpcTarget.All, null, data);
+
+        public static void RPC(Type targetType, string methodName, RpcTarget target, Photon.Realtime.Player player, params object[] data)
+        {
+            var method = targetType.GetMethod(methodName, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            if (target != RpcTarget.Others)
+                method?.Invoke(null, data);
+        }
+    }
+}
