@@ -18,11 +18,16 @@ namespace Overdrive.Tests
 
         public static HostRun StartIn(string root, params string[] args)
         {
-            string dir = AppContext.BaseDirectory;
-            while (!System.IO.File.Exists(Path.Combine(dir, "Overdrive.sln")))
-                dir = Path.GetDirectoryName(dir);
-            string config = AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug";
-            string host = Path.Combine(dir, "stubs", "Host", "bin", config, "net10.0", "Rounds.dll");
+            // Beside the tests' own output when built with --artifacts-path, else in the host's project folder.
+            string baseDir = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            string host = Path.Combine(baseDir, "..", "..", "Host", Path.GetFileName(baseDir), "Rounds.dll");
+            if (!System.IO.File.Exists(host))
+            {
+                string dir = baseDir;
+                while (!System.IO.File.Exists(Path.Combine(dir, "Overdrive.sln")))
+                    dir = Path.GetDirectoryName(dir);
+                host = Path.Combine(dir, "stubs", "Host", "bin", baseDir.Contains("Release") ? "Release" : "Debug", "net10.0", "Rounds.dll");
+            }
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             psi.ArgumentList.Add(host);
             psi.ArgumentList.Add("--root");
