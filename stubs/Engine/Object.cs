@@ -169,10 +169,12 @@ namespace UnityEngine
         {
             var clone = new GameObject(name) { active = active, tag = tag, layer = layer };
             map[this] = clone;
-            map[tr] = clone.transform;
             if (tr is RectTransform)
                 clone.AddComponent(typeof(RectTransform));
-            clone.transform.CopyFrom(tr);
+            map[tr] = clone.transform;
+            clone.transform.localPosition = tr.localPosition;
+            clone.transform.localRotation = tr.localRotation;
+            clone.transform.localScale = tr.localScale;
             clone.transform.SetParent(parent, false);
             foreach (Component c in components)
                 if (!(c is Transform) && !c.destroyed)

@@ -55,11 +55,41 @@ public class GameManager : MonoBehaviour
     private void Awake() => instance = this;
 }
 
+/// <summary>The main menu: ONLINE (quick match through Photon), LEAVE ONLINE, OPTIONS (with APPLY) and QUIT.</summary>
 public class MainMenuHandler : MonoBehaviour
 {
     public static MainMenuHandler instance;
     public bool isOpen = true;
-    private void Awake() => instance = this;
+    public GameObject options;
+
+    private void Awake()
+    {
+        instance = this;
+        options = new GameObject("Options", typeof(RectTransform));
+        options.transform.SetParent(transform, false);
+        options.SetActive(false);
+        Button(gameObject, "ONLINE", () =>
+        {
+            PhotonNetwork.OfflineMode = false;
+            if (PhotonNetwork.IsConnected || PhotonNetwork.ConnectToBestCloudServer())
+                PhotonNetwork.JoinRandomRoom();
+        });
+        Button(gameObject, "LEAVE ONLINE", PhotonNetwork.Disconnect);
+        Button(gameObject, "OPTIONS", () => options.SetActive(!options.activeSelf));
+        Button(options, "APPLY", () => Optionshandler.instance.ApplyOptions());
+        Button(gameObject, "QUIT", () => Application.Quit());
+    }
+
+    public static void Button(GameObject parent, string label, UnityEngine.Events.UnityAction onClick)
+    {
+        var go = new GameObject(label, typeof(RectTransform));
+        go.transform.SetParent(parent.transform, false);
+        go.AddComponent<UnityEngine.UI.Button>().onClick.AddListener(onClick);
+        var text = new GameObject("Text", typeof(RectTransform));
+        text.transform.SetParent(go.transform, false);
+        text.AddComponent<TMPro.TextMeshProUGUI>().text = label;
+    }
+
     public void Close()
     {
         isOpen = false;

@@ -40,6 +40,41 @@ namespace UnboundLib
             DontDestroyOnLoad(template);
         }
 
+        /// <summary>Adds MODS to the game's options: a page listing each registered menu (clicking one builds and opens its page) and the credits.</summary>
+        private void Start()
+        {
+            var mods = new GameObject("Mods", typeof(RectTransform));
+            mods.transform.SetParent(MainMenuHandler.instance.options.transform, false);
+            mods.SetActive(false);
+            MainMenuHandler.Button(MainMenuHandler.instance.options, "MODS", () =>
+            {
+                if (mods.transform.childCount == 0)
+                    FillModsPage(mods);
+                mods.SetActive(!mods.activeSelf);
+            });
+        }
+
+        private static void FillModsPage(GameObject mods)
+        {
+            foreach (var menu in Menus)
+            {
+                var page = new GameObject(menu.name, typeof(RectTransform));
+                page.transform.SetParent(mods.transform.parent, false);
+                page.SetActive(false);
+                var entry = menu;
+                MainMenuHandler.Button(mods, menu.name, () =>
+                {
+                    entry.onClick?.Invoke();
+                    if (page.transform.childCount == 0)
+                        entry.build(page);
+                    mods.SetActive(false);
+                    page.SetActive(true);
+                });
+            }
+            foreach (string line in Credits)
+                MenuHandler.CreateText(line, mods, out _, 20, false);
+        }
+
         /// <summary>A mod's entry in the mod options list: clicking it opens a page that build fills.</summary>
         public static void RegisterMenu(string name, UnityAction buttonAction, Action<GameObject> guiAction, GameObject parent, bool showInPauseMenu) =>
             Menus.Add((name, buttonAction, guiAction, parent, showInPauseMenu));
