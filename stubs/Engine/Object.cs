@@ -8,6 +8,11 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
     public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
 
     public class Object
@@ -199,7 +204,9 @@ namespace UnityEngine
     {
         internal GameObject go;
         public GameObject gameObject => go;
-        public Transform transform => go.transform;
+        /// <summary>As in Unity, a destroyed component's transform can no longer be reached.</summary>
+        public Transform transform => !destroyed ? go.transform : throw new MissingReferenceException(
+            "The object of type '" + GetType().Name + "' has been destroyed but you are still trying to access it.");
         public override string name { get => go.name; set => go.name = value; }
         public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string t) => go.tag == t;

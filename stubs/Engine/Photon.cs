@@ -104,7 +104,8 @@ namespace Photon.Pun
         public Realtime.Player Owner => PhotonNetwork.LocalPlayer;
         public int OwnerActorNr => Owner.ActorNumber;
         public int ControllerActorNr => Owner.ActorNumber;
-        public bool IsMine => true;
+        /// <summary>False for a view another client owns.</summary>
+        public bool IsMine { get; set; } = true;
         private void Awake()
         {
             ViewID = ++nextViewId;
@@ -200,7 +201,15 @@ namespace Photon.Pun
             return prefab == null ? null : UnityEngine.Object.Instantiate(prefab, position, rotation);
         }
 
-        public static void Destroy(GameObject go) => UnityEngine.Object.Destroy(go);
+        /// <summary>Only the owner (or the master client) may remove a networked object; anyone else gets PUN's error.</summary>
+        public static void Destroy(GameObject go)
+        {
+            PhotonView view = go.GetComponent<PhotonView>();
+            if (view != null && !view.IsMine && !IsMasterClient)
+                Debug.LogError("Failed to 'network-remove' GameObject. Client is neither owner nor MasterClient taking over for owner who left: " + view);
+            else
+                UnityEngine.Object.Destroy(go);
+        }
 
         // The target runs every [PunRPC] method of that name on the view's object; each call also travels the wire when online.
         internal static void RPC(PhotonView view, string methodName, RpcTarget target, bool encrypt, params object[] parameters) =>

@@ -267,7 +267,8 @@ namespace UnityEngine
                 {
                     if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField))) && t != typeof(Behaviour))
                         continue;
-                    if (typeof(Delegate).IsAssignableFrom(f.FieldType))
+                    // Delegates and dictionaries are not serialized: the clone keeps its own initial value.
+                    if (typeof(Delegate).IsAssignableFrom(f.FieldType) || typeof(IDictionary).IsAssignableFrom(f.FieldType))
                         continue;
                     f.SetValue(dst, Remap(f.GetValue(src), map));
                 }

@@ -47,6 +47,7 @@ public class Gun : MonoBehaviour
         {
             Quaternion rot = Quaternion.LookRotation(transform.forward) * Quaternion.AngleAxis((i - (numberOfProjectiles - 1) / 2f) * 5f, Vector3.up);
             GameObject bullet = Instantiate(projectile, transform.position + transform.forward * 0.5f, rot);
+            bullet.SetActive(true);
             var hit = bullet.GetComponent<ProjectileHit>();
             hit.ownPlayer = player;
             hit.damage = 10f * damage * damageM;
@@ -93,7 +94,7 @@ public class GunAmmo : MonoBehaviour
         ReDrawTotalBullets();
     }
 
-    /// <summary>Shows one icon per loaded bullet under the populate target.</summary>
+    /// <summary>Plays in one icon per loaded bullet under the populate target and plays out the rest.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetActiveBullets(bool forceTurnOn = false)
     {
@@ -101,7 +102,13 @@ public class GunAmmo : MonoBehaviour
         if (icons == null)
             return;
         for (int i = 1; i < icons.childCount; i++)
-            icons.GetChild(i).gameObject.SetActive(forceTurnOn || i <= currentAmmo);
+        {
+            CurveAnimation icon = icons.GetChild(i).GetComponent<CurveAnimation>();
+            if (forceTurnOn || i <= currentAmmo)
+                icon.PlayIn();
+            else
+                icon.PlayOut();
+        }
     }
 
     /// <summary>Rebuilds the icons: one per bullet of maxAmmo.</summary>
@@ -151,6 +158,7 @@ public class ProjectileInit : MonoBehaviour { }
 public class RemoveAfterSeconds : MonoBehaviour
 {
     public float seconds = 5f;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() { seconds -= Time.deltaTime; if (seconds <= 0f) Destroy(gameObject); }
 }
 public class ScaleShake : MonoBehaviour { }
@@ -199,10 +207,25 @@ public class ProjectileHit : RayHit
         if (target != null && !playersHit.Contains(target))
         {
             playersHit.Add(target);
-            target.CallTakeDamage((Vector2)transform.forward * damage, hit.point, gameObject, ownPlayer);
+            // Every client gets the hit: the view that was hit and whether its shield took it.
+            view.RPC("RPCA_DoHit", RpcTarget.All, hit.point, hit.normal, (Vector2)transform.forward, target.GetComponent<PhotonView>().ViewID, -1, target.data.block.IsBlocking());
         }
         if (target != null || Array.IndexOf(mapColliders, hit.collider) >= 0 || hit.collider != null)
             DestroyMe();
+    }
+
+    /// <summary>A hit on a player's view: its shield stops the bullet, or the player takes the damage.</summary>
+    [PunRPC]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RPCA_DoHit(Vector2 hitPoint, Vector2 hitNormal, Vector2 vel, int viewID = -1, int colliderID = -1, bool wasBlocked = false)
+    {
+        HealthHandler target = PhotonNetwork.GetPhotonView(viewID)?.GetComponent<HealthHandler>();
+        if (target == null)
+            return;
+        if (wasBlocked)
+            target.data.block.blocked(gameObject, vel, hitPoint);
+        else
+            target.CallTakeDamage(vel * damage, hitPoint, gameObject, ownPlayer);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -309,10 +332,11 @@ public class NetworkPhysicsObject : MonoBehaviour
     public PhotonView photonView;
     private void Awake() => photonView = GetComponent<PhotonView>();
 
+    /// <summary>The owner's client settles the bump: the other body loses half its speed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnCollisionEnter2D(Collision2D collision)
     {
-        if (collision.rigidbody != null)
+        if (photonView.IsMine && collision.rigidbody != null)
             collision.rigidbody.velocity *= 0.5f;
     }
 }

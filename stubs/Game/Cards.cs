@@ -52,6 +52,8 @@ public class CardInfoDisplayer : MonoBehaviour
     public TextMeshProUGUI nameText;
     private void Awake()
     {
+        if (nameText != null)
+            return;
         var text = new GameObject("Text_Name", typeof(RectTransform));
         text.transform.SetParent(transform, false);
         nameText = text.AddComponent<TextMeshProUGUI>();
@@ -69,8 +71,13 @@ public class CardVisuals : MonoBehaviour
 {
     public bool isSelected;
     public GeneralParticleSystem part;
+    public ScaleShake shake;
 
-    private void Awake() => part = gameObject.AddComponent<GeneralParticleSystem>();
+    private void Awake()
+    {
+        part = gameObject.AddComponent<GeneralParticleSystem>();
+        shake = gameObject.AddComponent<ScaleShake>();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChangeSelected(bool setSelected)
@@ -190,6 +197,7 @@ public class CardChoice : MonoBehaviour
         }
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private GameObject Spawn(GameObject objToSpawn, Vector3 pos, Quaternion rot) => Instantiate(objToSpawn, pos, rot);
 
     /// <summary>The picker takes this card: it is applied to the player and the other cards go.</summary>

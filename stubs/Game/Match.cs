@@ -27,7 +27,7 @@ public class PlayerAssigner : MonoBehaviour
         go.SetActive(true);
         CharacterData data = go.GetComponent<CharacterData>();
         data.playerActions = new PlayerActions { Device = inputDevice };
-        data.player.playerID = players.Count;
+        data.player.AssignPlayerID(players.Count);
         data.player.teamID = players.Count;
         go.name = "Player " + data.player.playerID;
         if (isAI)
@@ -52,15 +52,24 @@ public class PlayerAssigner : MonoBehaviour
         player.AddComponent<PhotonView>();
         player.AddComponent<CircleCollider2D>().radius = 1f;
         foreach (Type t in new[] { typeof(CharacterStatModifiers), typeof(HealthHandler), typeof(Block), typeof(PlayerVelocity), typeof(PlayerJump),
-            typeof(PlayerCollision), typeof(GeneralInput), typeof(PlayerMovement), typeof(SilenceHandler), typeof(PlayerSkinHandler), typeof(Holding) })
+            typeof(PlayerCollision), typeof(GeneralInput), typeof(PlayerMovement), typeof(SilenceHandler), typeof(PlayerSkinHandler), typeof(Holding), typeof(ChildRPC) })
             player.AddComponent(t);
         var gun = new GameObject("Gun");
         gun.transform.SetParent(player.transform, false);
         gun.AddComponent<Gun>().projectile = bullet;
+        player.GetComponent<Holding>().holdable = gun.AddComponent<Holdable>();
+        // The body: skin particles cut out by a mask, both put on the player's sorting layer by SetPlayerSpriteLayer.
+        player.AddComponent<SetPlayerSpriteLayer>();
+        var skin = new GameObject("PlayerSkin");
+        skin.transform.SetParent(player.transform, false);
+        foreach (Type t in new[] { typeof(ParticleSystem), typeof(ParticleSystemRenderer), typeof(PlayerSkinParticle) })
+            skin.AddComponent(t);
+        new GameObject("BodyMask", typeof(SpriteMask)).transform.SetParent(skin.transform, false);
         var ammo = new GameObject("Ammo", typeof(RectTransform));
         ammo.transform.SetParent(gun.transform, false);
         var icon = new GameObject("BulletIcon", typeof(RectTransform));
         icon.transform.SetParent(ammo.transform, false);
+        icon.AddComponent<CurveAnimation>();
         icon.SetActive(false);
         ammo.AddComponent<GunAmmo>().populate = ammo.AddComponent<Populate>();
         ammo.GetComponent<Populate>().target = icon;
@@ -81,21 +90,26 @@ public class PlayerAssigner : MonoBehaviour
     }
 }
 
-/// <summary>Drives a bot: aims at the nearest opponent and fires.</summary>
+/// <summary>Drives a bot: takes a card of the offer on its turn to pick; in battle aims at the nearest opponent and fires.</summary>
 public class PlayerAI : MonoBehaviour
 {
     private Player self;
     private void Start() => self = GetComponent<Player>();
     private void Update()
     {
+        CardChoice choice = CardChoice.instance;
+        if (choice.IsPicking && choice.pickrID == self.playerID && choice.spawnedCards.Count == choice.children.Length)
+            choice.Pick(choice.spawnedCards[UnityEngine.Random.Range(0, choice.spawnedCards.Count)], false);
         if (!GameManager.instance.battleOngoing || self.data.dead)
             return;
-        Player target = PlayerManager.instance.players.Where(p => p != null && p != self && !p.data.dead)
+        Player target = PlayerManager.instance.players.Where(p => p != null && p.teamID != self.teamID && !p.data.dead)
             .OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).FirstOrDefault();
         if (target == null)
             return;
         Gun gun = self.data.weaponHandler.gun;
-        gun.transform.rotation = Quaternion.LookRotation(target.transform.position - gun.transform.position);
+        // Aimed within a body's width of the target, so two bots' volleys do not all meet head-on.
+        Vector3 aim = target.transform.position + Vector3.up * UnityEngine.Random.Range(-1.5f, 1.5f);
+        gun.transform.rotation = Quaternion.LookRotation(aim - gun.transform.position);
         self.data.input.aimDirection = gun.transform.forward;
         gun.Attack(0f);
     }
@@ -176,7 +190,7 @@ public class MapTransition : MonoBehaviour
         float t = 0f, end = curve.keys[curve.keys.Length - 1].time;
         while (t < end)
         {
-            t += Time.unscaledDeltaTime;
+            t += Time.deltaTime;
             target.transform.position = start + distance * curve.Evaluate(t);
             yield return null;
         }

@@ -14,6 +14,10 @@ public class Player : MonoBehaviour
 
     private void Awake() => data = GetComponent<CharacterData>();
 
+    /// <summary>Gives the player its id (the sprite layer follows it at Start).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void AssignPlayerID(int ID) => playerID = ID;
+
     /// <summary>Back to a fresh player for a new game: full health, no cards' stats, alive.</summary>
     public void FullReset()
     {
@@ -21,7 +25,7 @@ public class Player : MonoBehaviour
         data.maxHealth = 100f;
         data.health = data.maxHealth;
         data.dead = false;
-        data.weaponHandler.gun.ResetStats();
+        GetComponentInChildren<Gun>(true).ResetStats();
     }
 }
 
@@ -142,12 +146,25 @@ public class PlayerCollision : MonoBehaviour
     private void Awake() => data = GetComponent<CharacterData>();
     public void IgnoreWallForFrames(int frames) => ignoreWallUntil = Time.frameCount + frames;
     public bool IgnoringWalls => Time.frameCount < ignoreWallUntil;
+
+    /// <summary>Each physics tick the body stops at a wall in its way, unless it ignores walls.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void FixedUpdate()
+    {
+        Vector2 step = data.playerVel.velocity * Time.fixedDeltaTime;
+        if (!IgnoringWalls && step != Vector2.zero && Physics2D.Raycast(transform.position, step, step.magnitude + 1f, LayerMask.GetMask("Map")).transform != null)
+            data.playerVel.velocity = Vector2.zero;
+    }
 }
 
 public class PlayerMovement : MonoBehaviour
 {
     public CharacterData data;
     private void Awake() => data = GetComponent<CharacterData>();
+
+    /// <summary>Pushes the body along the input direction.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Move(Vector3 direction) => data.playerVel.AddForce((Vector2)direction * 100f * data.stats.movementSpeed, ForceMode2D.Force);
 }
 
 public class GeneralInput : MonoBehaviour
@@ -157,6 +174,9 @@ public class GeneralInput : MonoBehaviour
     public bool controlledElseWhere, stunnedInput, shootIsPressed, shootWasPressed;
 
     private void Awake() => data = GetComponent<CharacterData>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() => DoUIInput();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoUIInput()
@@ -184,6 +204,10 @@ public class Block : MonoBehaviour
         BlockAction?.Invoke(BlockTrigger.BlockTriggerType.Default);
     }
     private void Update() => sinceBlock += Time.deltaTime;
+
+    /// <summary>A bullet stopped by the shield is gone.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void blocked(GameObject projectile, Vector3 forward, Vector3 hitPos) => projectile.GetComponent<ProjectileHit>()?.DestroyMe();
 }
 
 public abstract class Damagable : MonoBehaviour
@@ -223,6 +247,13 @@ public class HealthHandler : Damagable
     {
         if (data.dead || !ignoreBlock && data.block != null && data.block.IsBlocking())
             return;
+        DoDamage(damage, damagePosition, dmgColor, damagingWeapon, damagingPlayer, lethal);
+    }
+
+    /// <summary>The hit lands: health goes down by its size, and a lethal one at zero kills.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void DoDamage(Vector2 damage, Vector2 position, Color blinkColor, GameObject damagingWeapon, Player damagingPlayer, bool lethal)
+    {
         data.health -= damage.magnitude;
         if (damagingPlayer != null)
             damagingPlayer.data.stats.sinceDealtDamage = 0f;
@@ -233,6 +264,7 @@ public class HealthHandler : Damagable
     public void TakeDamageOverTime(Vector2 damage, Vector2 damagePosition, float time, float interval, Color color, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true) =>
         TakeDamage(damage, damagePosition, color, damagingWeapon, damagingPlayer, lethal);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CallTakeForce(Vector2 force, ForceMode2D forceMode = ForceMode2D.Impulse, bool forceIgnoreMass = false, bool ignoreBlock = false, float setFlying = 0f) =>
         TakeForce(force, forceMode, forceIgnoreMass, ignoreBlock, setFlying);
 
@@ -243,6 +275,7 @@ public class HealthHandler : Damagable
         data.playerVel.AddForce(forceIgnoreMass ? force * data.playerVel.mass : force, forceMode);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Heal(float amount) => data.health = Mathf.Min(data.maxHealth, data.health + amount);
 
     private void Die(Player killer)
@@ -279,7 +312,18 @@ public class PlayerSkinParticle : MonoBehaviour
     private void OnEnable() => GetComponent<ParticleSystem>()?.Play();
 }
 
-public class SetPlayerSpriteLayer : MonoBehaviour { }
+/// <summary>Puts the body (skin particles) and its masks on the player's own sorting layer: "Player1" for id 0.</summary>
+public class SetPlayerSpriteLayer : MonoBehaviour
+{
+    private void Start()
+    {
+        int layer = SortingLayer.NameToID("Player" + (GetComponentInParent<Player>().playerID + 1));
+        foreach (ParticleSystemRenderer r in GetComponentsInChildren<ParticleSystemRenderer>(true))
+            r.sortingLayerID = layer;
+        foreach (SpriteMask m in GetComponentsInChildren<SpriteMask>(true))
+            m.frontSortingLayerID = m.backSortingLayerID = layer;
+    }
+}
 
 public class Holdable : MonoBehaviour { }
 

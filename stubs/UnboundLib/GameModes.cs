@@ -3,6 +3,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace UnboundLib.GameModes
@@ -84,6 +85,7 @@ namespace UnboundLib.GameModes
                 yield return ErrorTolerantHook(key, new HookWrapper { Hook = hook });
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static IEnumerator ErrorTolerantHook(string key, HookWrapper wrapper)
         {
             IEnumerator routine;
@@ -96,7 +98,8 @@ namespace UnboundLib.GameModes
                 Debug.LogError("Error in game mode hook " + key + ": " + e);
                 yield break;
             }
-            while (routine != null)
+            // A hook that returned null fails on its first step, as starting it as a coroutine would.
+            while (true)
             {
                 object current;
                 try

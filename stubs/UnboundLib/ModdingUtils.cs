@@ -1,8 +1,10 @@
 // Stand-in for the ModdingUtils mod: its plugin and its card helpers that give cards to players and take them away.
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using UnboundLib.Cards;
+using UnboundLib.Utils;
 using UnityEngine;
 
 namespace ModdingUtils
@@ -17,6 +19,12 @@ namespace ModdingUtils.Utils
     public class Cards
     {
         public static readonly Cards instance = new Cards();
+        public List<CardInfo> hiddenCards = new List<CardInfo>();
+
+        /// <summary>The card whose object has that name, searched through every active, inactive and hidden card on each call.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public CardInfo GetCardWithObjectName(string name) =>
+            CardManager.activeCards.Concat(CardManager.inactiveCards).Concat(hiddenCards).FirstOrDefault(c => c.gameObject.name == name);
 
         /// <summary>Gives the card to the player: it joins the player's cards, its stats apply and a mod card sets itself up.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

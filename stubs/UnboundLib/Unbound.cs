@@ -29,14 +29,18 @@ namespace UnboundLib
         private void Awake()
         {
             Instance = this;
-            // The template every custom card is cloned from: a card with its stats and visuals, kept inactive.
+            // The template every custom card is cloned from: a card with its stats, held like a prefab under an
+            // inactive object, so it never wakes itself while each clone wakes (CardInfo.Awake builds its visual).
+            var prefabs = new GameObject("Prefabs");
+            prefabs.SetActive(false);
             var template = new GameObject("___CARD_TEMPLATE___");
-            template.SetActive(false);
+            template.transform.SetParent(prefabs.transform, false);
             templateCard = template.AddComponent<CardInfo>();
             template.AddComponent<ApplyCardStats>();
             template.AddComponent<Gun>();
             template.AddComponent<Block>();
             template.AddComponent<CharacterStatModifiers>();
+            template.AddComponent<PhotonView>();
             DontDestroyOnLoad(template);
         }
 
@@ -101,7 +105,7 @@ namespace UnboundLib.Utils
         }
     }
 
-    /// <summary>Every registered card by name; activeCards stays sorted by card name.</summary>
+    /// <summary>Every registered card by object name; activeCards stays sorted by object name.</summary>
     public static class CardManager
     {
         public static Dictionary<string, Card> cards = new Dictionary<string, Card>();
@@ -123,15 +127,16 @@ namespace UnboundLib.Utils
                 CardChoice.instance.cards = activeCards.ToArray();
         }
 
-        /// <summary>Registers a built card, enabled unless its config says otherwise.</summary>
+        /// <summary>Registers a built card (a setting per card, saved at once), enabled unless its config says otherwise, and adds it to the card toggle menu.</summary>
         public static void AddCard(CardInfo cardInfo, string category)
         {
             config ??= new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, "com.willis.rounds.unbound.cards.cfg"), true);
             var entry = config.Bind("Cards: " + category, cardInfo.cardName, true, "Enable " + cardInfo.cardName);
-            cards[cardInfo.cardName] = new Card(category, entry, cardInfo);
+            cards[cardInfo.gameObject.name] = new Card(category, entry, cardInfo);
             inactiveCards.Add(cardInfo);
             if (entry.Value)
                 EnableCard(cardInfo, false);
+            ToggleCardsMenuHandler.AddCardToMenu(cardInfo);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -140,11 +145,11 @@ namespace UnboundLib.Utils
             if (!activeCards.Contains(cardInfo))
             {
                 activeCards.Add(cardInfo);
-                activeCards = NewActive(activeCards.OrderBy(c => c.cardName));
+                activeCards = NewActive(activeCards.OrderBy(c => c.gameObject.name));
                 CardsChanged(null, null);
             }
             inactiveCards.Remove(cardInfo);
-            if (cards.TryGetValue(cardInfo.cardName, out Card card))
+            if (cards.TryGetValue(cardInfo.gameObject.name, out Card card))
             {
                 card.enabled = true;
                 if (saved)
@@ -152,7 +157,7 @@ namespace UnboundLib.Utils
             }
         }
 
-        public static CardInfo GetCardInfoWithName(string cardName) => cards.TryGetValue(cardName, out Card c) ? c.cardInfo : null;
+        public static CardInfo GetCardInfoWithName(string cardName) => cards.Values.FirstOrDefault(c => c.cardInfo.cardName == cardName)?.cardInfo;
     }
 
     public class LevelData
@@ -200,17 +205,34 @@ namespace UnboundLib.Utils.UI
         }
     }
 
-    /// <summary>The card on/off menu: a toggle per card, each with a preview of the card.</summary>
+    /// <summary>The card on/off menu: an entry per card with a preview of the card.</summary>
     public class ToggleCardsMenuHandler : MonoBehaviour
     {
+        /// <summary>The menu, built hidden while the cards register; TOGGLE CARDS in the options shows it.</summary>
+        public static GameObject cardMenu;
+
+        internal static void AddCardToMenu(CardInfo cardInfo)
+        {
+            if (cardMenu == null)
+            {
+                cardMenu = new GameObject("ToggleCardsMenu", typeof(RectTransform));
+                cardMenu.SetActive(false);
+                MainMenuHandler.Button(MainMenuHandler.instance.options, "TOGGLE CARDS", () => cardMenu.SetActive(!cardMenu.activeSelf));
+            }
+            var entry = new GameObject(cardInfo.cardName, typeof(RectTransform));
+            entry.transform.SetParent(cardMenu.transform, false);
+            SetupCardVisuals(cardInfo, entry);
+        }
+
+        /// <summary>The card's preview (child 2: a live copy of the card with its face) under its darkening and its label.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void SetupCardVisuals(CardInfo cardInfo, GameObject parent)
         {
             new GameObject("Darken", typeof(RectTransform)).transform.SetParent(parent.transform, false);
-            new GameObject("Label", typeof(RectTransform)).transform.SetParent(parent.transform, false);
+            MenuHandler.CreateText(cardInfo.cardName, parent, out _, 20, false);
             GameObject preview = Instantiate(cardInfo.gameObject, parent.transform);
             preview.name = "Preview";
-            preview.SetActive(true);
+            preview.AddComponent<CurveAnimation>().PlayIn();
         }
     }
 }
@@ -240,6 +262,8 @@ namespace UnboundLib.Cards
         public static void BuildCard<T>(Action<CardInfo> callback) where T : CustomCard
         {
             GameObject go = Instantiate(Unbound.templateCard.gameObject, Vector3.up * 100f, Quaternion.identity);
+            // The clone's CardInfo.Awake built a card visual; a registered card does without it.
+            Destroy(go.transform.GetChild(0).gameObject);
             DontDestroyOnLoad(go);
             T card = go.AddComponent<T>();
             card.cardInfo = go.GetComponent<CardInfo>();
@@ -253,7 +277,6 @@ namespace UnboundLib.Cards
             card.cardInfo.colorTheme = card.GetTheme();
             go.name = "__" + card.GetModName() + "__" + card.cardInfo.cardName;
             card.SetupCard(card.cardInfo, card.gun, card.cardStats, card.statModifiers, card.block);
-            go.SetActive(true);
             CardManager.AddCard(card.cardInfo, card.GetModName());
             callback?.Invoke(card.cardInfo);
         }
@@ -266,6 +289,7 @@ namespace UnboundLib.Networking
     public static class NetworkingManager
     {
         public static void RPC(Type targetType, string methodName, params object[] data) => RPC(targetType, methodName, RpcTarget.All, null, data);
+        public static void RPC_Others(Type targetType, string methodName, params object[] data) => RPC(targetType, methodName, RpcTarget.Others, null, data);
 
         public static void RPC(Type targetType, string methodName, RpcTarget target, Photon.Realtime.Player player, params object[] data)
         {

@@ -1,1 +1,0 @@
-// Stand-in assembly of the card mods.

@@ -1,0 +1,36 @@
+// Stand-in for the TabInfo mod: its listener that opens the stats tab while a local player holds Tab or their Block button.
+using System.Runtime.CompilerServices;
+using BepInEx;
+using UnityEngine;
+
+namespace TabInfo
+{
+    [BepInPlugin("com.willuwontu.rounds.tabinfo", "TabInfo", "1.0.0")]
+    public class TabInfo : BaseUnityPlugin
+    {
+        private void Awake()
+        {
+            var listener = new GameObject("TabListener");
+            DontDestroyOnLoad(listener);
+            listener.AddComponent<Utils.TabListener>();
+        }
+    }
+}
+
+namespace TabInfo.Utils
+{
+    public class TabListener : MonoBehaviour
+    {
+        public bool showing;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Update()
+        {
+            bool held = Input.GetKey(KeyCode.Tab);
+            if (PlayerManager.instance != null)
+                foreach (Player player in PlayerManager.instance.players)
+                    held |= player.data.view.IsMine && player.data.playerActions.Block.IsPressed;
+            showing = held;
+        }
+    }
+}

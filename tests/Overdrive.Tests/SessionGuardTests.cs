@@ -1,0 +1,265 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using HarmonyLib;
+using JARL.Armor;
+using ModdingUtils.MonoBehaviours;
+using ModdingUtils.Utils;
+using Tabholic;
+using UnboundLib.GameModes;
+using UnboundLib.Utils;
+using UnityEngine;
+using Xunit;
+
+namespace Overdrive.Tests
+{
+    /// <summary>Helpers of the guard tests: the game without Overdrive's patches on some methods, its log, its players.</summary>
+    internal static class Guards
+    {
+        /// <summary>Runs the action with Overdrive's patches taken off the targets, then puts them back as they were.</summary>
+        internal static void Without(Action action, params MethodBase[] targets)
+        {
+            var saved = targets.Select(t => (t, info: Harmony.GetPatchInfo(t))).Where(s => s.info != null).ToArray();
+            foreach (var (t, _) in saved)
+                Plugin.Harmony.Unpatch(t, HarmonyPatchType.All, Plugin.ModId);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                foreach (var (t, info) in saved)
+                {
+                    foreach (Patch p in info.Prefixes.Where(Mine)) Plugin.Harmony.Patch(t, prefix: Again(p));
+                    foreach (Patch p in info.Postfixes.Where(Mine)) Plugin.Harmony.Patch(t, postfix: Again(p));
+                    foreach (Patch p in info.Transpilers.Where(Mine)) Plugin.Harmony.Patch(t, transpiler: Again(p));
+                    foreach (Patch p in info.Finalizers.Where(Mine)) Plugin.Harmony.Patch(t, finalizer: Again(p));
+                }
+            }
+        }
+
+        private static bool Mine(Patch p) => p.owner == Plugin.ModId;
+        private static HarmonyMethod Again(Patch p) => new HarmonyMethod(p.PatchMethod, p.priority);
+
+        /// <summary>The log lines written while the action ran.</summary>
+        internal static string Log(Action action)
+        {
+            var lines = new StringWriter();
+            lock (BepInEx.Logging.Logger.Listeners) BepInEx.Logging.Logger.Listeners.Add(lines);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                lock (BepInEx.Logging.Logger.Listeners) BepInEx.Logging.Logger.Listeners.Remove(lines);
+            }
+            return lines.ToString();
+        }
+
+        /// <summary>The compiler's methods for the lambdas written in that method of the owner.</summary>
+        internal static MethodBase[] Lambdas(Type owner, string method) => owner.GetNestedTypes(BindingFlags.NonPublic).Append(owner)
+            .SelectMany(t => t.GetMethods(AccessTools.allDeclared)).Where(m => m.Name.StartsWith("<" + method + ">b__")).ToArray();
+
+        /// <summary>A player made as the game makes one, after its Start.</summary>
+        internal static Player NewPlayer()
+        {
+            InGame.Boot();
+            PlayerAssigner assigner = PlayerAssigner.instance;
+            assigner.maxPlayers = Math.Max(assigner.maxPlayers, assigner.players.Count + 1);
+            int before = PlayerManager.instance.players.Count;
+            assigner.StartCoroutine(assigner.CreatePlayer(null, false));
+            InGame.RunUntil(() => PlayerManager.instance.players.Count > before, 10);
+            InGame.Frames(1);
+            return PlayerManager.instance.players.Last();
+        }
+
+        /// <summary>The player leaves: off the rosters and destroyed.</summary>
+        internal static void Depart(Player player)
+        {
+            PlayerManager.instance.players.Remove(player);
+            PlayerAssigner.instance.players.Remove(player.data);
+            UnityEngine.Object.Destroy(player.gameObject);
+            InGame.Frames(1);
+        }
+    }
+
+    public class SessionGuardTests
+    {
+        [Fact]
+        public void GuardsAreListedInTheHostRunAndLeftOutWithRuntimeOff()
+        {
+            string on = HostRun.Start().Line("Active:"), off = HostRun.Start("-overdrive-runtime-off").Line("Active:");
+            foreach (string name in new[] { "NullHook:MapShffuler(1)", "NullHook:CalciumCards(1)", "RwfSkinReassignGuard(1)", "ResetDepartedPlayers(1)",
+                "FollowDepartedPlayers(2)", "TabholicDepartedPlayer(4)", "JarlArmorDisplayGuard(2)", "JarlArmorCardEligibility(1)",
+                "MapTransitionGuard", "SafeMapSlide", "ColorBlinkGuard" })
+            {
+                Assert.Contains(name, on);
+                Assert.DoesNotContain(name.Split('(')[0], off);
+            }
+        }
+
+        [Fact]
+        public void NullStartHooksBecomeEmptyRoutines()
+        {
+            InGame.Boot();
+            Action gameStart = () =>
+            {
+                MapManager.instance.StartCoroutine(GameModeManager.TriggerHook(GameModeHooks.HookGameStart));
+                InGame.Frames(5);
+            };
+            string without = Guards.Log(() => Guards.Without(gameStart,
+                Guards.Lambdas(typeof(MapShffuler.MapShffuler), "Start").Concat(Guards.Lambdas(typeof(CalciumCards.CalciumCards), "Start")).ToArray()));
+            Assert.Equal(2, without.Split("Error in game mode hook GameStart: System.NullReferenceException").Length - 1);
+            Assert.DoesNotContain("Error in game mode hook", Guards.Log(gameStart));
+        }
+
+        [Fact]
+        public void RwfReskinSkippedForAPlayerWithoutAHeldWeapon()
+        {
+            Player player = Guards.NewPlayer();
+            try
+            {
+                player.GetComponent<Holding>().holdable = null;
+                Guards.Without(() => Assert.Throws<NullReferenceException>(() => player.AssignPlayerID(player.playerID)),
+                    AccessTools.Method(typeof(RWF.Patches.Player_Patch_AssignPlayerID), "Postfix"));
+                player.AssignPlayerID(7);
+                Assert.Equal(7, player.playerID);
+            }
+            finally
+            {
+                Guards.Depart(player);
+            }
+        }
+
+        [Fact]
+        public void ResetCharactersSkipsADepartedPlayer()
+        {
+            Player player = Guards.NewPlayer();
+            UnityEngine.Object.Destroy(player.gameObject);
+            InGame.Frames(1);
+            try
+            {
+                Guards.Without(() => Assert.Throws<MissingReferenceException>(() => PlayerManager.instance.ResetCharacters()),
+                    AccessTools.Method(typeof(PlayerManager), "ResetCharacters"));
+                PlayerManager.instance.ResetCharacters();
+            }
+            finally
+            {
+                Guards.Depart(player);
+            }
+        }
+
+        [Fact]
+        public void BadgesOfADepartedPlayerAreRemoved()
+        {
+            Player player = Guards.NewPlayer();
+            var rwf = new GameObject("PlayerName").AddComponent<RWF.UI.FollowPlayer>();
+            var wwc = new GameObject("PlayerName").AddComponent<WWC.UI.FollowPlayer>();
+            rwf.player = player;
+            wwc.player = player;
+            InGame.Frames(1);
+            Assert.Equal(player.transform.position + Vector3.up * 3f, wwc.transform.position);
+            Guards.Depart(player);
+            string without = Guards.Log(() => Guards.Without(() => InGame.Frames(1),
+                AccessTools.Method(typeof(RWF.UI.FollowPlayer), "Update"), AccessTools.Method(typeof(WWC.UI.FollowPlayer), "Update")));
+            Assert.Equal(2, without.Split("MissingReferenceException").Length - 1);
+            Assert.True(rwf != null && wwc != null);
+            InGame.Frames(2);
+            Assert.True(rwf == null && wwc == null);
+        }
+
+        [Fact]
+        public void TabStatsOfADepartedPlayerShowNothing()
+        {
+            Player player = Guards.NewPlayer();
+            var basic = TabholicPlugin.Categories.First(c => c.Name == "Basic stats");
+            Assert.Equal("Basic stats\nHP: 100/100", basic.Display(player));
+            Guards.Depart(player);
+            Guards.Without(() => Assert.Throws<NullReferenceException>(() => basic.Display(player)),
+                AccessTools.GetDeclaredMethods(typeof(Tabholic.Utils.StatWrapper)).Concat(AccessTools.GetDeclaredMethods(typeof(Tabholic.Utils.StatCategoryWrapper))).ToArray());
+            Assert.False(basic.CanDisplay(player));
+            Assert.Equal("", basic.Display(player));
+        }
+
+        [Fact]
+        public void ArmorLineHiddenForAPlayerWithoutArmorHandler()
+        {
+            Player player = Guards.NewPlayer();
+            var armor = TabholicPlugin.Categories.First(c => c.Name == "Armor").Stats[0];
+            try
+            {
+                Guards.Without(() => Assert.Throws<KeyNotFoundException>(() => armor.CanDisplay(player)),
+                    Guards.Lambdas(typeof(JARL.TabinfoInterface), "RegisterArmorTabinfoInterface"));
+                Assert.False(armor.CanDisplay(player));
+                Cards.instance.AddCardToPlayer(player, CardManager.GetCardInfoWithName("Armor Plate"));
+                Assert.True(armor.CanDisplay(player));
+                Assert.Equal("Armor: 50/50", armor.Display(player));
+            }
+            finally
+            {
+                ArmorFramework.ArmorHandlers.Remove(player);
+                Guards.Depart(player);
+            }
+        }
+
+        [Fact]
+        public void ArmorDrawCardNeedsAnotherPlayersArmor()
+        {
+            Player drawer = Guards.NewPlayer(), other = Guards.NewPlayer();
+            CardInfo piercing = CardManager.GetCardInfoWithName("Armor Piercing");
+            try
+            {
+                Guards.Without(() => Assert.Throws<KeyNotFoundException>(() => Cards.instance.PlayerIsAllowedCard(drawer, piercing)),
+                    AccessTools.Method(typeof(JARL.Patches.PlayerIsAllowedCard), "Postfix"));
+                Assert.False(Cards.instance.PlayerIsAllowedCard(drawer, piercing));
+                Cards.instance.AddCardToPlayer(other, CardManager.GetCardInfoWithName("Armor Plate"));
+                Assert.True(Cards.instance.PlayerIsAllowedCard(drawer, piercing));
+                Assert.False(Cards.instance.PlayerIsAllowedCard(other, piercing));
+            }
+            finally
+            {
+                ArmorFramework.ArmorHandlers.Remove(other);
+                Guards.Depart(drawer);
+                Guards.Depart(other);
+            }
+        }
+
+        [Fact]
+        public void InvisibleBodyIsLoggedAndRepaired()
+        {
+            Player player = Guards.NewPlayer();
+            SpriteMask mask = player.GetComponentInChildren<SpriteMask>();
+            ParticleSystem body = player.GetComponentInChildren<ParticleSystem>();
+            int layer = mask.frontSortingLayerID;
+            try
+            {
+                // RWF's re-skin after a new id moves the masks off the body's layer; two stacked colour effects leave it transparent.
+                player.AssignPlayerID(player.playerID + 1);
+                var fade = player.gameObject.AddComponent<ColorEffect>();
+                InGame.Frames(1);
+                player.gameObject.AddComponent<ColorEffect>().color = Color.red;
+                InGame.Frames(1);
+                UnityEngine.Object.Destroy(fade);
+                InGame.Frames(1);
+                UnityEngine.Object.Destroy(player.GetComponent<ColorEffect>());
+                Settings.FixInvisibleBodies.Value = false;
+                InGame.Frames(150);
+                Assert.NotEqual(layer, mask.frontSortingLayerID);
+                Assert.Equal(0f, body.main.startColor.colorMax.a);
+                Settings.FixInvisibleBodies.Value = true;
+                string log = Guards.Log(() => InGame.Frames(121));
+                Assert.Contains("Invisible body on player " + player.playerID, log);
+                Assert.Equal(layer, mask.frontSortingLayerID);
+                Assert.Equal(1f, body.main.startColor.colorMax.a);
+            }
+            finally
+            {
+                Settings.FixInvisibleBodies.Value = true;
+                Guards.Depart(player);
+            }
+        }
+    }
+}
