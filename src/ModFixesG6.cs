@@ -575,8 +575,14 @@ internal static class ModFixesG6 {
     private static void InstallHdcPierceGuard() {
         MethodInfo m = Declared("HDC.Patches.BlockPierce", "Prefix");
         if (m == null) return;
-        Plugin.Harmony.Patch(m, prefix: H(nameof(HdcPierceGuard)));
+        Plugin.Harmony.Patch(m, prefix: H(m.ReturnType == typeof(bool) ? nameof(HdcPierceGuardResult) : nameof(HdcPierceGuard)));
         ModPatches.Active.Add("G6.HdcPierceGuard");
+    }
+
+    // A skipped bool prefix reports true, so the game's own method still runs.
+    private static bool HdcPierceGuardResult(GameObject projectile, ref bool __result) {
+        __result = true;
+        return HdcPierceGuard(projectile);
     }
 
     /// <summary>

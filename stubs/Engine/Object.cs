@@ -116,7 +116,8 @@ namespace UnityEngine
         public bool activeInHierarchy => !destroyed && active && (tr.parent == null || tr.parent.gameObject.activeInHierarchy);
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public SceneManagement.Scene scene => new SceneManagement.Scene(destroyed ? 0 : 1);
+        internal int sceneHandle = 1;
+        public SceneManagement.Scene scene => new SceneManagement.Scene(destroyed ? 0 : transform.root.gameObject.sceneHandle);
 
         private Component Attach(Type type)
         {

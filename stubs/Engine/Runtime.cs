@@ -287,12 +287,16 @@ namespace UnityEngine.SceneManagement
     {
         private readonly int handle;
         internal Scene(int handle) { this.handle = handle; }
-        public string name => handle != 0 ? SceneManager.ActiveName : null;
+        internal int Handle => handle;
+        public string name => handle == 1 ? SceneManager.ActiveName : SceneManager.names.TryGetValue(handle, out string n) ? n : null;
         public bool IsValid() => handle != 0;
         public bool isLoaded => handle != 0;
         public int buildIndex => handle != 0 ? 1 : -1;
-        public GameObject[] GetRootGameObjects() =>
-            handle == 0 ? new GameObject[0] : PlayerLoop.AllObjects().OfType<GameObject>().Where(g => g.transform.parent == null).ToArray();
+        public GameObject[] GetRootGameObjects()
+        {
+            int h = handle;
+            return PlayerLoop.AllObjects().OfType<GameObject>().Where(g => g.transform.parent == null && g.sceneHandle == h).ToArray();
+        }
     }
 
     public enum LoadSceneMode { Single, Additive }
@@ -300,9 +304,20 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         internal static string ActiveName = "Main";
-        public static int sceneCount => 1;
+        internal static readonly Dictionary<int, string> names = new Dictionary<int, string>();
+        public static int sceneCount => Loaded().Count;
         public static Scene GetActiveScene() => new Scene(1);
-        public static Scene GetSceneAt(int index) => new Scene(index == 0 ? 1 : 0);
+        public static Scene GetSceneAt(int index) => new Scene(index >= 0 && index < Loaded().Count ? Loaded()[index] : 0);
+        /// <summary>An empty scene beside the main one (as additive loading makes); it stays loaded while it holds objects.</summary>
+        public static Scene CreateScene(string sceneName)
+        {
+            int handle = names.Count + 2;
+            names[handle] = sceneName;
+            return new Scene(handle);
+        }
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.sceneHandle = scene.Handle;
+        private static List<int> Loaded() => new[] { 1 }.Concat(PlayerLoop.AllObjects().OfType<GameObject>()
+            .Where(g => g.transform.parent == null && g.sceneHandle > 1).Select(g => g.sceneHandle).Distinct().OrderBy(h => h)).ToList();
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         /// <summary>Names the active scene and raises sceneLoaded, as loading a scene does.</summary>
         public static void LoadScene(string name)

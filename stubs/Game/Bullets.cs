@@ -347,6 +347,7 @@ public class StatsAfterDealingDamage : MonoBehaviour
     public float duration = 3f;
     public bool isOn;
     private void Start() => data = GetComponentInParent<CharacterData>();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() => isOn = data != null && data.stats.sinceDealtDamage < duration;
 }
 
@@ -356,5 +357,6 @@ public class StatsWhenFullHP : MonoBehaviour
     public float healthThreshold = 0.95f;
     public bool isOn;
     private void Start() => data = GetComponentInParent<CharacterData>();
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update() => isOn = data != null && data.health >= data.maxHealth * healthThreshold;
 }

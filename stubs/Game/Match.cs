@@ -133,13 +133,14 @@ public class MapManager : MonoBehaviour
         return levels[UnityEngine.Random.Range(0, levels.Length)];
     }
 
-    /// <summary>Builds the next map (floor and walls) and slides it in through MapTransition.</summary>
+    /// <summary>Builds the next map (floor and walls) in its own scene and slides it in through MapTransition.</summary>
     public void LoadNextLevel()
     {
         string level = GetRandomMap();
         currentLevelID++;
         Map old = currentMap?.Map;
         var root = new GameObject(level);
+        UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(root, UnityEngine.SceneManagement.SceneManager.CreateScene(level));
         Map map = root.AddComponent<Map>();
         map.levelID = currentLevelID;
         foreach (var (pos, size) in new[] { (new Vector3(0, -10), new Vector2(60, 2)), (new Vector3(-30, 5), new Vector2(2, 30)), (new Vector3(30, 5), new Vector2(2, 30)), (new Vector3(0, 4), new Vector2(8, 1)) })

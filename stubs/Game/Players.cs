@@ -229,6 +229,7 @@ public class HealthHandler : Damagable
         player = GetComponent<Player>();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void CallTakeDamage(Vector2 damage, Vector2 damagePosition, GameObject damagingWeapon = null, Player damagingPlayer = null, bool lethal = true) =>
         data.view.RPC("RPCA_SendTakeDamage", RpcTarget.All, damage, damagePosition, lethal, damagingPlayer != null ? damagingPlayer.playerID : -1);
 

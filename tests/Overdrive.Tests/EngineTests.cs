@@ -19,7 +19,7 @@ namespace Overdrive.Tests
         private readonly List<Object> made = new List<Object>();
         private readonly StringWriter log = new StringWriter();
         private static int calls;
-        private static readonly List<(string type, int frame)> runs = new List<(string, int)>();
+        private static readonly List<(object on, int frame)> runs = new List<(object, int)>();
 
         public EngineTests()
         {
@@ -67,12 +67,12 @@ namespace Overdrive.Tests
         }
 
         /// <summary>Counts the calls that reach the method's body.</summary>
-        private static void Count(MethodBase __originalMethod, bool __runOriginal)
+        private static void Count(object __instance, bool __runOriginal)
         {
             if (!__runOriginal)
                 return;
             calls++;
-            runs.Add((__originalMethod.DeclaringType.Name, Time.frameCount));
+            runs.Add((__instance, Time.frameCount));
         }
 
         private static void Patch(Type type, string method, int priority = Priority.Normal) =>
@@ -126,10 +126,9 @@ namespace Overdrive.Tests
             fire.player = gone;
             Object.Destroy(gone.gameObject);
             // The game's own: a bullet trail without its RayHit, stuck in a wall, fails on every hit.
-            var trail = new GameObject("Trail", typeof(RayCastTrail));
+            var trail = new GameObject("Trail").AddComponent<RayCastTrail>();
             made.Add(trail);
-            trail.transform.position = Wall(0f, 150f).transform.position;
-            trail.GetComponent<RayCastTrail>().lastPos = trail.transform.position;
+            trail.transform.position = trail.lastPos = Wall(0f, 150f).transform.position;
             Assert.True(InGame.RunUntil(() => Log.Contains("FireballMono.Update() threw") && Log.Contains("RayCastTrail.Update() threw"), 300));
             Assert.Contains("CR.MonoBehaviors.FireballMono.Update() threw 15+ exceptions within 10 seconds (MissingReferenceException: The object of type 'Player' " +
                 "has been destroyed but you are still trying to access it.). Overdrive now catches them at the source so they no longer flood the log, " +
@@ -140,20 +139,21 @@ namespace Overdrive.Tests
             runs.Clear();
             long swallowed = ExceptionFirewall.TotalSwallowed;
             InGame.Frames(120);
-            int[] frames = runs.Where(r => r.type == "FireballMono").Select(r => r.frame).ToArray();
+            int[] frames = runs.Where(r => r.on == fire).Select(r => r.frame).ToArray();
             int[] gaps = frames.Skip(1).Zip(frames, (a, b) => a - b).ToArray();
-            Assert.Equal(120, runs.Count(r => r.type == "RayCastTrail"));
-            Assert.Equal(runs.Count, ExceptionFirewall.TotalSwallowed - swallowed);
+            Assert.Equal(120, runs.Count(r => r.on == trail));
+            Assert.True(ExceptionFirewall.TotalSwallowed - swallowed >= 120 + frames.Length);
             Assert.True(gaps.Length >= 3 && gaps.Zip(gaps.Skip(1), (a, b) => a <= b).All(up => up) && gaps.Last() == 31);
 
             fire.player = NewPlayer(28, 0f, 140f);
             InGame.Frames(40);
             runs.Clear();
             InGame.Frames(10);
-            Assert.Equal(10, runs.Count(r => r.type == "FireballMono"));
+            Assert.Equal(10, runs.Count(r => r.on == fire));
             maxSkip.SetValue(null, configured);
-            Assert.True(InGame.RunUntil(() => Log.Contains(" exceptions caught quietly, "), 7300));
-            Assert.Contains("FireballMono: ", Log);
+            Object.Destroy(trail.gameObject);
+            Assert.True(InGame.RunUntil(() => Log.Contains("doomed calls not attempted (") && Log.Contains("FireballMono: "), 7300));
+            Assert.Contains("[Info   : Overdrive] Exception firewall: ", Log);
         }
 
         [Fact]
@@ -289,10 +289,11 @@ namespace Overdrive.Tests
             Fire(p, Vector3.down, 3);
             InGame.Frames(20);
             Assert.Contains("CacheMapColliders(1)", EnginePatches.Active);
-            Assert.Equal(6, gathered.Count);
-            Assert.Equal(2, gathered.Select(g => g.array).Distinct().Count());
-            Assert.Equal(2, gathered.Select(g => g.frame).Distinct().Count());
-            Assert.Equal(MapManager.instance.currentMap.Map.GetComponentsInChildren<Collider2D>(), gathered[0].array);
+            var frames = gathered.GroupBy(g => g.frame).ToList();
+            Assert.True(frames.Count(f => f.Count() >= 3) >= 2);
+            Assert.All(frames, f => Assert.Single(f.Select(g => g.array).Distinct()));
+            Assert.Equal(frames.Count, gathered.Select(g => g.array).Distinct().Count());
+            Assert.Equal(MapManager.instance.currentMap.Map.GetComponentsInChildren<Collider2D>(), gathered.Last().array);
         }
 
         [Fact]

@@ -162,13 +162,14 @@ namespace Overdrive.Tests
         [Fact]
         public void HurryUpFlipsTheOfferOnlyWhereThePickerIsOwned()
         {
-            Player p = ModFix.NewPlayer(1010f);
+            Player p = ModFix.NewPlayer(1010f), picker = ModFix.NewPlayer(1015f, mine: false);
             var effect = p.gameObject.AddComponent<HurryUpCard.LetsGoVisualAndFlipEffect>();
             GameObject card = ModFix.Made(new GameObject("Offered"));
             CardChoice cc = CardChoice.instance;
-            int picker = cc.pickrID;
-            // Online, a picker no client holds: only the master client (not this one) runs Selected.
-            cc.pickrID = 99;
+            int was = cc.pickrID;
+            // Online, the picking player is another client's.
+            picker.playerID = cc.pickrID = 99;
+            PlayerManager.instance.players.Add(picker);
             cc.spawnedCards.Add(card);
             try
             {
@@ -184,7 +185,8 @@ namespace Overdrive.Tests
             finally
             {
                 cc.spawnedCards.Remove(card);
-                cc.pickrID = picker;
+                PlayerManager.instance.players.Remove(picker);
+                cc.pickrID = was;
             }
         }
 

@@ -54,13 +54,15 @@ namespace Overdrive.Tests
         [Fact]
         public void PickTimerPicksOnlyOnThePickAuthority()
         {
-            InGame.Boot();
+            Player picker = ModFix.NewPlayer(2005f, mine: false);
+            picker.playerID = 99;
+            PlayerManager.instance.players.Add(picker);
             CardChoice main = CardChoice.instance;
             var cc = ModFix.Made(new GameObject("TimerChoice")).AddComponent<CardChoice>();
             CardChoice.instance = main;
             int time = PickTimer.PickTimer.PickTimerTime;
             PickTimer.PickTimer.PickTimerTime = 0;
-            // Online, the picker (id 99) is no client's: the master client picks, and this one is not it.
+            // Online, the picking player (id 99) is another client's.
             bool Picked()
             {
                 GameObject card = ModFix.Made(new GameObject("Offer"));
@@ -81,6 +83,7 @@ namespace Overdrive.Tests
             }
             finally
             {
+                PlayerManager.instance.players.Remove(picker);
                 PickTimer.PickTimer.PickTimerTime = time;
             }
         }

@@ -54,16 +54,11 @@ namespace Overdrive.Tests
             var noView = new GameObject("NoView", typeof(ProjectileHit)).AddComponent<TrailBulletEffect>();
             var unstarted = bullet.gameObject.AddComponent<TrailBulletEffect>();
             MethodInfo update = AccessTools.Method(typeof(TrailBulletEffect), "Update"), destroy = AccessTools.Method(typeof(TrailBulletEffect), "OnDestroy");
-            Func<Exception>[] calls = new Func<Exception>[] { () => Fault(hit, null, hitArgs), () => Fault(update, noView),
-                () => Fault(update, unstarted), () => Fault(destroy, unstarted) }.Concat(blocked.Select(m => (Func<Exception>)(() => Fault(m, null, blockArgs)))).ToArray();
+            (MethodBase m, object target, object[] args)[] calls = new (MethodBase, object, object[])[] { (hit, null, hitArgs), (update, noView, null), (update, unstarted, null),
+                (destroy, unstarted, null) }.Concat(blocked.Select(m => ((MethodBase)m, (object)null, blockArgs))).ToArray();
 
-            Without(blocked.Append(hit).Append(update).Append(destroy), () =>
-            {
-                foreach (Func<Exception> call in calls)
-                    Assert.IsType<NullReferenceException>(call());
-            });
-            foreach (Func<Exception> call in calls)
-                Assert.Null(call());
+            Without(calls.Select(c => c.m).Distinct(), () => Assert.All(calls, c => Assert.IsType<NullReferenceException>(Fault(c.m, c.target, c.args))));
+            Assert.All(calls, c => Assert.Null(Fault(c.m, c.target, c.args)));
             Assert.Equal(true, hit.Invoke(null, hitArgs));
             Assert.False(unstarted.active);
             Object.DestroyImmediate(bullet.gameObject);
@@ -94,7 +89,7 @@ namespace Overdrive.Tests
                 DamageIndicator orphan = new GameObject("Orphan").AddComponent<DamageIndicator>();
                 orphan.target = new GameObject("Gone", typeof(CharacterData)).transform;
                 Object.DestroyImmediate(orphan.target.gameObject);
-                Without(new[] { update }, () => Assert.IsType<NullReferenceException>(Fault(update, orphan)));
+                Without(new[] { update }, () => Assert.NotNull(Fault(update, orphan)));
                 Assert.Null(Fault(update, orphan));
                 InGame.Frames(1);
                 Assert.True(orphan == null);

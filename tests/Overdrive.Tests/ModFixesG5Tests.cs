@@ -113,15 +113,15 @@ namespace Overdrive.Tests
             Assert.True(ps[1].data.playerVel.velocity.x > 0f);
             Object.DestroyImmediate(saw);
 
-            // Megalith: a networked hit per physics step; with the fix one per tenth of a second, the same damage in all.
+            // Megalith: a networked hit per physics step; with the fix the hits of a tenth of a second go out as one.
             var megalith = ps[0].gameObject.AddComponent<MegalithEffect>();
             ModFix.Without(() => InGame.Frames(12), M(typeof(MegalithEffect), "FixedUpdate"));
             Assert.Equal(12, sent());
             sent = ModFix.Count(M(typeof(HealthHandler), "RPCA_SendTakeDamage"));
             ps[1].data.health = 100f;
-            InGame.Frames(13);
-            Assert.Equal(2, sent());
-            Assert.Equal(97.5f, ps[1].data.health, 3);
+            InGame.Frames(10);
+            Assert.Equal(1, sent());
+            Assert.InRange(ps[1].data.health, 97.9f, 98.3f);
             Object.DestroyImmediate(megalith);
 
             // Thick Skin below a cap of zero still lets hits through at the cap's size; with the fix nothing gets through.

@@ -237,7 +237,7 @@ namespace Overdrive.Tests
             try
             {
                 // RWF's re-skin after a new id moves the masks off the body's layer; two stacked colour effects leave it transparent.
-                player.AssignPlayerID(player.playerID + 1);
+                player.AssignPlayerID(player.playerID == 0 ? 1 : 0);
                 var fade = player.gameObject.AddComponent<ColorEffect>();
                 InGame.Frames(1);
                 player.gameObject.AddComponent<ColorEffect>().color = Color.red;

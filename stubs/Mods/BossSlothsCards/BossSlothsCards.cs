@@ -15,7 +15,12 @@ namespace BossSlothsCards
             AccessTools.Method(typeof(ProjectileCollision), nameof(ProjectileCollision.HitSurface)),
             prefix: new HarmonyMethod(typeof(Patches.ProjectileCollisionPatch), nameof(Patches.ProjectileCollisionPatch.hitSurface)));
 
-        private void Start() => CustomCard.BuildCard<BulletProofBullets>();
+        private void Start()
+        {
+            CustomCard.BuildCard<BulletProofBullets>();
+            CustomCard.BuildCard<Effect<MonoBehaviours.GetCamera_Mono>>();
+            CustomCard.BuildCard<Effect<MonoBehaviours.ExplosionMap>>();
+        }
     }
 
     public class BulletProofBullets : CustomCard
@@ -31,14 +36,14 @@ namespace BossSlothsCards.Patches
     public class ProjectileCollisionPatch
     {
         /// <summary>
-        /// Runs for every bullet that meets another: a bullet whose shooter holds the card survives the meeting
-        /// and stops the other one; every other bullet goes on to the game's own check.
+        /// Runs for every bullet that meets another: a bullet whose shooter holds the card survives an enemy bullet
+        /// and stops it; every other meeting goes on to the game's own check.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool hitSurface(ProjectileCollision __instance, HitInfo hit, GameObject projectile, ref ProjectileHitSurface.HasToStop __result)
         {
             Player shooter = __instance.GetComponentInParent<ProjectileHit>().ownPlayer;
-            if (!shooter.data.currentCards.Any(c => c.cardName == "BulletProof bullets"))
+            if (!shooter.data.currentCards.Any(c => c.cardName == "BulletProof bullets") || projectile.GetComponent<ProjectileHit>().ownPlayer == shooter)
                 return true;
             __result = ProjectileHitSurface.HasToStop.HasToStop;
             return false;

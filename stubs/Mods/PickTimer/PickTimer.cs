@@ -20,12 +20,14 @@ namespace PickTimer
         private void Awake()
         {
             Countdown = new GameObject("PickTimer", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
-            GameModeManager.AddHook(GameModeHooks.HookPlayerPickStart, gm =>
-            {
-                if (PickTimerEnabled)
-                    Unbound.Instance.StartCoroutine(Util.PickTimerController.StartPickTimer(CardChoice.instance));
-                return null;
-            });
+            GameModeManager.AddHook(GameModeHooks.HookPlayerPickStart, PickStart);
+        }
+
+        private static IEnumerator PickStart(IGameModeHandler gm)
+        {
+            if (PickTimerEnabled)
+                Unbound.Instance.StartCoroutine(Util.PickTimerController.StartPickTimer(CardChoice.instance));
+            yield break;
         }
     }
 }
