@@ -250,6 +250,7 @@ namespace Overdrive.Tests
             p.data.view.IsMine = false;
             var lottery = p.gameObject.AddComponent<LotteryPointAndCard>();
             InGame.Frames(1);
+            (lottery.enableR, lottery.endKs) = (0, DateTime.Now.AddHours(1));
             bool offline = PhotonNetwork.OfflineMode;
             PhotonNetwork.OfflineMode = false;
             try
@@ -266,7 +267,6 @@ namespace Overdrive.Tests
                 ModFix.Without(lottery.killSelf, M(typeof(LotteryPointAndCard), "killSelf"));
                 Assert.True(p.data.dead);
                 p.data.healthHandler.Revive();
-                lottery.enableR = 0;
                 lottery.endKs = DateTime.Now.AddSeconds(-1);
                 InGame.Frames(1);
                 Assert.Equal((1, 0), (countdowns(), lottery.start));
