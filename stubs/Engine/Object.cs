@@ -124,6 +124,8 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.go = this;
             components.Add(c);
+            if (c is Collider2D)
+                Physics2D.Version++;
             return c;
         }
 

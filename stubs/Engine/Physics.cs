@@ -146,8 +146,20 @@ namespace UnityEngine
         public static PhysicsJobOptions2D jobOptions { get; set; }
         public static Vector2 gravity { get; set; } = new Vector2(0, -9.81f);
 
-        private static IEnumerable<Collider2D> Live(int layerMask) =>
-            Object.FindObjectsOfType<Collider2D>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0);
+        // Every collider, gathered again only after a collider was added or an object destroyed.
+        internal static int Version;
+        private static int gathered = -1;
+        private static Collider2D[] colliders;
+
+        private static IEnumerable<Collider2D> Live(int layerMask)
+        {
+            if (gathered != Version)
+            {
+                colliders = PlayerLoop.AllObjects().OfType<Collider2D>().ToArray();
+                gathered = Version;
+            }
+            return colliders.Where(c => c && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0);
+        }
 
         private static List<RaycastHit2D> Cast(Vector2 origin, float radius, Vector2 direction, float distance, int layerMask)
         {

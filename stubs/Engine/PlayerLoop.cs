@@ -224,6 +224,7 @@ namespace UnityEngine
         {
             if (obj.destroyed)
                 return;
+            Physics2D.Version++;
             if (obj is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToArray())

@@ -1,5 +1,6 @@
 // Stand-in for the RoundsWithFriends mod: its Deathmatch game mode, its re-skin after a player id is assigned and the name badges over players.
 using System.Collections;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
@@ -22,7 +23,8 @@ namespace RWF
         private static IEnumerator AddBadges(IGameModeHandler gm)
         {
             foreach (Player player in PlayerManager.instance.players)
-                new GameObject("PlayerName").AddComponent<UI.FollowPlayer>().player = player;
+                if (!Object.FindObjectsOfType<UI.FollowPlayer>().Any(b => b.player == player))
+                    new GameObject("PlayerName").AddComponent<UI.FollowPlayer>().player = player;
             yield break;
         }
     }
