@@ -163,6 +163,9 @@ namespace Overdrive.Tests
             Assert.Equal(a.blur, b.blur);
             Assert.Equal(0f, gun.projectileSize);
             Assert.Single(gun.GetComponents<Gun>());
+            // The second shots go with the test's objects, before their shooter does.
+            foreach (ProjectileHit second in Object.FindObjectsOfType<ProjectileHit>().Where(h => h.ownPlayer == ps[0]))
+                ModFix.Made(second);
 
             // Wrath burns and Lust pulls every frame; with the fix neither runs.
             ps[0].gameObject.AddComponent<FireMono>();
