@@ -330,7 +330,7 @@ internal static class ModFixesG6 {
             float amount = s.Acc;
             s.Acc = 0f;
             s.Timer = 0f;
-            d.healthHandler.CallTakeDamage(Vector2.one * amount, Vector2.zero, null, null, true);
+            d.healthHandler.CallTakeDamage(Vector2.up * amount, Vector2.zero, null, null, true);
         }
         return false;
     }

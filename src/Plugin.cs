@@ -55,7 +55,6 @@ namespace Overdrive
 
             // Diagnostics first, so everything else is measurable and reversible.
             Safe("StartupProfiler", StartupProfiler.Install);
-            Safe("DisplayMode", DisplayModeApplier.Install);
 
             // RuntimeOn can only be true when StartupOn is, so -overdrive-off or the config switch
             // turns off both groups while diagnostics stay installed.
@@ -72,6 +71,7 @@ namespace Overdrive
             }
             else
             {
+                Safe("DisplayMode", DisplayModeApplier.Install);
                 Safe("StartupPatches", StartupPatches.InstallEarly);
                 Safe("FastCardBuild", FastCardBuild.Install);
                 Safe("FastSourceCard", FastSourceCard.Install);

@@ -41,14 +41,16 @@ namespace Overdrive.Tests
         [Fact]
         public void ProfiledBenchmarkReportsMethodsByTimeAndByAllocation()
         {
-            HostRun run = HostRun.Start("-overdrive-bench", "cards=2;seconds=1;frames=1;delay=0;seeds=3;quit=1;profile=1;tag=prof");
-            string report = run.Read("Overdrive", "bench-prof.txt");
+            HostRun run = HostRun.Start("-overdrive-bench", "cards=2;seconds=1;frames=1;delay=0;seeds=3;quit=1;profile=1;tag=cards-prof");
+            string report = run.Read("Overdrive", "bench-cards-prof.txt");
             Assert.StartsWith("status=ok", report);
             Assert.Contains("Profiler: instrumented", run.Output);
             int byTime = report.IndexOf("profile by time:\n  ms/frame   total ms"), byAlloc = report.IndexOf("profile by allocation:\n  ms/frame");
             Assert.True(byTime > 0 && byAlloc > byTime);
             Assert.Contains("PlayerAI.Update", report.Substring(byTime, byAlloc - byTime));
             Assert.Contains("PlayerAI.Update", report.Substring(byAlloc));
+            // A "cards" tag instruments the cards' callbacks, and the dealing is recorded.
+            Assert.Contains(report.Split('\n'), l => l.Contains("(card) Mods: ") && l.Contains(".OnAddCard"));
         }
 
         [Fact]

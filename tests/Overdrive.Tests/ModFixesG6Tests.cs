@@ -226,9 +226,12 @@ namespace Overdrive.Tests
                 drain.Invoke(koala, null);
             Assert.Equal(0, hits());
             theirs.data.view.IsMine = true;
+            float hp = theirs.data.health;
             for (int i = 0; i < 20; i++)
                 drain.Invoke(koala, null);
             Assert.Equal(1, hits());
+            // The batch is 15% of maxHealth per second of its quarter second, dealt as that much damage.
+            Assert.InRange(hp - theirs.data.health, 0.15f * theirs.data.maxHealth * 0.24f, 0.15f * theirs.data.maxHealth * (0.25f + 2 * TimeHandler.deltaTime));
             UnityEngine.Object.DestroyImmediate(koala);
 
             // The infinity death timer: every client calls in the kill; with the fix only the owner.

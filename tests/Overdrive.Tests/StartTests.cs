@@ -50,6 +50,8 @@ namespace Overdrive.Tests
             HostRun off = HostRun.Start("-overdrive-off");
             Assert.Contains("Overdrive is DISABLED (-overdrive-off). Only diagnostics are active.", off.Output);
             Assert.Contains("Active: [startup]  [engine]  [mods] \n", off.Output);
+            // The display hook is off too: the game's own ApplyOptions runs.
+            Assert.DoesNotContain("Display: borderless", off.Output);
 
             string active = HostRun.Start("-overdrive-runtime-off", "-overdrive-disable", "FastCardRegistry,BatchConfigSaves").Line("Active:");
             Assert.StartsWith("[Info   : Overdrive] Active: [startup] LazyCardMenus:ToggleCardsMenuHandler, FastCardBuild", active);
