@@ -108,8 +108,11 @@ namespace InControl
 {
     public class OneAxisInputControl
     {
-        public bool IsPressed { get; set; }
-        public bool WasPressed { get; set; }
+        protected readonly List<UnityEngine.KeyCode> bindings = new List<UnityEngine.KeyCode>();
+        private bool isPressed, wasPressed;
+        /// <summary>Held: set by the device, or one of the bound keys is down.</summary>
+        public bool IsPressed { get => isPressed || bindings.Exists(UnityEngine.Input.GetKey); set => isPressed = value; }
+        public bool WasPressed { get => wasPressed || bindings.Exists(UnityEngine.Input.GetKeyDown); set => wasPressed = value; }
         public float Value { get; set; }
     }
 
@@ -117,6 +120,7 @@ namespace InControl
     {
         public string Name { get; }
         public PlayerAction(string name, PlayerActionSet owner) { Name = name; owner?.Actions.Add(this); }
+        public void AddDefaultBinding(UnityEngine.KeyCode key) => bindings.Add(key);
     }
 
     public class TwoAxisInputControl

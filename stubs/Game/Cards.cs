@@ -189,13 +189,17 @@ public class CardChoice : MonoBehaviour
         CardInfo[] offer = cards.Where(c => c != null).ToArray();
         for (int i = 0; i < children.Length && offer.Length > 0; i++)
         {
-            CardInfo source = offer[UnityEngine.Random.Range(0, offer.Length)];
+            CardInfo source = DrawCard(offer);
             GameObject spawned = Spawn(source.gameObject, children[i].position, children[i].rotation);
             spawned.GetComponent<CardInfo>().sourceCard = source;
             spawnedCards.Add(spawned);
             yield return new WaitForSecondsRealtime(0.1f);
         }
     }
+
+    /// <summary>One card of the offer, at random.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private CardInfo DrawCard(CardInfo[] offer) => offer[UnityEngine.Random.Range(0, offer.Length)];
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private GameObject Spawn(GameObject objToSpawn, Vector3 pos, Quaternion rot) => Instantiate(objToSpawn, pos, rot);

@@ -27,6 +27,9 @@ public class PlayerAssigner : MonoBehaviour
         go.SetActive(true);
         CharacterData data = go.GetComponent<CharacterData>();
         data.playerActions = new PlayerActions { Device = inputDevice };
+        // A local player's right mouse button blocks.
+        if (!isAI)
+            data.playerActions.Block.AddDefaultBinding(KeyCode.Mouse1);
         data.player.AssignPlayerID(players.Count);
         data.player.teamID = players.Count;
         go.name = "Player " + data.player.playerID;
@@ -52,7 +55,7 @@ public class PlayerAssigner : MonoBehaviour
         player.AddComponent<PhotonView>();
         player.AddComponent<CircleCollider2D>().radius = 1f;
         foreach (Type t in new[] { typeof(CharacterStatModifiers), typeof(HealthHandler), typeof(Block), typeof(PlayerVelocity), typeof(PlayerJump),
-            typeof(PlayerCollision), typeof(GeneralInput), typeof(PlayerMovement), typeof(SilenceHandler), typeof(PlayerSkinHandler), typeof(Holding), typeof(ChildRPC) })
+            typeof(PlayerCollision), typeof(GeneralInput), typeof(PlayerMovement), typeof(SilenceHandler), typeof(PlayerSkinHandler), typeof(Holding), typeof(ChildRPC), typeof(SpriteRenderer), typeof(ColorBlink) })
             player.AddComponent(t);
         var gun = new GameObject("Gun");
         gun.transform.SetParent(player.transform, false);
@@ -90,11 +93,13 @@ public class PlayerAssigner : MonoBehaviour
     }
 }
 
-/// <summary>Drives a bot: takes a card of the offer on its turn to pick; in battle aims at the nearest opponent and fires.</summary>
+/// <summary>Drives a bot: takes a card of the offer on its turn to pick; in battle blocks an enemy bullet about to hit, aims at the nearest opponent and fires.</summary>
 public class PlayerAI : MonoBehaviour
 {
     private Player self;
     private void Start() => self = GetComponent<Player>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
         CardChoice choice = CardChoice.instance;
@@ -106,6 +111,9 @@ public class PlayerAI : MonoBehaviour
             .OrderBy(p => Vector3.Distance(p.transform.position, transform.position)).FirstOrDefault();
         if (target == null)
             return;
+        if (Physics2D.OverlapCircleAll(transform.position, 4f, LayerMask.GetMask("Projectile"))
+            .Any(c => c.GetComponentInParent<ProjectileHit>() is ProjectileHit b && b.ownPlayer != null && b.ownPlayer.teamID != self.teamID))
+            self.data.block.TryBlock();
         Gun gun = self.data.weaponHandler.gun;
         // Aimed within a body's width of the target, so two bots' volleys do not all meet head-on.
         Vector3 aim = target.transform.position + Vector3.up * UnityEngine.Random.Range(-1.5f, 1.5f);

@@ -196,14 +196,27 @@ public class BlockTrigger : MonoBehaviour
 public class Block : MonoBehaviour
 {
     public Action<BlockTrigger.BlockTriggerType> BlockAction;
-    public float sinceBlock = 10f;
+    public CharacterData data;
+    public float sinceBlock = 10f, cooldown = 4f;
+    private void Awake() => data = GetComponent<CharacterData>();
     public bool IsBlocking() => sinceBlock < 0.3f;
+
+    /// <summary>Raises the shield for a moment, unless it is still cooling down from the last block.</summary>
     public void TryBlock()
     {
+        if (sinceBlock < cooldown)
+            return;
         sinceBlock = 0f;
         BlockAction?.Invoke(BlockTrigger.BlockTriggerType.Default);
     }
-    private void Update() => sinceBlock += Time.deltaTime;
+
+    /// <summary>The player's Block input raises the shield.</summary>
+    private void Update()
+    {
+        sinceBlock += Time.deltaTime;
+        if (data != null && data.playerActions != null && data.playerActions.Block.WasPressed)
+            TryBlock();
+    }
 
     /// <summary>A bullet stopped by the shield is gone.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -251,10 +264,16 @@ public class HealthHandler : Damagable
         DoDamage(damage, damagePosition, dmgColor, damagingWeapon, damagingPlayer, lethal);
     }
 
-    /// <summary>The hit lands: health goes down by its size, and a lethal one at zero kills.</summary>
+    /// <summary>The hit lands: the body blinks, health goes down by its size, and a lethal one at zero kills.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoDamage(Vector2 damage, Vector2 position, Color blinkColor, GameObject damagingWeapon, Player damagingPlayer, bool lethal)
     {
+        ColorBlink blink = GetComponent<ColorBlink>();
+        if (blink != null)
+        {
+            blink.blinkColor = blinkColor;
+            blink.DoBlink();
+        }
         data.health -= damage.magnitude;
         if (damagingPlayer != null)
             damagingPlayer.data.stats.sinceDealtDamage = 0f;

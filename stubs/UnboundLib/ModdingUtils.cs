@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using HarmonyLib;
 using UnboundLib.Cards;
 using UnboundLib.Utils;
 using UnityEngine;
@@ -11,7 +12,21 @@ namespace ModdingUtils
 {
     [BepInPlugin("pykess.rounds.plugins.moddingutils", "Modding Utils", "0.4.8")]
     [BepInDependency("com.willis.rounds.unbound", BepInDependency.DependencyFlags.HardDependency)]
-    public class ModdingUtilsPlugin : BaseUnityPlugin { }
+    public class ModdingUtilsPlugin : BaseUnityPlugin
+    {
+        private void Awake() => new Harmony("pykess.rounds.plugins.moddingutils").Patch(AccessTools.Method(typeof(CardChoice), "DrawCard"),
+            prefix: new HarmonyMethod(typeof(ModdingUtilsPlugin), nameof(AllowedCardsOnly)));
+
+        /// <summary>A draw offers only the cards that the picker is allowed to take, while there are any.</summary>
+        private static void AllowedCardsOnly(CardChoice __instance, ref CardInfo[] offer)
+        {
+            Player picker = __instance.pickerType == PickerType.Team ? PlayerManager.instance.GetPlayersInTeam(__instance.pickrID).FirstOrDefault()
+                : PlayerManager.instance.GetPlayerWithID(__instance.pickrID);
+            CardInfo[] allowed = picker == null ? offer : offer.Where(c => Utils.Cards.instance.PlayerIsAllowedCard(picker, c)).ToArray();
+            if (allowed.Length > 0)
+                offer = allowed;
+        }
+    }
 }
 
 namespace ModdingUtils.Utils

@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 
 namespace RoundsWithBots
@@ -9,11 +10,25 @@ namespace RoundsWithBots
     [BepInPlugin("com.rounds.withbots", "RoundsWithBots", "1.0.0")]
     public class RoundsWithBots : BaseUnityPlugin
     {
+        private static Pathfinding.Scanning.MapScanner scanner;
+
         private void Awake()
         {
-            var scanner = new GameObject("MapScanner");
-            DontDestroyOnLoad(scanner);
-            scanner.AddComponent<Pathfinding.Scanning.MapScanner>();
+            var go = new GameObject("MapScanner");
+            DontDestroyOnLoad(go);
+            scanner = go.AddComponent<Pathfinding.Scanning.MapScanner>();
+            new Harmony("com.rounds.withbots").Patch(AccessTools.Method(typeof(PlayerAI), "Update"), postfix: new HarmonyMethod(typeof(RoundsWithBots), nameof(WalkToPathNode)));
+        }
+
+        /// <summary>A bot in battle walks toward the path node closest to it.</summary>
+        private static void WalkToPathNode(PlayerAI __instance)
+        {
+            CharacterData data = __instance.GetComponent<CharacterData>();
+            if (!GameManager.instance.battleOngoing || data.dead || scanner == null)
+                return;
+            Vector2 node = scanner.GetClosestPathNode(__instance.transform.position);
+            data.input.direction = new Vector3(Mathf.Clamp(node.x - __instance.transform.position.x, -1f, 1f), 0f, 0f);
+            __instance.GetComponent<PlayerMovement>().Move(data.input.direction);
         }
     }
 }
