@@ -1,4 +1,4 @@
-// Stand-in for the RootAdvancedCards mod: Shot Bust (bullets burst after a moment) and its block hook.
+// Stand-in for the RootAdvancedCards mod: Shot Bust (bullets burst after a moment) and Deflect (enemy bullets its holder blocks change sides).
 using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
@@ -18,6 +18,7 @@ namespace RootAdvancedCards
             new Harmony("com.root.advanced.cards").Patch(AccessTools.Method(typeof(Block), nameof(Block.blocked)),
                 prefix: new HarmonyMethod(typeof(Patches.BlockPatchblocked), nameof(Patches.BlockPatchblocked.Prefix)));
             CustomCard.BuildCard<ShotBustCard>();
+            CustomCard.BuildCard<DeflectCard>();
         }
     }
 
@@ -28,19 +29,27 @@ namespace RootAdvancedCards
         public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats) =>
             gun.ShootPojectileAction += bullet => bullet.AddComponent<ShotBustBullet>();
     }
+
+    public class DeflectCard : CustomCard
+    {
+        protected override string GetTitle() => "Deflect";
+        protected override string GetDescription() => "Enemy bullets you block become yours";
+        public override string GetModName() => "Root";
+    }
 }
 
 namespace RootAdvancedCards.Patches
 {
     public class BlockPatchblocked
     {
-        /// <summary>A blocked enemy bullet changes sides: the blocker becomes its owner.</summary>
+        /// <summary>An enemy bullet blocked by a Deflect holder changes sides: the blocker becomes its owner.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Prefix(Block __instance, GameObject projectile)
         {
             ProjectileHit hit = projectile.GetComponent<ProjectileHit>();
-            if (hit.ownPlayer.teamID != __instance.GetComponent<Player>().teamID)
-                hit.ownPlayer = __instance.GetComponent<Player>();
+            Player blocker = __instance.GetComponent<Player>();
+            if (hit.ownPlayer.teamID != blocker.teamID && blocker.data.currentCards.Exists(c => c.cardName == "Deflect"))
+                hit.ownPlayer = blocker;
         }
     }
 }
