@@ -1,8 +1,11 @@
-// Stand-in for the WWC card mod's plugin and cards: Bleed, Bullet Jump and Fly Swatter, with its bleed patch on a player's damage.
+// Stand-in for the WWC card mod's plugin and cards: Bleed, Bullet Jump and Fly Swatter, with its bleed patch on a player's damage and its player badges.
+using System.Collections;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
 using UnboundLib.Cards;
+using UnboundLib.GameModes;
 using UnityEngine;
 using WWC.Extensions;
 
@@ -11,8 +14,20 @@ namespace WWC
     [BepInPlugin("com.wwc.rounds", "WWC", "1.0.0")]
     public class WWCPlugin : BaseUnityPlugin
     {
-        private void Awake() => new Harmony("com.wwc.rounds").Patch(AccessTools.Method(typeof(HealthHandler), nameof(HealthHandler.CallTakeDamage)),
-            postfix: new HarmonyMethod(typeof(Patches.HealthHandler_Patch), nameof(Patches.HealthHandler_Patch.BleedEffect)));
+        private void Awake()
+        {
+            new Harmony("com.wwc.rounds").Patch(AccessTools.Method(typeof(HealthHandler), nameof(HealthHandler.CallTakeDamage)),
+                postfix: new HarmonyMethod(typeof(Patches.HealthHandler_Patch), nameof(Patches.HealthHandler_Patch.BleedEffect)));
+            GameModeManager.AddHook(GameModeHooks.HookGameStart, AddBadges);
+        }
+
+        /// <summary>At game start each player without a badge gets one.</summary>
+        private static IEnumerator AddBadges(IGameModeHandler gm)
+        {
+            foreach (Player player in PlayerManager.instance.players.Where(p => !Object.FindObjectsOfType<UI.FollowPlayer>().Any(b => b.player == p)))
+                new GameObject("WWC Badge").AddComponent<UI.FollowPlayer>().player = player;
+            yield break;
+        }
 
         private void Start()
         {
