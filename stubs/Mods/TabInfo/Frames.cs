@@ -1,11 +1,12 @@
-// Stand-in for the TabInfo mod's stats tab: team frames, player frames and each player's card bar.
+// Stand-in for the TabInfo mod's stats tab: a frame per team with a frame per player as they join, and each player's card bar.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace TabInfo.Utils
 {
-    /// <summary>Drops the frames of teams with no player left.</summary>
+    /// <summary>Adds a frame for each player who joined, in the frame of their team, and drops the frames of teams with no player left.</summary>
     public class TabFrame : MonoBehaviour
     {
         public List<TeamFrame> teamFrames = new List<TeamFrame>();
@@ -13,6 +14,9 @@ namespace TabInfo.Utils
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
+            foreach (Player player in PlayerManager.instance.players)
+                if (player != null && !teamFrames.Any(t => t.playerFrames.Any(f => f.player == player)))
+                    TeamOf(player.teamID).AddPlayer(player);
             foreach (TeamFrame frame in teamFrames)
                 if (frame.playerFrames.Count == 0)
                 {
@@ -20,12 +24,36 @@ namespace TabInfo.Utils
                     Destroy(frame.gameObject);
                 }
         }
+
+        private TeamFrame TeamOf(int teamID)
+        {
+            TeamFrame team = teamFrames.FirstOrDefault(t => t.teamID == teamID);
+            if (team == null)
+            {
+                team = new GameObject("Team " + teamID).AddComponent<TeamFrame>();
+                team.teamID = teamID;
+                team.transform.SetParent(transform, false);
+                teamFrames.Add(team);
+            }
+            return team;
+        }
     }
 
     /// <summary>Drops the frames of players that are gone.</summary>
     public class TeamFrame : MonoBehaviour
     {
+        public int teamID;
         public List<PlayerFrame> playerFrames = new List<PlayerFrame>();
+
+        /// <summary>A frame for the player, with the bar of its cards.</summary>
+        public void AddPlayer(Player player)
+        {
+            var frame = new GameObject("Player " + player.playerID).AddComponent<PlayerFrame>();
+            frame.transform.SetParent(transform, false);
+            frame.player = player;
+            frame.gameObject.AddComponent<PlayerCardBar>().playerFrame = frame;
+            playerFrames.Add(frame);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()

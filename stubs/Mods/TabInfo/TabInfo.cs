@@ -1,4 +1,4 @@
-// Stand-in for the TabInfo mod: its listener that opens the stats tab while a local player holds Tab or their Block button.
+// Stand-in for the TabInfo mod: its stats tab, kept up to date, and its listener that opens it while a local player holds Tab or their Block button.
 using System.Runtime.CompilerServices;
 using BepInEx;
 using UnityEngine;
@@ -13,6 +13,7 @@ namespace TabInfo
             var listener = new GameObject("TabListener");
             DontDestroyOnLoad(listener);
             listener.AddComponent<Utils.TabListener>();
+            new GameObject("TabFrame").AddComponent<Utils.TabFrame>().transform.SetParent(listener.transform, false);
         }
     }
 }
