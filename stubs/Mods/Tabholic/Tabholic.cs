@@ -1,10 +1,11 @@
-// Stand-in for the Tabholic mod: the Tab screen's stat categories and lines, each shown for a player when its condition holds.
+// Stand-in for the Tabholic mod: the Tab screen, with its stat categories and lines, each shown for a listed player when its condition holds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using Tabholic.Utils;
+using UnityEngine;
 
 namespace Tabholic
 {
@@ -12,9 +13,25 @@ namespace Tabholic
     public class TabholicPlugin : BaseUnityPlugin
     {
         public static readonly List<StatCategoryWrapper> Categories = new List<StatCategoryWrapper>();
+        /// <summary>Every player the Tab screen has shown, in the order they were first seen.</summary>
+        private readonly List<Player> listed = new List<Player>();
 
         private void Awake() => RegisterCategory("Basic stats").Stats.Add(new StatWrapper("HP", p => true,
             p => p.GetComponent<CharacterData>().health.ToString("0") + "/" + p.data.maxHealth.ToString("0")));
+
+        /// <summary>While Tab is held: a box per listed player with the categories that can show for it.</summary>
+        private void OnGUI()
+        {
+            if (!Input.GetKey(KeyCode.Tab))
+                return;
+            listed.AddRange(PlayerManager.instance.players.Except(listed));
+            for (int i = 0; i < listed.Count; i++)
+            {
+                Player player = listed[i];
+                GUI.Box(new Rect(10f + 260f * i, 10f, 250f, 400f),
+                    "Player " + (player.playerID + 1) + "\n" + string.Join("\n", Categories.Where(c => c.CanDisplay(player)).Select(c => c.Display(player))));
+            }
+        }
 
         public static StatCategoryWrapper RegisterCategory(string name)
         {
