@@ -1,10 +1,43 @@
-// Stand-in for the DeckCustomization mod: the relative weight of a card in draws, from its rarity, theme, mod and own setting.
+// Stand-in for the DeckCustomization mod: its card draw, each card weighted from its rarity, theme, mod and own setting, with themes switched on or off by name.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using BepInEx;
+using BepInEx.Configuration;
+using HarmonyLib;
 using UnboundLib.Utils;
 
 namespace DeckCustomization
 {
+    [BepInPlugin("pykess.rounds.plugins.deckcustomization", "DeckCustomization", "1.0.0")]
+    [BepInDependency("pykess.rounds.plugins.moddingutils")]
+    public class DeckCustomizationPlugin : BaseUnityPlugin
+    {
+        private static ConfigFile config;
+
+        private void Awake()
+        {
+            config = Config;
+            new Harmony("pykess.rounds.plugins.deckcustomization").Patch(AccessTools.Method(typeof(CardChoice), "DrawCard"),
+                prefix: new HarmonyMethod(typeof(DeckCustomizationPlugin), nameof(WeightedDraw)));
+        }
+
+        /// <summary>Draws from the offer with each card's relative rarity as its weight; a card whose theme is switched off in the Themes section weighs nothing.</summary>
+        private static bool WeightedDraw(CardInfo[] offer, ref CardInfo __result)
+        {
+            float[] weights = offer.Select(c => config.Bind("Themes", RarityUtils.GetThemeAsString(c.colorTheme), true).Value ? RarityUtils.GetRelativeRarity(c) : 0f).ToArray();
+            float roll = UnityEngine.Random.Range(0f, weights.Sum());
+            __result = offer[offer.Length - 1];
+            for (int i = 0; i < offer.Length; i++)
+                if ((roll -= weights[i]) < 0f)
+                {
+                    __result = offer[i];
+                    break;
+                }
+            return false;
+        }
+    }
+
     public static class RarityUtils
     {
         private static readonly Dictionary<CardInfo.Rarity, float> rarities = new Dictionary<CardInfo.Rarity, float>

@@ -20,6 +20,7 @@ namespace Wizardry
     public class ManaWellCard : CustomCard
     {
         protected override string GetTitle() => "Mana Well";
+        protected override CardThemeColor.CardThemeColorType GetTheme() => CardThemeColor.CardThemeColorType.MagicPink;
         public override string GetModName() => "Wizardry";
         public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats) =>
             player.gameObject.AddComponent<Mana>();
