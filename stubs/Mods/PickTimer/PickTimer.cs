@@ -1,10 +1,13 @@
-// Stand-in for the PickTimer mod: when a player picks, a countdown runs and a random card is picked for them when it ends.
+// Stand-in for the PickTimer mod: when a player picks, a countdown runs and a random card is picked for them when it ends; its options page switches it.
 using System.Collections;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using TMPro;
+using UIManager;
+using UIManager.UI.Layouts;
 using UnboundLib;
 using UnboundLib.GameModes;
+using UnboundLib.Utils.UI;
 using UnityEngine;
 
 namespace PickTimer
@@ -21,6 +24,16 @@ namespace PickTimer
         {
             Countdown = new GameObject("PickTimer", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
             GameModeManager.AddHook(GameModeHooks.HookPlayerPickStart, PickStart);
+            Unbound.RegisterMenu("Pick Timer", null, BuildMenu, null, false);
+        }
+
+        /// <summary>The options page: a layout panel holding the timer's switch, the page sized to the panel's content and its focus kept on the switch.</summary>
+        private static void BuildMenu(GameObject page)
+        {
+            var panel = new GameObject("Panel", typeof(RectTransform)).AddComponent<UILayoutPanel>();
+            panel.transform.SetParent(page.transform, false);
+            page.AddComponent<SetSizeParentOnContent>().UILayoutPanel = panel;
+            page.AddComponent<UIFocusHandler>().firstSelected = MenuHandler.CreateToggle(PickTimerEnabled, "Pick timer", panel.gameObject, on => PickTimerEnabled = on);
         }
 
         private static IEnumerator PickStart(IGameModeHandler gm)
