@@ -1,4 +1,4 @@
-// Stand-in for the OPCardsMod card mod: Speed (a block doubles movement speed for 3 s), ticked every frame.
+// Stand-in for the OPCardsMod card mod: Speed (a block doubles movement speed for 3 s), ticked every frame, and Adrenaline and Untouched (the game's temporary stats: after dealing damage, at full health).
 using System.Runtime.CompilerServices;
 using BepInEx;
 using UnboundLib.Cards;
@@ -10,7 +10,12 @@ namespace OPCardsMod
     [BepInDependency("com.willis.rounds.unbound")]
     public class OPCardsPlugin : BaseUnityPlugin
     {
-        private void Start() => CustomCard.BuildCard<SpeedCard>();
+        private void Start()
+        {
+            CustomCard.BuildCard<SpeedCard>();
+            CustomCard.BuildCard<AdrenalineCard>();
+            CustomCard.BuildCard<UntouchedCard>();
+        }
     }
 
     public class SpeedCard : CustomCard
@@ -19,6 +24,24 @@ namespace OPCardsMod
         public override string GetModName() => "OPCards";
         public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats) =>
             player.gameObject.AddComponent<MonoBehaviours.SpeedEffect>();
+    }
+
+    /// <summary>Its stats hold for a while after the holder deals damage: the game's stats object, put under the player as the game's cards put theirs.</summary>
+    public class AdrenalineCard : CustomCard
+    {
+        protected override string GetTitle() => "Adrenaline";
+        public override string GetModName() => "OPCards";
+        public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats) =>
+            new GameObject("A_Adrenaline", typeof(StatsAfterDealingDamage)).transform.SetParent(player.transform, false);
+    }
+
+    /// <summary>Its stats hold while the holder's health is full, on the game's stats object under the player.</summary>
+    public class UntouchedCard : CustomCard
+    {
+        protected override string GetTitle() => "Untouched";
+        public override string GetModName() => "OPCards";
+        public override void OnAddCard(Player player, Gun gun, GunAmmo gunAmmo, CharacterData data, HealthHandler health, Gravity gravity, Block block, CharacterStatModifiers characterStats) =>
+            new GameObject("A_Untouched", typeof(StatsWhenFullHP)).transform.SetParent(player.transform, false);
     }
 }
 
