@@ -105,6 +105,17 @@ namespace Overdrive.Tests
             return Made(p);
         }
 
+        /// <summary>The shooter fires at the blocker as it raises its shield; frames run until the bullet has hit.</summary>
+        public static void ShootAtBlocking(Player shooter, Player blocker)
+        {
+            Gun gun = shooter.data.weaponHandler.gun;
+            gun.transform.rotation = Quaternion.LookRotation(blocker.transform.position - gun.transform.position);
+            blocker.data.block.sinceBlock = blocker.data.block.cooldown;
+            blocker.data.block.TryBlock();
+            gun.Attack(0f, true);
+            InGame.Frames(10);
+        }
+
         public static T Made<T>(T o) where T : Object
         {
             made.Add(o is Component c ? c.gameObject : o);

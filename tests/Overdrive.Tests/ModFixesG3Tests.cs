@@ -6,7 +6,6 @@ using System.Reflection;
 using CCC.Cards;
 using CPCCore.Extensions;
 using CPCCore.Patches;
-using DeckCustomization;
 using HarmonyLib;
 using PickTimer.Util;
 using Ported_FFC.Monobehaviors;
@@ -115,23 +114,12 @@ namespace Overdrive.Tests
         [Fact]
         public void DeckCustomizationWeighsUnknownThemesInsteadOfThrowing()
         {
-            InGame.Boot();
-            CardInfo known = CardManager.GetCardInfoWithName("Hurry Up");
-            var odd = ModFix.Made(new GameObject("Odd")).AddComponent<CardInfo>();
-            odd.cardName = "Odd";
-            odd.rarity = CardInfo.Rarity.Uncommon;
-            odd.colorTheme = CardThemeColor.CardThemeColorType.MagicPink;
-            float weight = 0f;
-            ModFix.Without(() =>
-            {
-                weight = RarityUtils.GetRelativeRarity(known);
-                Assert.IsType<KeyNotFoundException>(ModFix.Fault(() => RarityUtils.GetRelativeRarity(odd)));
-                Assert.IsType<KeyNotFoundException>(ModFix.Fault(() => RarityUtils.GetThemeAsString(odd.colorTheme)));
-            }, AccessTools.Method(typeof(RarityUtils), "GetRelativeRarity", new[] { typeof(CardInfo) }), M(typeof(RarityUtils), "GetThemeAsString"));
-
-            Assert.Equal(weight, RarityUtils.GetRelativeRarity(known));
-            Assert.Equal(0.4f * 0.5f, RarityUtils.GetRelativeRarity(odd));
-            Assert.Equal("MagicPink", RarityUtils.GetThemeAsString(odd.colorTheme));
+            // The draft's draws weigh Mana Well, a card of a theme newer than the mod's tables, and switch its theme by name.
+            HostRun run = HostRun.Start("-overdrive-draft-test", "-overdrive-draft-quit");
+            Assert.StartsWith("status=ok\n", run.Read("Overdrive", "draft-test.txt"));
+            Assert.Single(run.Output.Split('\n'), l => l.Contains(
+                "[DeckCustomization] theme MagicPink (id=8) has no configured rarity; using its default theme weight 0.5 for card 'Mana Well'."));
+            Assert.Contains("MagicPink = true", run.Read("config", "pykess.rounds.plugins.deckcustomization.cfg"));
         }
 
         [Fact]
@@ -155,70 +143,57 @@ namespace Overdrive.Tests
         [Fact]
         public void TabInfoTrimsStaleButtonsAndSurvivesRemovedFrames()
         {
-            Player p = ModFix.NewPlayer(2030f);
-            p.data.currentCards.AddRange(CardManager.cards.Values.Take(5).Select(c => c.cardInfo));
-            var frame = ModFix.Made(new GameObject("Frame")).AddComponent<PlayerFrame>();
-            frame.player = p;
-            var bar = frame.gameObject.AddComponent<PlayerCardBar>();
-            bar.playerFrame = frame;
             MethodInfo barUpdate = M(typeof(PlayerCardBar), "Update"), teamUpdate = M(typeof(TeamFrame), "Update"), tabUpdate = M(typeof(TabFrame), "Update");
-            barUpdate.Invoke(bar, null);
-            CardBarButton last = bar.cardButtons[4];
-            p.data.currentCards.RemoveRange(3, 2);
-            var team = frame.gameObject.AddComponent<TeamFrame>();
-            var tab = frame.gameObject.AddComponent<TabFrame>();
-            void Frames()
-            {
-                team.playerFrames = new List<PlayerFrame> { ModFix.Made(new GameObject("Gone")).AddComponent<PlayerFrame>(), frame };
-                tab.teamFrames = new List<TeamFrame> { ModFix.Made(new GameObject("Empty")).AddComponent<TeamFrame>(), team };
-            }
-            Frames();
-            ModFix.Without(() =>
-            {
-                barUpdate.Invoke(bar, null);
-                Assert.IsType<InvalidOperationException>(ModFix.Fault(() => teamUpdate.Invoke(team, null)));
-                Assert.IsType<InvalidOperationException>(ModFix.Fault(() => tabUpdate.Invoke(tab, null)));
-            }, barUpdate, teamUpdate, tabUpdate);
-            Assert.Equal(5, bar.cardButtons.Count);
-
-            barUpdate.Invoke(bar, null);
-            Assert.Equal(3, bar.cardButtons.Count);
-            Frames();
-            teamUpdate.Invoke(team, null);
-            tabUpdate.Invoke(tab, null);
-            Assert.Equal(new[] { frame }, team.playerFrames);
-            Assert.Equal(new[] { team }, tab.teamFrames);
+            // Joined players get a frame in their team's frame, with a button per card.
+            Player first = Guards.NewPlayer(), second = Guards.NewPlayer();
+            second.data.currentCards.AddRange(CardManager.cards.Values.Take(5).Select(c => c.cardInfo));
             InGame.Frames(1);
+            PlayerCardBar bar = Object.FindObjectsOfType<PlayerCardBar>().Single(b => b.playerFrame.player == second);
+            CardBarButton last = bar.cardButtons[4];
+            second.data.currentCards.RemoveRange(3, 2);
+            ModFix.Without(() => InGame.Frames(1), barUpdate);
+            Assert.Equal(5, bar.cardButtons.Count);
+            InGame.Frames(1);
+            Assert.Equal(3, bar.cardButtons.Count);
             Assert.True(last == null);
+
+            // A player leaves: its frame and its emptied team's frame are dropped while their lists are gone through.
+            string without = Guards.Log(() => ModFix.Without(() => { Guards.Depart(first); InGame.Frames(2); }, teamUpdate, tabUpdate));
+            Assert.Equal(2, without.Split("InvalidOperationException").Length - 1);
+            string with = Guards.Log(() => { Guards.Depart(second); InGame.Frames(2); });
+            Assert.DoesNotContain("Exception", with);
+            Assert.DoesNotContain(Object.FindObjectsOfType<PlayerFrame>(), f => f.player == null);
+            Assert.DoesNotContain(Object.FindObjectsOfType<TeamFrame>(), t => t.playerFrames.Count == 0);
         }
 
         [Fact]
         public void CpcReusesOneDamageGunAndMovesBlocksOnlyForBlockMovers()
         {
-            Player p = ModFix.NewPlayer(2040f), shooter = ModFix.NewPlayer(2050f);
+            Player p = ModFix.NewPlayer(2040f), shooter = ModFix.NewPlayer(2036f);
+            p.playerID = p.teamID = 1;
             int Guns() => Object.FindObjectsOfType<CPCCore.SimulatedGun>().Length;
             int before = Guns();
-            var bullet = ModFix.Made(new GameObject("Bullet", typeof(ProjectileHit))).GetComponent<ProjectileHit>();
-            bullet.ownPlayer = shooter;
-            Action blocked = () => ProjectileHitPatchRPCA_DoHit.Postfix(bullet, Vector2.right, p.data.view.ViewID, true);
+            // The shooter's bullet blocked by p, on the game's way: Block Mover pushes the blocker.
+            Vector2 Pushed()
+            {
+                p.data.playerVel.velocity = Vector2.zero;
+                ModFix.ShootAtBlocking(shooter, p);
+                return p.data.playerVel.velocity;
+            }
             ModFix.Without(() =>
             {
                 HealtHandlerPatchRPCASendTakeDamage.SimGun(p, Vector2.left * 10f);
                 HealtHandlerPatchRPCASendTakeDamage.SimGun(p, Vector2.left * 10f);
-                blocked();
+                Assert.NotEqual(Vector2.zero, Pushed());
             }, M(typeof(HealtHandlerPatchRPCASendTakeDamage), "SimGun"), M(typeof(ProjectileHitPatchRPCA_DoHit), "Postfix"));
             Assert.Equal(before + 2, Guns());
-            Assert.NotEqual(Vector2.zero, p.data.playerVel.velocity);
 
             HealtHandlerPatchRPCASendTakeDamage.SimGun(p, Vector2.left * 10f);
             HealtHandlerPatchRPCASendTakeDamage.SimGun(p, Vector2.left * 10f);
             Assert.Equal(before + 3, Guns());
-            p.data.playerVel.velocity = Vector2.zero;
-            blocked();
-            Assert.Equal(Vector2.zero, p.data.playerVel.velocity);
+            Assert.Equal(Vector2.zero, Pushed());
             shooter.data.stats.GetAdditionalData().blockMover = true;
-            blocked();
-            Assert.NotEqual(Vector2.zero, p.data.playerVel.velocity);
+            Assert.True(Pushed().x > 0f);
             foreach (CPCCore.SimulatedGun gun in Object.FindObjectsOfType<CPCCore.SimulatedGun>())
                 Object.DestroyImmediate(gun.gameObject);
         }
