@@ -18,10 +18,7 @@ using Photon.Pun;
 using PCE.MonoBehaviours;
 using TemporaryStatsPatch;
 using ToggleFriendlyFire;
-using UIManager;
-using UIManager.UI.Layouts;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using WWC.Extensions;
 using WWC.MonoBehaviours;
@@ -175,13 +172,12 @@ namespace Overdrive.Tests
             Off(() => Assert.Equal(91f, Armored(), 3), new[] { armorHit });
             Assert.Equal(92.71f, Armored(), 3);
 
-            // Block Pierce: its damage was passed as blockable, so a blocking target took none.
-            ps[0].data.currentCards.Add(UnboundLib.Utils.CardManager.GetCardInfoWithName("Block Pierce"));
+            // Block Pierce: a bullet of its holder goes through a shield on the game's way, but its damage was passed as blockable, so the blocker took none.
+            ModdingUtils.Utils.Cards.instance.AddCardToPlayer(ps[0], UnboundLib.Utils.CardManager.GetCardInfoWithName("Block Pierce"));
             float Pierced()
             {
                 ps[1].data.health = 100f;
-                ps[1].data.block.sinceBlock = 0f;
-                Assert.False(BlockPierce.Prefix(ps[1].data.block, shot.gameObject, Vector3.zero));
+                ModFix.ShootAtBlocking(ps[0], ps[1]);
                 return ps[1].data.health;
             }
             Off(() => Assert.Equal(100f, Pierced()), new[] { pierce });
@@ -272,11 +268,6 @@ namespace Overdrive.Tests
         {
             Player minion = InPlay(3200f)[0];
             minion.data.playerActions = null;
-            var panel = ModFix.Made(new GameObject("Panel")).AddComponent<UILayoutPanel>();
-            var sizer = ModFix.Made(new GameObject("Sizer", typeof(RectTransform))).AddComponent<SetSizeParentOnContent>();
-            sizer.UILayoutPanel = panel;
-            EventSystem events = EventSystem.current;
-            EventSystem.current = ModFix.Made(new GameObject("Events")).AddComponent<EventSystem>();
             var card = ModFix.Made(new GameObject("Card", typeof(CardInfo))).AddComponent<Gamble>();
             card.cardInfo = card.GetComponent<CardInfo>();
             string key = "Gamble " + Guid.NewGuid();
@@ -289,31 +280,36 @@ namespace Overdrive.Tests
                 (M(typeof(BulletJumpEffect), "OnUpdate"), minion.gameObject.AddComponent<BulletJumpEffect>(), null),
                 (aim, null, new object[] { minion.data.input, minion.data }),
                 (aim0G, null, new object[] { minion.data.input, minion.data }),
-                (M(typeof(SetSizeParentOnContent), "LateUpdate"), sizer, null),
-                (M(typeof(UIFocusHandler), "Update"), ModFix.Made(new GameObject("Menu")).AddComponent<UIFocusHandler>(), null),
                 (M(typeof(CyberCardEffect), "SetFont"), minion.gameObject.AddComponent<CyberCardEffect>(), null),
                 (M(typeof(Pachycephalosaurus_Effect), "OnDestroy"), minion.gameObject.AddComponent<Pachycephalosaurus_Effect>(), null),
                 (M(typeof(InfinityStone.GauntletVisualEffect), "Start"), minion.gameObject.AddComponent<InfinityStone.GauntletVisualEffect>(), null),
             };
             MethodInfo load = M(typeof(CardController), "LoadCard");
-            try
-            {
-                // Without input actions, a panel module, a selection, a name label, a Start or the gauntlet art each throws.
-                Off(() => Assert.All(calls, c => Assert.IsType<NullReferenceException>(Call(c.m, c.target, c.args))),
-                    calls.Select(c => c.m).ToArray(), typeof(ModFixesG6), typeof(ModFixesG4));
-                // With this fix alone (not ModFixesG4's copy of the aim guard) each is skipped or swallowed.
-                Off(() => Assert.All(calls, c => Assert.Null(Call(c.m, c.target, c.args))), new[] { aim, aim0G }, typeof(ModFixesG4));
+            // Without input actions, a name label, a Start or the gauntlet art each throws.
+            Off(() => Assert.All(calls, c => Assert.IsType<NullReferenceException>(Call(c.m, c.target, c.args))),
+                calls.Select(c => c.m).ToArray(), typeof(ModFixesG6), typeof(ModFixesG4));
+            // With this fix alone (not ModFixesG4's copy of the aim guard) each is skipped or swallowed.
+            Off(() => Assert.All(calls, c => Assert.Null(Call(c.m, c.target, c.args))), new[] { aim, aim0G }, typeof(ModFixesG4));
 
-                // A manipulation card loaded under a key taken: the load throws and leaves the card pickable.
-                Off(() => Assert.IsType<ArgumentException>(ModFix.Fault(() => CardController.LoadCard(card, key, true))), new[] { load });
-                Assert.Empty(card.cardInfo.categories);
-                CardController.LoadCard(card, key, true);
-                Assert.Equal(CardController.NoPickCategories, card.cardInfo.categories);
-            }
-            finally
+            // A manipulation card loaded under a key taken: the load throws and leaves the card pickable.
+            Off(() => Assert.IsType<ArgumentException>(ModFix.Fault(() => CardController.LoadCard(card, key, true))), new[] { load });
+            Assert.Empty(card.cardInfo.categories);
+            CardController.LoadCard(card, key, true);
+            Assert.Equal(CardController.NoPickCategories, card.cardInfo.categories);
+        }
+
+        [Fact]
+        public void ModPageWithAPlainPanelAndNoSelectionOpensWithoutErrors()
+        {
+            // Pick Timer's page under OPTIONS, MODS: its layout panel has no resizable module, and nothing is selected yet.
+            string[] open = { "--frames", "960", "--click", "OPTIONS@900,MODS@901,Pick Timer@902" };
+            HostRun without = HostRun.Start(open.Append("-overdrive-runtime-off").ToArray()), with = HostRun.Start(open);
+            foreach (string update in new[] { "UIManager.UI.Layouts.SetSizeParentOnContent.LateUpdate", "UIManager.UIFocusHandler.Update" })
             {
-                EventSystem.current = events;
+                Assert.Contains("NullReferenceException: Object reference not set to an instance of an object.\nStack trace:\n" + update + " ()", without.Output);
+                Assert.DoesNotContain(update, with.Output);
             }
+            Assert.DoesNotContain("[Host] nothing to click", with.Output);
         }
 
         [Fact]
@@ -350,20 +346,16 @@ namespace Overdrive.Tests
             Assert.Equal(70f, Bled(fromNetwork));
             Assert.Equal(70f, Bled(h => h.CallTakeDamage(new Vector2(20f, 0f), Vector2.zero, null, ps[0])));
 
-            // Temporary stats: the mod's update looks the holder up every frame; with the fix only when the stats turn on or off.
-            var afterDamage = ps[0].gameObject.AddComponent<StatsAfterDealingDamage>();
-            var fullHp = ps[0].gameObject.AddComponent<StatsWhenFullHP>();
-            MethodInfo afterUpdate = M(typeof(StatsAfterDealingDamage), "Update"), fullUpdate = M(typeof(StatsWhenFullHP), "Update");
-            Call(M(typeof(StatsAfterDealingDamage), "Start"), afterDamage);
-            Call(M(typeof(StatsWhenFullHP), "Start"), fullHp);
+            // Temporary stats, put on the player by the cards that carry them: the mod's update looks the holder up every frame; with the fix only when the stats turn on or off.
+            foreach (string name in new[] { "Adrenaline", "Untouched" })
+                ModdingUtils.Utils.Cards.instance.AddCardToPlayer(ps[0], UnboundLib.Utils.CardManager.GetCardInfoWithName(name));
+            InGame.Frames(1);
+            var afterDamage = ps[0].GetComponentInChildren<StatsAfterDealingDamage>();
+            var fullHp = ps[0].GetComponentInChildren<StatsWhenFullHP>();
             Func<int> Lookups(int frames)
             {
                 Func<int> count = ModFix.Count(M(typeof(Holder), nameof(Holder.Of)));
-                for (int i = 0; i < frames; i++)
-                {
-                    afterUpdate.Invoke(afterDamage, null);
-                    fullUpdate.Invoke(fullHp, null);
-                }
+                InGame.Frames(frames);
                 return count;
             }
             ps[0].data.health = ps[0].data.maxHealth;
