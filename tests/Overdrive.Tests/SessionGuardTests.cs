@@ -7,7 +7,6 @@ using HarmonyLib;
 using JARL.Armor;
 using ModdingUtils.MonoBehaviours;
 using ModdingUtils.Utils;
-using Tabholic;
 using UnboundLib.GameModes;
 using UnboundLib.Utils;
 using UnityEngine;
@@ -74,6 +73,14 @@ namespace Overdrive.Tests
             InGame.RunUntil(() => PlayerManager.instance.players.Count > before, 10);
             InGame.Frames(1);
             return PlayerManager.instance.players.Last();
+        }
+
+        /// <summary>What the Tab screen draws in a frame with Tab held.</summary>
+        internal static string[] Tab()
+        {
+            Input.Press(KeyCode.Tab);
+            InGame.Frames(1);
+            return GUI.LastDrawn;
         }
 
         /// <summary>The player leaves: off the rosters and destroyed.</summary>
@@ -156,11 +163,11 @@ namespace Overdrive.Tests
         public void BadgesOfADepartedPlayerAreRemoved()
         {
             Player player = Guards.NewPlayer();
-            var rwf = new GameObject("PlayerName").AddComponent<RWF.UI.FollowPlayer>();
-            var wwc = new GameObject("PlayerName").AddComponent<WWC.UI.FollowPlayer>();
-            rwf.player = player;
-            wwc.player = player;
-            InGame.Frames(1);
+            // Each mod adds its badges at game start.
+            MapManager.instance.StartCoroutine(GameModeManager.TriggerHook(GameModeHooks.HookGameStart));
+            InGame.Frames(5);
+            var rwf = UnityEngine.Object.FindObjectsOfType<RWF.UI.FollowPlayer>().Single(b => b.player == player);
+            var wwc = UnityEngine.Object.FindObjectsOfType<WWC.UI.FollowPlayer>().Single(b => b.player == player);
             Assert.Equal(player.transform.position + Vector3.up * 3f, wwc.transform.position);
             Guards.Depart(player);
             string without = Guards.Log(() => Guards.Without(() => InGame.Frames(1),
@@ -175,28 +182,28 @@ namespace Overdrive.Tests
         public void TabStatsOfADepartedPlayerShowNothing()
         {
             Player player = Guards.NewPlayer();
-            var basic = TabholicPlugin.Categories.First(c => c.Name == "Basic stats");
-            Assert.Equal("Basic stats\nHP: 100/100", basic.Display(player));
+            string title = "Player " + (player.playerID + 1) + "\n";
+            Assert.Contains(title + "Basic stats\nHP: 100/100", Guards.Tab());
+            // The player stays listed on the Tab screen after leaving.
             Guards.Depart(player);
-            Guards.Without(() => Assert.Throws<NullReferenceException>(() => basic.Display(player)),
-                AccessTools.GetDeclaredMethods(typeof(Tabholic.Utils.StatWrapper)).Concat(AccessTools.GetDeclaredMethods(typeof(Tabholic.Utils.StatCategoryWrapper))).ToArray());
-            Assert.False(basic.CanDisplay(player));
-            Assert.Equal("", basic.Display(player));
+            string without = Guards.Log(() => Guards.Without(() => Guards.Tab(),
+                AccessTools.GetDeclaredMethods(typeof(Tabholic.Utils.StatWrapper)).Concat(AccessTools.GetDeclaredMethods(typeof(Tabholic.Utils.StatCategoryWrapper))).ToArray()));
+            Assert.Contains("NullReferenceException", without);
+            Assert.Contains(title, Guards.Tab());
         }
 
         [Fact]
         public void ArmorLineHiddenForAPlayerWithoutArmorHandler()
         {
             Player player = Guards.NewPlayer();
-            var armor = TabholicPlugin.Categories.First(c => c.Name == "Armor").Stats[0];
+            string stats = "Player " + (player.playerID + 1) + "\nBasic stats\nHP: 100/100";
             try
             {
-                Guards.Without(() => Assert.Throws<KeyNotFoundException>(() => armor.CanDisplay(player)),
-                    Guards.Lambdas(typeof(JARL.TabinfoInterface), "RegisterArmorTabinfoInterface"));
-                Assert.False(armor.CanDisplay(player));
+                string without = Guards.Log(() => Guards.Without(() => Guards.Tab(), Guards.Lambdas(typeof(JARL.TabinfoInterface), "RegisterArmorTabinfoInterface")));
+                Assert.Contains("KeyNotFoundException", without);
+                Assert.Contains(stats, Guards.Tab());
                 Cards.instance.AddCardToPlayer(player, CardManager.GetCardInfoWithName("Armor Plate"));
-                Assert.True(armor.CanDisplay(player));
-                Assert.Equal("Armor: 50/50", armor.Display(player));
+                Assert.Contains(stats + "\nArmor\nArmor: 50/50", Guards.Tab());
             }
             finally
             {
