@@ -116,20 +116,21 @@ namespace Overdrive.Tests
         [Fact]
         public void BlinkSkippedWithoutSpriteOrWhileInactive()
         {
-            InGame.Boot();
-            var blink = new GameObject("Blink").AddComponent<ColorBlink>();
-            blink.blinkColor = Color.red;
+            // A hit blinks the player's body through its ColorBlink, in the hit's colour.
+            Player player = ModFix.NewPlayer(4000f);
+            Action hit = () => player.data.healthHandler.TakeDamage(Vector2.up, Vector2.zero, Color.red);
             MethodInfo doBlink = AccessTools.Method(typeof(ColorBlink), "DoBlink");
-            Guards.Without(() => Assert.Throws<NullReferenceException>(() => blink.DoBlink()), doBlink);
-            blink.DoBlink();
-            SpriteRenderer sprite = blink.gameObject.AddComponent<SpriteRenderer>();
-            blink.gameObject.SetActive(false);
-            Assert.Contains("couldn't be started", Guards.Log(() => Guards.Without(blink.DoBlink, doBlink)));
-            Assert.Equal("", Guards.Log(blink.DoBlink));
-            blink.gameObject.SetActive(true);
-            blink.DoBlink();
+            UnityEngine.Object.DestroyImmediate(player.GetComponent<SpriteRenderer>());
+            Guards.Without(() => Assert.Throws<NullReferenceException>(hit), doBlink);
+            hit();
+            SpriteRenderer sprite = player.gameObject.AddComponent<SpriteRenderer>();
+            player.gameObject.SetActive(false);
+            Assert.Contains("couldn't be started", Guards.Log(() => Guards.Without(hit, doBlink)));
+            Assert.Equal("", Guards.Log(hit));
+            player.gameObject.SetActive(true);
+            hit();
             Assert.Equal(Color.red, sprite.color);
-            UnityEngine.Object.Destroy(blink.gameObject);
+            UnityEngine.Object.Destroy(player.gameObject);
         }
     }
 }

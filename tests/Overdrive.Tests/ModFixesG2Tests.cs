@@ -212,24 +212,21 @@ namespace Overdrive.Tests
         public void BlockEffectsRunOnlyForTheOwnersBlock()
         {
             Player p = ModFix.NewPlayer(1030f, mine: false);
-            var drag = p.gameObject.AddComponent<BlockDrag>();
-            var maths = p.gameObject.AddComponent<MathsBlock>();
-            drag.player = maths.player = p;
+            p.gameObject.AddComponent<BlockDrag>();
+            p.gameObject.AddComponent<MathsBlock>();
+            // Their Start hooks them on the player's block; each block here is off cooldown.
+            InGame.Frames(1);
+            p.data.block.cooldown = 0f;
             p.data.input.aimDirection = Vector3.right;
             p.data.health = 50f;
             int Lines() => p.transform.Cast<Transform>().Count(t => t.name == "Line_Render(Clone)");
-            ModFix.Without(() =>
-            {
-                drag.OnBlock(BlockTrigger.BlockTriggerType.Default);
-                maths.OnBlock(BlockTrigger.BlockTriggerType.Default);
-            }, AccessTools.Method(typeof(BlockDrag), "OnBlock"), AccessTools.Method(typeof(MathsBlock), "OnBlock"));
+            ModFix.Without(p.data.block.TryBlock, AccessTools.Method(typeof(BlockDrag), "OnBlock"), AccessTools.Method(typeof(MathsBlock), "OnBlock"));
             Assert.True(p.data.playerVel.velocity.x > 0f);
             Assert.Equal(60f, p.data.health);
             Assert.Equal(1, Lines());
 
             p.data.playerVel.velocity = Vector2.zero;
-            drag.OnBlock(BlockTrigger.BlockTriggerType.Default);
-            maths.OnBlock(BlockTrigger.BlockTriggerType.Default);
+            p.data.block.TryBlock();
             Assert.Equal(Vector2.zero, p.data.playerVel.velocity);
             Assert.Equal(60f, p.data.health);
             // The other client sees only the line, for a second.

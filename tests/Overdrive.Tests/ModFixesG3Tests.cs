@@ -33,20 +33,19 @@ namespace Overdrive.Tests
         public void ShieldHeroHitsOnlyFromTheAttacksOwner()
         {
             Player owner = ModFix.NewPlayer(2000f, mine: false), target = ModFix.NewPlayer(2002f);
-            GameObject storm = ModFix.Made(new GameObject("Storm", typeof(SpawnedAttack)));
-            storm.transform.position = new Vector3(2001f, 500f, 0f);
-            storm.GetComponent<SpawnedAttack>().spawner = owner;
-            var chill = storm.AddComponent<BlizzardStorm_Mono>();
-            var blast = storm.AddComponent<FireballExplosion_Mono>();
-            chill.owner = blast.owner = owner;
-            ModFix.Without(() => { chill.Chill(); blast.Explode(); }, M(typeof(BlizzardStorm_Mono), "Chill"), M(typeof(FireballExplosion_Mono), "Explode"));
+            // With Frost Shield each block of the owner's calls a storm and a fireball on the spot; each block here is off cooldown.
+            CharacterData d = owner.data;
+            CardManager.GetCardInfoWithName("Frost Shield").GetComponent<UnboundLib.Cards.CustomCard>()
+                .OnAddCard(owner, d.weaponHandler.gun, null, d, d.healthHandler, null, d.block, d.stats);
+            d.block.cooldown = 0f;
+            Action block = () => { d.block.TryBlock(); InGame.Frames(1); };
+            ModFix.Without(block, M(typeof(BlizzardStorm_Mono), "Chill"), M(typeof(FireballExplosion_Mono), "Explode"));
             Assert.Equal(70f, target.data.health);
             Assert.NotEqual(Vector2.zero, target.data.playerVel.velocity);
 
             target.data.health = 100f;
             target.data.playerVel.velocity = Vector2.zero;
-            chill.Chill();
-            blast.Explode();
+            block();
             Assert.Equal(100f, target.data.health);
             Assert.Equal(Vector2.zero, target.data.playerVel.velocity);
         }

@@ -140,12 +140,16 @@ namespace Overdrive.Tests
 
                 // Swap: player 2 blocks and swaps places with an enemy. Unfixed picks vary; fixed ones restart with the counters.
                 Player owner = ps[2];
-                Action<BlockTrigger.BlockTriggerType> swap = owner.gameObject.AddComponent<SwapEffect>().GetDoBlockAction(owner, owner.data.block);
+                SwapEffect effect = owner.gameObject.AddComponent<SwapEffect>();
+                // Its Start hooks the swap on the owner's block; each block here is off cooldown.
+                InGame.Frames(1);
+                owner.data.block.cooldown = 0f;
+                Action<BlockTrigger.BlockTriggerType> swap = effect.GetDoBlockAction(owner, owner.data.block);
                 Player Swapped()
                 {
                     for (int i = 0; i < ps.Length; i++)
                         ps[i].transform.position = new Vector3(i * 10f, 50f, 0f);
-                    swap(BlockTrigger.BlockTriggerType.Default);
+                    owner.data.block.TryBlock();
                     return ps.Single(p => p != owner && p.transform.position == new Vector3(20f, 50f, 0f));
                 }
                 var unfixed = new HashSet<Player>();

@@ -121,7 +121,22 @@ namespace Overdrive.Tests
             marked();
             tick.Invoke(scanner, null);
             Assert.Contains(mark, scanner.nodes);
-            scanner.GetClosestPathNode(Vector2.zero);
+            // A bot in battle asks for its path node as it moves, and that scans the map, once a tick.
+            Player bot = ModFix.NewPlayer(0f);
+            bot.gameObject.AddComponent<PlayerAI>();
+            List<Player> players = PlayerManager.instance.players;
+            PlayerManager.instance.players = new List<Player> { bot };
+            GameManager.instance.battleOngoing = true;
+            try
+            {
+                InGame.Frames(1);
+            }
+            finally
+            {
+                GameManager.instance.battleOngoing = false;
+                PlayerManager.instance.players = players;
+                UnityEngine.Object.DestroyImmediate(bot.gameObject);
+            }
             Assert.DoesNotContain(mark, scanner.nodes);
             marked();
             scanner.GetVaildNodeInRange(Vector2.zero, 5f);
@@ -225,18 +240,19 @@ namespace Overdrive.Tests
             var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Map") };
             wall.transform.position = new Vector3(0f, 300f, 0f);
             wall.AddComponent<BoxCollider2D>().size = new Vector2(4f, 4f);
-            LightninglMono lightning = Idle<LightninglMono>();
-            lightning.player = lightning.gameObject.AddComponent<Player>();
-            lightning.player.data = lightning.gameObject.AddComponent<CharacterData>();
-            lightning.player.data.input = lightning.gameObject.AddComponent<GeneralInput>();
+            // The card's effect hooks itself on the player's block at Start; each block here is off cooldown.
+            Player player = ModFix.NewPlayer(0f);
+            player.gameObject.AddComponent<LightninglMono>();
+            InGame.Frames(1);
+            player.data.block.cooldown = 0f;
             MethodInfo onBlock = AccessTools.Method(typeof(LightninglMono), nameof(LightninglMono.OnBlock));
             MethodInfo all = AccessTools.Method(typeof(Physics2D), nameof(Physics2D.OverlapPointAll));
             Func<Vector3, Vector3> strike = aim =>
             {
-                lightning.transform.position = new Vector3(0f, 290f, 0f);
-                lightning.player.data.input.aimDirection = aim;
-                lightning.OnBlock(BlockTrigger.BlockTriggerType.Default);
-                return lightning.transform.position;
+                player.transform.position = new Vector3(0f, 290f, 0f);
+                player.data.input.aimDirection = aim;
+                player.data.block.TryBlock();
+                return player.transform.position;
             };
             Guards.Without(() => Assert.Equal(1, Count(all, () => Assert.Equal(290f, strike(Vector3.up).y))), onBlock);
             Assert.Equal(0, Count(all, () =>
@@ -245,7 +261,7 @@ namespace Overdrive.Tests
                 Assert.Equal(280f, strike(Vector3.down).y);
             }));
             UnityEngine.Object.Destroy(wall);
-            UnityEngine.Object.Destroy(lightning.gameObject);
+            UnityEngine.Object.Destroy(player.gameObject);
         }
     }
 }

@@ -209,18 +209,33 @@ namespace Overdrive.Tests
         public void ArmorDrawCardNeedsAnotherPlayersArmor()
         {
             Player drawer = Guards.NewPlayer(), other = Guards.NewPlayer();
-            CardInfo piercing = CardManager.GetCardInfoWithName("Armor Piercing");
+            CardInfo piercing = CardManager.GetCardInfoWithName("Armor Piercing"), plate = CardManager.GetCardInfoWithName("Armor Plate");
+            CardChoice choice = CardChoice.instance;
+            CardInfo[] pool = choice.cards;
+            // The drawer's draft out of these two offers only the cards it may take.
+            choice.cards = new[] { piercing, plate };
+            string[] Offered()
+            {
+                UnityEngine.Random.InitState(1);
+                choice.StartPick(1, drawer.playerID);
+                InGame.RunUntil(() => choice.spawnedCards.Count == choice.children.Length, 300);
+                string[] names = choice.spawnedCards.Select(c => c.GetComponent<CardInfo>().cardName).ToArray();
+                choice.Pick(null, true);
+                InGame.Frames(1);
+                return names;
+            }
             try
             {
                 Guards.Without(() => Assert.Throws<KeyNotFoundException>(() => Cards.instance.PlayerIsAllowedCard(drawer, piercing)),
                     AccessTools.Method(typeof(JARL.Patches.PlayerIsAllowedCard), "Postfix"));
-                Assert.False(Cards.instance.PlayerIsAllowedCard(drawer, piercing));
-                Cards.instance.AddCardToPlayer(other, CardManager.GetCardInfoWithName("Armor Plate"));
-                Assert.True(Cards.instance.PlayerIsAllowedCard(drawer, piercing));
+                Assert.Equal(Enumerable.Repeat("Armor Plate", 5), Offered());
+                Cards.instance.AddCardToPlayer(other, plate);
+                Assert.Contains("Armor Piercing", Offered());
                 Assert.False(Cards.instance.PlayerIsAllowedCard(other, piercing));
             }
             finally
             {
+                choice.cards = pool;
                 ArmorFramework.ArmorHandlers.Remove(other);
                 Guards.Depart(drawer);
                 Guards.Depart(other);
