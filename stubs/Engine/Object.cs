@@ -206,10 +206,10 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject go;
-        public GameObject gameObject => go;
-        /// <summary>As in Unity, a destroyed component's transform can no longer be reached.</summary>
-        public Transform transform => !destroyed ? go.transform : throw new MissingReferenceException(
+        /// <summary>As in Unity, a destroyed component's game object and transform can no longer be reached.</summary>
+        public GameObject gameObject => !destroyed ? go : throw new MissingReferenceException(
             "The object of type '" + GetType().Name + "' has been destroyed but you are still trying to access it.");
+        public Transform transform => gameObject.transform;
         public override string name { get => go.name; set => go.name = value; }
         public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string t) => go.tag == t;

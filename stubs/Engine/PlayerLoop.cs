@@ -240,7 +240,7 @@ namespace UnityEngine
             else if (obj is Component c)
             {
                 DestroyComponent(c);
-                c.gameObject.components.Remove(c);
+                c.go.components.Remove(c);
             }
             else
                 obj.MarkDestroyed();

@@ -33,7 +33,7 @@ namespace Overdrive.Tests
             lock (BepInEx.Logging.Logger.Listeners)
                 BepInEx.Logging.Logger.Listeners.Remove(log);
             Own.UnpatchAll(Own.Id);
-            foreach (Object o in made.Concat(Object.FindObjectsOfType<ProjectileHit>()))
+            foreach (Object o in made.Concat(Object.FindObjectsOfType<ProjectileHit>()).Where(o => o != null))
                 Object.Destroy(o is Component c ? c.gameObject : o);
             InGame.Frames(1);
         }

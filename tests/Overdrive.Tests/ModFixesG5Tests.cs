@@ -66,19 +66,14 @@ namespace Overdrive.Tests
         public void GoneProjectilesAndViewlessObjectsAreLeftAlone()
         {
             InGame.Boot();
-            // A bullet whose hit part is gone: a late DestroyMe on it still takes the bullet with it.
-            ProjectileHit Stale()
-            {
-                var hit = ModFix.Made(new GameObject("Bullet", typeof(ProjectileHit))).GetComponent<ProjectileHit>();
-                Object.DestroyImmediate(hit);
-                hit.DestroyMe();
-                InGame.Frames(1);
-                return hit;
-            }
-            ProjectileHit gone = null;
-            ModFix.Without(() => gone = Stale(), M(typeof(ProjectileHit), "DestroyMe"));
-            Assert.True(gone.gameObject == null);
-            Assert.True(Stale().gameObject != null);
+            // A bullet whose hit part is gone: a late DestroyMe on it throws, as Unity does; with the fix it is skipped.
+            GameObject bullet = ModFix.Made(new GameObject("Bullet", typeof(ProjectileHit)));
+            ProjectileHit gone = bullet.GetComponent<ProjectileHit>();
+            Object.DestroyImmediate(gone);
+            ModFix.Without(() => Assert.IsType<MissingReferenceException>(ModFix.Fault(gone.DestroyMe)), M(typeof(ProjectileHit), "DestroyMe"));
+            gone.DestroyMe();
+            InGame.Frames(1);
+            Assert.True(bullet != null);
 
             // A physics object without a view: a bump throws; with the fix it is skipped.
             var box = ModFix.Made(new GameObject("Box", typeof(NetworkPhysicsObject))).GetComponent<NetworkPhysicsObject>();

@@ -81,7 +81,8 @@ namespace Overdrive.Tests
         {
             PlayerManager.instance.players.Remove(player);
             PlayerAssigner.instance.players.Remove(player.data);
-            UnityEngine.Object.Destroy(player.gameObject);
+            if (player != null)
+                UnityEngine.Object.Destroy(player.gameObject);
             InGame.Frames(1);
         }
     }
