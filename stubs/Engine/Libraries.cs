@@ -146,11 +146,16 @@ namespace Sonigon
     public class SoundManager : UnityEngine.MonoBehaviour
     {
         public static SoundManager Instance { get; set; }
+        private void Awake() => Instance = this;
+
+        /// <summary>Plays a sound event on its owner (there is no audio here); an unassigned event is warned about while debug warnings are on.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Play(SoundEvent soundEvent, UnityEngine.Transform owner)
         {
             if (soundEvent == null && Internal.SoundManagerDataSetting.GetDebugWarnings())
                 UnityEngine.Debug.LogWarning("Sonigon.SoundManager.Play() soundEvent is null");
         }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void PlayAtPosition(SoundEvent soundEvent, UnityEngine.Transform owner, UnityEngine.Vector3 position) => Play(soundEvent, owner);
     }
 }

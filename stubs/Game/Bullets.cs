@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
+using Sonigon;
 using UnityEngine;
 
 public class Gun : MonoBehaviour
@@ -13,6 +14,7 @@ public class Gun : MonoBehaviour
     public int ammo, numberOfProjectiles = 1;
     public GameObject projectile;
     public Action<GameObject> ShootPojectileAction;
+    public SoundEvent soundShot = new SoundEvent();
 
     private void Awake() => player = GetComponentInParent<Player>();
 
@@ -58,6 +60,7 @@ public class Gun : MonoBehaviour
         }
         if (useAmmo && gunAmmo != null)
             gunAmmo.Shot();
+        SoundManager.Instance.Play(soundShot, transform);
         return true;
     }
 }
@@ -188,6 +191,8 @@ public class ProjectileHit : RayHit
     public float damage = 10f;
     public bool hasControl = true;
     public List<HealthHandler> playersHit = new List<HealthHandler>();
+    /// <summary>Left unassigned on the plain bullet, as some of the game's sound events are.</summary>
+    public SoundEvent soundHit;
 
     private void Awake() => view = GetComponent<PhotonView>();
 
@@ -211,7 +216,10 @@ public class ProjectileHit : RayHit
             view.RPC("RPCA_DoHit", RpcTarget.All, hit.point, hit.normal, (Vector2)transform.forward, target.GetComponent<PhotonView>().ViewID, -1, target.data.block.IsBlocking());
         }
         if (target != null || Array.IndexOf(mapColliders, hit.collider) >= 0 || hit.collider != null)
+        {
+            SoundManager.Instance.PlayAtPosition(soundHit, transform, hit.point);
             DestroyMe();
+        }
     }
 
     /// <summary>A hit on a player's view: its shield stops the bullet, or the player takes the damage.</summary>

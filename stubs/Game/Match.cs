@@ -237,6 +237,7 @@ public static class MainScene
         cam.AddComponent<MainCam>();
         new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
         new GameObject("SoundVolumeManager", typeof(SoundImplementation.SoundVolumeManager));
+        new GameObject("SoundManager", typeof(Sonigon.SoundManager));
         new GameObject("Optionshandler", typeof(Optionshandler));
         new GameObject("TimeHandler", typeof(TimeHandler));
         new GameObject("GameManager", typeof(GameManager));

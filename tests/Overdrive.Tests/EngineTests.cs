@@ -87,8 +87,12 @@ namespace Overdrive.Tests
             for (int i = 0; i < 7; i++)
                 Debug.LogWarning("engine test repeat " + i);
             Debug.LogError("engine test error");
-            made.Add(new GameObject("Sound"));
-            ((GameObject)made[0]).AddComponent<Sonigon.SoundManager>().Play(null, null);
+            // A bullet into a wall: its hit sound is unassigned.
+            calls = 0;
+            Patch(typeof(Sonigon.SoundManager), "PlayAtPosition");
+            Wall(6f, 100f);
+            Fire(NewPlayer(23, 0f, 100f), Vector3.right, 1);
+            InGame.Frames(20);
             Thread.Sleep(10100);
             Debug.LogWarning("engine test repeat 7");
             Application.logMessageReceived -= tap;
@@ -97,6 +101,7 @@ namespace Overdrive.Tests
             Assert.EndsWith("engine test repeat 7\n[Overdrive] the line above repeated 4 more times and was not written.", lines.Last().text);
             Assert.All(lines.Where(l => l.text.StartsWith("engine test repeat")), l => Assert.Equal("", l.trace));
             Assert.NotEqual("", lines.Single(l => l.text == "engine test error").trace);
+            Assert.Equal(1, calls);
             Assert.DoesNotContain(lines, l => l.text.Contains("soundEvent is null"));
             Assert.False(UnityEngine.CrashReportHandler.CrashReportHandler.enableCaptureExceptions);
         }
