@@ -132,15 +132,15 @@ namespace UnityEngine
         {
             string text = args == null || args.Length == 0 ? format : string.Format(format, args);
             string trace = Application.GetStackTraceLogType(logType) == StackTraceLogType.None ? "" : Frames(new StackTrace(1, true).ToString());
-            Debug.WritePlayerLog(text);
+            Debug.WritePlayerLog(text, trace);
             Application.RaiseLog(text, trace, logType);
         }
 
         public void LogException(Exception exception, Object context)
         {
-            string text = exception.GetType().Name + ": " + exception.Message;
-            Debug.WritePlayerLog(text);
-            Application.RaiseLog(text, Frames(exception.StackTrace ?? ""), LogType.Exception);
+            string text = exception.GetType().Name + ": " + exception.Message, trace = Frames(exception.StackTrace ?? "");
+            Debug.WritePlayerLog(text, trace);
+            Application.RaiseLog(text, trace, LogType.Exception);
         }
 
         // "   at Ns.Type.Method(int a) in file:line 3" becomes "Ns.Type.Method (int a) (at file:3)"; the engine's
@@ -173,9 +173,10 @@ namespace UnityEngine
         public static ILogger unityLogger { get; } = new Logger(new DebugLogHandler());
         /// <summary>Where the player log goes (Unity's Player.log); the host sets it.</summary>
         public static TextWriter PlayerLog { get; set; }
-        internal static void WritePlayerLog(string text)
+        /// <summary>A message and, below it, its stack trace (if its log type keeps one) and a blank line.</summary>
+        internal static void WritePlayerLog(string text, string trace)
         {
-            try { PlayerLog?.WriteLine(text); } catch (ObjectDisposedException) { }
+            try { PlayerLog?.WriteLine(trace.Length == 0 ? text : text + "\n" + trace); } catch (ObjectDisposedException) { }
         }
         public static bool isDebugBuild => false;
 
