@@ -79,6 +79,7 @@ public class CharacterStatModifiers : MonoBehaviour
     public float movementSpeed = 1f, jump = 1f, sizeMultiplier = 1f, sinceDealtDamage, slow;
 
     public float GetSlow() => slow;
+    private void Update() => sinceDealtDamage += Time.deltaTime;
 
     public void ResetStats()
     {

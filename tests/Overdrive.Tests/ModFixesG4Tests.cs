@@ -44,26 +44,29 @@ namespace Overdrive.Tests
         {
             InGame.Boot();
             var bullet = new GameObject("Ownerless", typeof(PhotonView), typeof(ProjectileHit)).GetComponent<ProjectileHit>();
-            var block = new GameObject("Shield", typeof(Block)).GetComponent<Block>();
+            // The bullet hits a blocking player: its hit RPC hands it to the shield, through the mods' blocked prefixes.
+            Player blocker = ModFix.NewPlayer(5000f);
+            blocker.data.block.TryBlock();
+            MethodInfo doHit = AccessTools.Method(typeof(ProjectileHit), nameof(ProjectileHit.RPCA_DoHit));
             MethodInfo hit = AccessTools.Method(typeof(AALUND13Cards.Standard.Patches.ProjectileHitPatch), "Prefix");
             MethodInfo[] blocked = { AccessTools.Method(typeof(AALUND13Cards.Core.Patches.BlockPatch), "BlockedPrefix"),
                 AccessTools.Method(typeof(AALUND13Cards.Standard.Patches.BlockPatch), "BlockedPrefix"),
                 AccessTools.Method(typeof(RootAdvancedCards.Patches.BlockPatchblocked), "Prefix") };
-            object[] hitArgs = { bullet, Vector2.zero, Vector2.right, -1 }, blockArgs = { block, bullet.gameObject };
+            object[] hitArgs = { bullet, Vector2.zero, Vector2.right, -1 }, blockedArgs = { Vector2.zero, Vector2.zero, Vector2.right, blocker.data.view.ViewID, -1, true };
             // Trail effects: one on a bullet without a view, one not started yet (no local trail) on an ownerless bullet.
             var noView = new GameObject("NoView", typeof(ProjectileHit)).AddComponent<TrailBulletEffect>();
             var unstarted = bullet.gameObject.AddComponent<TrailBulletEffect>();
             MethodInfo update = AccessTools.Method(typeof(TrailBulletEffect), "Update"), destroy = AccessTools.Method(typeof(TrailBulletEffect), "OnDestroy");
             (MethodBase m, object target, object[] args)[] calls = new (MethodBase, object, object[])[] { (hit, null, hitArgs), (update, noView, null), (update, unstarted, null),
-                (destroy, unstarted, null) }.Concat(blocked.Select(m => ((MethodBase)m, (object)null, blockArgs))).ToArray();
+                (destroy, unstarted, null), (doHit, bullet, blockedArgs) }.ToArray();
 
-            Without(calls.Select(c => c.m).Distinct(), () => Assert.All(calls, c => Assert.IsType<NullReferenceException>(Fault(c.m, c.target, c.args))));
+            Without(calls.Select(c => c.m).Where(m => m != doHit).Concat(blocked).Distinct(), () => Assert.All(calls, c => Assert.IsType<NullReferenceException>(Fault(c.m, c.target, c.args))));
             Assert.All(calls, c => Assert.Null(Fault(c.m, c.target, c.args)));
             Assert.Equal(true, hit.Invoke(null, hitArgs));
             Assert.False(unstarted.active);
             Object.DestroyImmediate(bullet.gameObject);
             Object.DestroyImmediate(noView.gameObject);
-            Object.DestroyImmediate(block.gameObject);
+            Object.DestroyImmediate(blocker.gameObject);
         }
 
         [Fact]
