@@ -1,6 +1,7 @@
-// Stand-in for the ModdingUtils mod: its plugin and its card helpers that give cards to players and take them away.
+// Stand-in for the ModdingUtils mod: its plugin, which redraws a drafted card that the picker may not take, and its card helpers that give cards to players and take them away.
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
@@ -14,17 +15,29 @@ namespace ModdingUtils
     [BepInDependency("com.willis.rounds.unbound", BepInDependency.DependencyFlags.HardDependency)]
     public class ModdingUtilsPlugin : BaseUnityPlugin
     {
-        private void Awake() => new Harmony("pykess.rounds.plugins.moddingutils").Patch(AccessTools.Method(typeof(CardChoice), "DrawCard"),
-            prefix: new HarmonyMethod(typeof(ModdingUtilsPlugin), nameof(AllowedCardsOnly)));
+        private static readonly MethodInfo drawCard = AccessTools.Method(typeof(CardChoice), "DrawCard");
+        private static bool redrawing;
 
-        /// <summary>A draw offers only the cards that the picker is allowed to take, while there are any.</summary>
-        private static void AllowedCardsOnly(CardChoice __instance, ref CardInfo[] offer)
+        private void Awake() => new Harmony("pykess.rounds.plugins.moddingutils").Patch(drawCard,
+            postfix: new HarmonyMethod(typeof(ModdingUtilsPlugin), nameof(AllowedCardsOnly)));
+
+        /// <summary>A drawn card that the picker may not take is drawn again, a hundred times at most.</summary>
+        private static void AllowedCardsOnly(CardChoice __instance, CardInfo[] offer, ref CardInfo __result)
         {
             Player picker = __instance.pickerType == PickerType.Team ? PlayerManager.instance.GetPlayersInTeam(__instance.pickrID).FirstOrDefault()
                 : PlayerManager.instance.GetPlayerWithID(__instance.pickrID);
-            CardInfo[] allowed = picker == null ? offer : offer.Where(c => Utils.Cards.instance.PlayerIsAllowedCard(picker, c)).ToArray();
-            if (allowed.Length > 0)
-                offer = allowed;
+            if (redrawing || picker == null)
+                return;
+            redrawing = true;
+            try
+            {
+                for (int i = 0; i < 100 && !Utils.Cards.instance.PlayerIsAllowedCard(picker, __result); i++)
+                    __result = (CardInfo)drawCard.Invoke(__instance, new object[] { offer });
+            }
+            finally
+            {
+                redrawing = false;
+            }
         }
     }
 }
