@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
@@ -49,6 +50,9 @@ namespace Overdrive.Tests
             Assert.True(byTime > 0 && byAlloc > byTime);
             Assert.Contains("PlayerAI.Update", report.Substring(byTime, byAlloc - byTime));
             Assert.Contains("PlayerAI.Update", report.Substring(byAlloc));
+            // Per-frame figures divide by the frames recorded: each bot's AI runs once a frame.
+            string bots = Regex.Match(report, @"(\d+) bots").Groups[1].Value;
+            Assert.Matches(@"\s" + bots + @"\.0 +[\d.]+ +\d+ +\d+\.\d  Assembly-CSharp: PlayerAI\.Update", report);
             // A "cards" tag instruments the cards' callbacks, and the dealing is recorded.
             Assert.Contains(report.Split('\n'), l => l.Contains("(card) Mods: ") && l.Contains(".OnAddCard"));
         }
