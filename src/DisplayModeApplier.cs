@@ -118,9 +118,10 @@ namespace Overdrive
                         }
                         break;
                     case DisplayMode.Exclusive:
-                        // Only a change of mode triggers SetResolution here, not a different
-                        // dropdown size.
-                        if (Screen.fullScreenMode != FullScreenMode.ExclusiveFullScreen)
+                        // A change of mode or of the dropdown size triggers SetResolution.
+                        if (Screen.fullScreenMode != FullScreenMode.ExclusiveFullScreen
+                            || Screen.width != Optionshandler.resolution.width
+                            || Screen.height != Optionshandler.resolution.height)
                         {
                             Screen.SetResolution(
                                 Optionshandler.resolution.width,
@@ -129,7 +130,9 @@ namespace Overdrive
                         }
                         break;
                     case DisplayMode.Windowed:
-                        if (Screen.fullScreenMode != FullScreenMode.Windowed)
+                        if (Screen.fullScreenMode != FullScreenMode.Windowed
+                            || Screen.width != Optionshandler.resolution.width
+                            || Screen.height != Optionshandler.resolution.height)
                         {
                             Screen.SetResolution(
                                 Optionshandler.resolution.width,

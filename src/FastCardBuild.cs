@@ -99,7 +99,7 @@ namespace Overdrive
 
 			// The reference comparison comes first and is cheap. The stack walk below runs only
 			// for the template itself.
-			if (original == null || !ReferenceEquals(original, template ?? Template()))
+			if (original == null || !ReferenceEquals(original, Template()))
 			{
 				return;
 			}

@@ -223,6 +223,7 @@ namespace Overdrive
         private static readonly System.Random ptRandom = new System.Random();
         private static FieldInfo ptEnabled, ptTime, ptTimerCr;
         private static MethodInfo ptTimer;
+        private static int ptPicks;
 
         private static int PickTimerSinglePick()
         {
@@ -252,6 +253,8 @@ namespace Overdrive
 
         private static IEnumerator PickTimerRoutine(CardChoice instance)
         {
+            // Each pick is counted, so the wait of an earlier pick knows it was superseded.
+            int pick = ++ptPicks;
             // When the pick timer is disabled, the enumerator ends at once and nothing is stopped
             // or started.
             if (!(bool)ptEnabled.GetValue(null)) yield break;
@@ -270,8 +273,8 @@ namespace Overdrive
             // Realtime wait, so a changed time scale does not stretch the pick window.
             yield return new WaitForSecondsRealtime(time);
 
-            // The CardChoice may have been destroyed during the wait.
-            if (instance == null)
+            // The CardChoice may have been destroyed, or a later pick started, during the wait.
+            if (instance == null || pick != ptPicks)
             {
                 yield break;
             }

@@ -128,9 +128,9 @@ namespace Overdrive
         private static bool NoPlayer(Player ___player, float ___startTime, float ___updateDelay)
         {
             // The player is treated as gone only once startTime + updateDelay has passed, so the
-            // startup window still runs Update. `is null` matches only a real null reference, not
-            // a destroyed Player.
-            if (___player is null && Time.time >= ___startTime + ___updateDelay)
+            // startup window still runs Update. Unity's equality also treats a destroyed Player as
+            // null.
+            if (___player == null && Time.time >= ___startTime + ___updateDelay)
             {
                 Skipped++;
                 return false;

@@ -248,8 +248,10 @@ namespace Overdrive
             setup = m;
             placeholder = ph;
             // AddComponent on an active object runs OnEnable before Init, while armed is still
-            // false. So Init decides arming from the current state.
+            // false. So Init decides arming from the current state, and a card already shown
+            // wants its preview now.
             armed = !gameObject.activeInHierarchy;
+            wanted = !armed;
         }
 
         private void OnDisable()

@@ -13,7 +13,7 @@ namespace Overdrive
             // Being added to the template itself by TemplateSleep.Process.
             if (TemplateSleep.Arming) return;
             string name = gameObject.name;
-            while (name.EndsWith("(Clone)")) name = name.Substring(0, name.Length - 7).TrimEnd();
+            while (name.EndsWith("(Clone)") && !TemplateSleep.Masks.ContainsKey(name)) name = name.Substring(0, name.Length - 7).TrimEnd();
             int mask;
             if (!TemplateSleep.Masks.TryGetValue(name, out mask)) mask = 15; // a clone of something we did not catalogue: wake it all
             // Only components that have a bit in the mask are turned back on. A missing component

@@ -61,9 +61,10 @@ namespace Overdrive
         private static bool WorldPoint(Vector3 __0, ref Vector3 __result)
         {
             Camera cam = Cam();
-            if (cam == null)
+            if (cam == null || Settings.CardLayoutAspect.Value <= 0f)
             {
-                // Without a main camera, the original mapping runs.
+                // Without a main camera, or with the limit turned off since Install, the original
+                // mapping runs.
                 return true;
             }
             SafeArea(out float width, out float left);
@@ -82,7 +83,7 @@ namespace Overdrive
         private static bool ScreenPoint(Vector3 __0, ref Vector3 __result)
         {
             Camera cam = Cam();
-            if (cam == null)
+            if (cam == null || Settings.CardLayoutAspect.Value <= 0f)
             {
                 return true;
             }

@@ -134,21 +134,25 @@ namespace Overdrive.Tests
             var trail = new GameObject("Trail").AddComponent<RayCastTrail>();
             made.Add(trail);
             trail.transform.position = trail.lastPos = Wall(0f, 150f).transform.position;
-            Assert.True(InGame.RunUntil(() => Log.Contains("FireballMono.Update() threw") && Log.Contains("RayCastTrail.Update() threw"), 300));
-            Assert.Contains("CR.MonoBehaviors.FireballMono.Update() threw 15+ exceptions within 10 seconds (MissingReferenceException: The object of type 'Player' " +
-                "has been destroyed but you are still trying to access it.). Overdrive now catches them at the source so they no longer flood the log, " +
-                "and retries a component that keeps failing only every few frames.", Log);
-            Assert.Contains("RayCastTrail.Update() threw 15+ exceptions within 10 seconds (NullReferenceException: Object reference not set to an instance " +
-                "of an object.). Overdrive now catches them at the source so they no longer flood the log.\n", Log.Replace("\r", ""));
+            // Overdrive's own guard for a gone player is off here, as for a mod component it has no guard for.
+            ModFix.Without(() =>
+            {
+                Assert.True(InGame.RunUntil(() => Log.Contains("FireballMono.Update() threw") && Log.Contains("RayCastTrail.Update() threw"), 300));
+                Assert.Contains("CR.MonoBehaviors.FireballMono.Update() threw 15+ exceptions within 10 seconds (MissingReferenceException: The object of type 'Player' " +
+                    "has been destroyed but you are still trying to access it.). Overdrive now catches them at the source so they no longer flood the log, " +
+                    "and retries a component that keeps failing only every few frames.", Log);
+                Assert.Contains("RayCastTrail.Update() threw 15+ exceptions within 10 seconds (NullReferenceException: Object reference not set to an instance " +
+                    "of an object.). Overdrive now catches them at the source so they no longer flood the log.\n", Log.Replace("\r", ""));
 
-            runs.Clear();
-            long swallowed = ExceptionFirewall.TotalSwallowed;
-            InGame.Frames(120);
-            int[] frames = runs.Where(r => r.on == fire).Select(r => r.frame).ToArray();
-            int[] gaps = frames.Skip(1).Zip(frames, (a, b) => a - b).ToArray();
-            Assert.Equal(120, runs.Count(r => r.on == trail));
-            Assert.True(ExceptionFirewall.TotalSwallowed - swallowed >= 120 + frames.Length);
-            Assert.True(gaps.Length >= 3 && gaps.Zip(gaps.Skip(1), (a, b) => a <= b).All(up => up) && gaps.Last() == 31);
+                runs.Clear();
+                long swallowed = ExceptionFirewall.TotalSwallowed;
+                InGame.Frames(120);
+                int[] frames = runs.Where(r => r.on == fire).Select(r => r.frame).ToArray();
+                int[] gaps = frames.Skip(1).Zip(frames, (a, b) => a - b).ToArray();
+                Assert.Equal(120, runs.Count(r => r.on == trail));
+                Assert.True(ExceptionFirewall.TotalSwallowed - swallowed >= 120 + frames.Length);
+                Assert.True(gaps.Length >= 3 && gaps.Zip(gaps.Skip(1), (a, b) => a <= b).All(up => up) && gaps.Last() == 31);
+            }, AccessTools.Method(typeof(CR.MonoBehaviors.FireballMono), "Update"));
 
             fire.player = NewPlayer(28, 0f, 140f);
             InGame.Frames(40);

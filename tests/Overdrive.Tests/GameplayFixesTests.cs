@@ -62,9 +62,13 @@ namespace Overdrive.Tests
                 Assert.Equal(-5f, left.z);
                 layOut();
                 Assert.All(CardChoice.instance.children, slot => Assert.InRange(cam.WorldToScreenPoint(slot.position).x, 440f, 3000f));
+                // The options toggle turns the limit off while the game runs: the full width is used again.
+                Settings.CardLayoutAspect.Value = 0f;
+                Assert.Equal(0f, cam.WorldToScreenPoint(new Vector3(0f, 0.5f, 0f).WorldPoint()).x, 0);
             }
             finally
             {
+                Settings.CardLayoutAspect.Value = 1.7778f;
                 Screen.SetResolution(width, height, Screen.fullScreenMode);
             }
         }

@@ -78,6 +78,21 @@ namespace Overdrive.Tests
                 Assert.False(Picked());
                 Assert.Equal(-1, cc.pickrID);
                 Assert.NotSame(first, PickTimerController.TimerCr);
+                // The picker is this client's now. Half a second into a pick the next pick starts: the first one's wait leaves it alone.
+                picker.data.view.IsMine = true;
+                PickTimer.PickTimer.PickTimerTime = 1;
+                cc.pickrID = 99;
+                cc.pickerType = PickerType.Player;
+                Unbound.Instance.StartCoroutine(PickTimerController.StartPickTimer(cc));
+                InGame.Frames(30);
+                GameObject offer = ModFix.Made(new GameObject("Offer"));
+                cc.spawnedCards.Add(offer);
+                Unbound.Instance.StartCoroutine(PickTimerController.StartPickTimer(cc));
+                InGame.Frames(40);
+                Assert.True(offer != null && cc.pickrID == 99);
+                InGame.Frames(30);
+                Assert.True(offer == null);
+                cc.spawnedCards.Clear();
             }
             finally
             {

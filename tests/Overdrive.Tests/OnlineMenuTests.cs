@@ -51,6 +51,17 @@ namespace Overdrive.Tests
             Optionshandler.instance.ApplyOptions();
             Assert.Equal(FullScreenMode.Windowed, Screen.fullScreenMode);
             Assert.Equal(Optionshandler.resolution.width, Screen.width);
+            // Another size picked in the options is applied in the mode already set.
+            Resolution picked = Optionshandler.resolution;
+            Optionshandler.resolution = new Resolution { width = 1280, height = 720 };
+            Optionshandler.instance.ApplyOptions();
+            Assert.Equal(1280, Screen.width);
+            Settings.Display.Value = DisplayMode.Exclusive;
+            Optionshandler.instance.ApplyOptions();
+            Optionshandler.resolution = picked;
+            Optionshandler.instance.ApplyOptions();
+            Assert.Equal(FullScreenMode.ExclusiveFullScreen, Screen.fullScreenMode);
+            Assert.Equal(picked.width, Screen.width);
             Settings.Display.Value = DisplayMode.Borderless;
             DisplayModeApplier.Apply();
         }

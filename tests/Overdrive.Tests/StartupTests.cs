@@ -40,6 +40,16 @@ namespace Overdrive.Tests
             menu.gameObject.SetActive(false);
             Assert.True(LazyCardMenus.Built > built);
             Assert.Equal("Preview", entry.GetChild(2).name);
+            // A card added while its menu is shown gets its preview at once.
+            menu.gameObject.SetActive(true);
+            var shown = new GameObject("Shown", typeof(RectTransform));
+            shown.transform.SetParent(menu, false);
+            ToggleCardsMenuHandler.SetupCardVisuals(CardManager.cards.Values.First().cardInfo, shown);
+            InGame.Frames(2);
+            string preview = shown.transform.childCount > 2 ? shown.transform.GetChild(2).name : null;
+            menu.gameObject.SetActive(false);
+            Object.DestroyImmediate(shown);
+            Assert.Equal("Preview", preview);
         }
 
         [Fact]
