@@ -303,12 +303,12 @@ internal sealed class DraftDiagnostics : MonoBehaviour
                 .Append(" picks=").Append(choice.picks).Append(" pool=").Append(choice.cards != null ? choice.cards.Length : -1)
                 .Append(" spawned=").Append(choice.spawnedCards != null ? choice.spawnedCards.Count : -1)
                 .Append(" slots=").Append(choice.children != null ? choice.children.Length : -1);
-            PlayerManager players = PlayerManager.instance;
-            if (players == null || players.players == null) return builder.Append(" players=null").ToString();
+            PlayerManager manager = PlayerManager.instance;
+            if (manager == null || manager.players == null) return builder.Append(" players=null").ToString();
             builder.Append(" players=[");
-            for (int i = 0; i < players.players.Count; i++)
+            for (int i = 0; i < manager.players.Count; i++)
             {
-                Player player = players.players[i];
+                Player player = manager.players[i];
                 if (i > 0) builder.Append("; ");
                 if (player == null) { builder.Append("null"); continue; }
                 PhotonView view = player.data != null ? player.data.view : null;

@@ -131,20 +131,20 @@ namespace Overdrive
 			}
 
 			Callsite k = FromStackTrace(st, true);
-			if (k.LastFrame < 0)
+			if (k.FrameEnd < 0)
 			{
 				return;
 			}
 
 			// Log text is counted with the exception's type name prepended, for example
 			// "NullReferenceException: message".
-			Count(st.Substring(k.FrameStart, k.LastFrame - k.FrameStart), e.GetType().Name + ": " + e.Message);
+			Count(st.Substring(k.FrameStart, k.FrameEnd - k.FrameStart), e.GetType().Name + ": " + e.Message);
 		}
 
 		/// <summary>Where the method name of the last frame starts and ends.</summary>
 		private struct Callsite
 		{
-			internal int LastFrame;
+			internal int FrameEnd;
 			internal int FrameStart;
 		}
 
@@ -163,7 +163,7 @@ namespace Overdrive
 			}
 			if (end <= 0)
 			{
-				return new Callsite { LastFrame = -1 };
+				return new Callsite { FrameEnd = -1 };
 			}
 			// This is the start of the last line, or 0 when the trace has only one line.
 			int frameStart = st.LastIndexOf('\n', end - 1) + 1;
@@ -185,7 +185,7 @@ namespace Overdrive
 			int paren = st.IndexOf('(', frameStart, end - frameStart);
 			if (paren <= frameStart)
 			{
-				return new Callsite { LastFrame = -1 };
+				return new Callsite { FrameEnd = -1 };
 			}
 
 			int stop = paren;
@@ -195,7 +195,7 @@ namespace Overdrive
 			{
 				stop--;
 			}
-			return new Callsite { LastFrame = stop, FrameStart = frameStart };
+			return new Callsite { FrameEnd = stop, FrameStart = frameStart };
 		}
 
 		private static void OnLog(string condition, string stackTrace, LogType type)
@@ -206,12 +206,12 @@ namespace Overdrive
 			}
 
 			Callsite k = FromStackTrace(stackTrace, false);
-			if (k.LastFrame < 0)
+			if (k.FrameEnd < 0)
 			{
 				return;
 			}
 
-			Count(stackTrace.Substring(k.FrameStart, k.LastFrame - k.FrameStart), condition);
+			Count(stackTrace.Substring(k.FrameStart, k.FrameEnd - k.FrameStart), condition);
 		}
 
 		private static void Count(string frame, string condition)

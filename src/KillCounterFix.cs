@@ -26,15 +26,15 @@ namespace Overdrive
             playerField = AccessTools.Field(type, "player");
             killsField = AccessTools.Field(type, "_kills");
             var getter = AccessTools.PropertyGetter(type, "Kills");
-            var post = AccessTools.Method(type, "UpdateScore");
+            var updateScore = AccessTools.Method(type, "UpdateScore");
             // UpdateScore is optional. Without both fields and the getter, nothing is patched.
             if (playerField == null || killsField == null || getter == null) return;
             Plugin.Harmony.Patch(getter,
                 prefix: new HarmonyMethod(typeof(KillCounterFix), nameof(BeforeKills)),
                 postfix: new HarmonyMethod(typeof(KillCounterFix), nameof(AfterKills)));
             // UpdateScore gets the same cleanup before it runs.
-            if (post != null)
-                Plugin.Harmony.Patch(post,
+            if (updateScore != null)
+                Plugin.Harmony.Patch(updateScore,
                     prefix: new HarmonyMethod(typeof(KillCounterFix), nameof(BeforeKills)));
             ModPatches.Active.Add("KillCounterFix");
         }

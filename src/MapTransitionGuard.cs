@@ -23,10 +23,10 @@ namespace Overdrive
 
             // The finalizer sees any exception NextArt throws and returns null, which stops it
             // from spreading.
-            var natural = AccessTools.Method(typeof(ArtHandler),nameof(ArtHandler.NextArt));
-            if (natural != null)
+            var nextArt = AccessTools.Method(typeof(ArtHandler),nameof(ArtHandler.NextArt));
+            if (nextArt != null)
             {
-                Plugin.Harmony.Patch(natural, finalizer:
+                Plugin.Harmony.Patch(nextArt, finalizer:
                     new HarmonyMethod(typeof(MapTransitionGuard),nameof(Contain)));
                 ModPatches.Active.Add("MapTransitionGuard");
             }
@@ -44,10 +44,10 @@ namespace Overdrive
                 ModPatches.Active.Add("SafeMapSlide");
             }
 
-            var blinkFinger = AccessTools.Method(typeof(ColorBlink),"DoBlink");
-            if (blinkFinger != null)
+            var doBlink = AccessTools.Method(typeof(ColorBlink),"DoBlink");
+            if (doBlink != null)
             {
-                Plugin.Harmony.Patch(blinkFinger, prefix:
+                Plugin.Harmony.Patch(doBlink, prefix:
                     new HarmonyMethod(typeof(MapTransitionGuard),nameof(BlinkOnlyWithSprite)));
                 ModPatches.Active.Add("ColorBlinkGuard");
             }

@@ -227,11 +227,11 @@ namespace Overdrive
 
         private static int PickTimerSinglePick()
         {
-            Type cs = AccessTools.TypeByName("PickTimer.PickTimer");
+            Type plugin = AccessTools.TypeByName("PickTimer.PickTimer");
             Type controller = AccessTools.TypeByName("PickTimer.Util.PickTimerController");
-            if (cs == null || controller == null) return 0;
-            ptEnabled = AccessTools.Field(cs, "PickTimerEnabled");
-            ptTime = AccessTools.Field(cs, "PickTimerTime");
+            if (plugin == null || controller == null) return 0;
+            ptEnabled = AccessTools.Field(plugin, "PickTimerEnabled");
+            ptTime = AccessTools.Field(plugin, "PickTimerTime");
             ptTimerCr = AccessTools.Field(controller, "TimerCr");
             ptTimer = AccessTools.Method(controller, "Timer", new Type[] { typeof(float) });
             MethodInfo start = AccessTools.Method(controller, "StartPickTimer", new Type[] { typeof(CardChoice) });
@@ -304,7 +304,7 @@ namespace Overdrive
             }
 
             PlayerManager pm = PlayerManager.instance;
-            Player mine = null;
+            Player decider = null;
             if (pm != null && pm.players != null)
             {
                 // For team picks every member of the team counts. The lowest playerID among them
@@ -318,18 +318,18 @@ namespace Overdrive
                     {
                         continue;
                     }
-                    if (mine == null || p.playerID < mine.playerID)
+                    if (decider == null || p.playerID < decider.playerID)
                     {
-                        mine = p;
+                        decider = p;
                     }
                 }
             }
 
-            if (mine == null || mine.data == null || mine.data.view == null)
+            if (decider == null || decider.data == null || decider.data.view == null)
             {
                 return PhotonNetwork.IsMasterClient;
             }
-            return mine.data.view.IsMine;
+            return decider.data.view.IsMine;
         }
 
         // ---------------------------------------------------------------- FFC
@@ -404,10 +404,10 @@ namespace Overdrive
 
         private static int ArcanaFoolPicker()
         {
-            Assembly faq = ArcanaAssembly();
-            if (faq == null) return 0;
-            Type choice = faq.GetType("UniqueCardChoicePatch", false);
-            Type handler = faq.GetType("FoolHandler", false);
+            Assembly arcana = ArcanaAssembly();
+            if (arcana == null) return 0;
+            Type choice = arcana.GetType("UniqueCardChoicePatch", false);
+            Type handler = arcana.GetType("FoolHandler", false);
             if (choice == null || handler == null) return 0;
 
             MethodInfo original = AccessTools.DeclaredMethod(choice, "SpawnUniqueCard_Patch");
@@ -504,11 +504,11 @@ namespace Overdrive
 
         private static int ArcanaActionRegistry()
         {
-            Assembly faq = ArcanaAssembly();
-            if (faq == null) return 0;
+            Assembly arcana = ArcanaAssembly();
+            if (arcana == null) return 0;
             int installed = 0;
 
-            Type revive = faq.GetType("RevivePatch", false);
+            Type revive = arcana.GetType("RevivePatch", false);
             if (revive != null)
             {
                 FieldInfo reviveFi = AccessTools.Field(revive, "registeredReviveActions");
@@ -532,7 +532,7 @@ namespace Overdrive
                         typeof(Action), "DeregisterTrueDeath");
                 }
             }
-            Type take = faq.GetType("TakeDamagePatch", false);
+            Type take = arcana.GetType("TakeDamagePatch", false);
             if (take != null)
             {
                 FieldInfo damageFi = AccessTools.Field(take, "registeredDamageActions");
@@ -822,8 +822,8 @@ namespace Overdrive
             {
                 MethodInfo post = AccessTools.DeclaredMethod(t, "Postfix");
                 if (post == null) continue;
-                ParameterInfo[] guarded = post.GetParameters();
-                if (guarded.Length != 1 || guarded[0].ParameterType != typeof(GeneralInput)) continue;
+                ParameterInfo[] parameters = post.GetParameters();
+                if (parameters.Length != 1 || parameters[0].ParameterType != typeof(GeneralInput)) continue;
 
                 if (giData == null)
                 {

@@ -530,11 +530,11 @@ namespace Overdrive
 
         private static bool FirstBounce(MonoBehaviour self, string key)
         {
-            var select = self.GetComponentInParent<ChildRPC>();
+            var childRpc = self.GetComponentInParent<ChildRPC>();
             // The key is the bounce's class name. Without a ChildRPC or its dictionary, Start runs
             // normally.
-            if (select == null || select.childRPCsVector2Vector2IntInt == null
-                || !select.childRPCsVector2Vector2IntInt.ContainsKey(key)) return true;
+            if (childRpc == null || childRpc.childRPCsVector2Vector2IntInt == null
+                || !childRpc.childRPCsVector2Vector2IntInt.ContainsKey(key)) return true;
             // Destroy removes only this component, and returning false skips its Start.
             UnityEngine.Object.Destroy(self);
             return false;
@@ -707,9 +707,9 @@ namespace Overdrive
             // at zero.
             int lives = IntSetting(sbLivesField);
             // Players with lives left, per team.
-            var alive = PlayerManager.instance.players;
+            var players = PlayerManager.instance.players;
             var aliveByTeam = new System.Collections.Generic.Dictionary<int, int>();
-            foreach (Player p in alive)
+            foreach (Player p in players)
             {
                 if (p == null) continue;
                 int count; aliveByTeam.TryGetValue(p.teamID, out count);
@@ -732,7 +732,7 @@ namespace Overdrive
             if (leaders == 1) return true;
             // Among the tied teams, the ones with the most lives left win the round.
             var standings = new System.Collections.Generic.Dictionary<int, int>();
-            foreach (Player p in alive)
+            foreach (Player p in players)
             {
                 if (p == null || aliveByTeam[p.teamID] != best) continue;
                 int standing; standings.TryGetValue(p.teamID, out standing);
@@ -742,12 +742,12 @@ namespace Overdrive
                 // standings give several winners.
                 standings[p.teamID] = standing + lives - used;
             }
-            int best2 = int.MinValue;
+            int bestStanding = int.MinValue;
             foreach (int standing in standings.Values)
-                if (standing > best2) best2 = standing;
+                if (standing > bestStanding) bestStanding = standing;
             var winners = new System.Collections.Generic.List<int>();
             foreach (var kv in standings)
-                if (kv.Value == best2) winners.Add(kv.Key);
+                if (kv.Value == bestStanding) winners.Add(kv.Key);
             // The timer is reached through reflection. Any failure is swallowed, and the round
             // still ends.
             try

@@ -650,12 +650,12 @@ internal static class ModFixesG6 {
     /// </summary>
     private static IEnumerable<CodeInstruction> ArmorPlatesExponent(IEnumerable<CodeInstruction> instructions) {
         List<CodeInstruction> list = new List<CodeInstruction>(instructions);
-        int load = -1;
+        int plateStore = -1;
         for (int i = 0; i + 1 < list.Count; i++) {
             FieldInfo f = list[i].operand as FieldInfo;
             if (list[i].opcode == OpCodes.Ldfld && f != null && f.Name == "armorPlates" && f.FieldType == typeof(int)
                 && StlocIndex(list[i + 1]) >= 0) {
-                load = i + 1;
+                plateStore = i + 1;
                 break;
             }
         }
@@ -668,26 +668,26 @@ internal static class ModFixesG6 {
                 break;
             }
         }
-        int pow = -1;
+        int exponentLoad = -1;
         // redPerPlate must come after the plate store. The search above takes its first
         // occurrence, so an earlier one disables the rewrite.
-        if (load >= 0 && redAt > load) {
+        if (plateStore >= 0 && redAt > plateStore) {
             for (int i = redAt + 1; i < list.Count; i++) {
                 MethodInfo m = list[i].operand as MethodInfo;
                 if (m != null && m.DeclaringType == typeof(Mathf) && m.Name == "Pow") break;
-                if (LdlocIndex(list[i]) >= 0) { pow = i; break; }
+                if (LdlocIndex(list[i]) >= 0) { exponentLoad = i; break; }
             }
         }
-        int local = load >= 0 ? StlocIndex(list[load]) : -1;
-        if (pow < 0 || local < 0) {
+        int local = plateStore >= 0 ? StlocIndex(list[plateStore]) : -1;
+        if (exponentLoad < 0 || local < 0) {
             WarnOnce("HdcArmorPlates: pattern not found, left unchanged");
             return list;
         }
         // Already reading the plate count. Returning here leaves armorSwaps at zero, so the fix is
         // not listed as active.
-        if (LdlocIndex(list[pow]) == local) return list;
+        if (LdlocIndex(list[exponentLoad]) == local) return list;
         // For indices above 3 this keeps the short or long form of the original store.
-        list[pow] = WithLabelsOf(LdlocFor(list[load], local), list[pow]);
+        list[exponentLoad] = WithLabelsOf(LdlocFor(list[plateStore], local), list[exponentLoad]);
         armorSwaps++;
         return list;
     }
@@ -746,8 +746,8 @@ internal static class ModFixesG6 {
         float bleed = wwcBleed(d.stats);
         // The negated comparison also rejects NaN.
         if (!(bleed > 0f)) return;
-        Player ownD = PlayerManager.instance != null ? PlayerManager.instance.GetPlayerWithID(playerID) : null;
-        __instance.TakeDamageOverTime(damage * bleed, position, 2.875f + bleed / 4f, 0.25f, Color.red, null, ownD, true);
+        Player attacker = PlayerManager.instance != null ? PlayerManager.instance.GetPlayerWithID(playerID) : null;
+        __instance.TakeDamageOverTime(damage * bleed, position, 2.875f + bleed / 4f, 0.25f, Color.red, null, attacker, true);
     }
 
     private static Func<object, CharacterData> pceData;

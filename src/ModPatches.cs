@@ -218,12 +218,12 @@ namespace Overdrive
                     && call.IsGenericMethod
                     && call.GetGenericArguments()[0] == typeof(ProjectileInit))
                 {
-                    var shared = new CodeInstruction(OpCodes.Call, SharedScan);
+                    var replacement = new CodeInstruction(OpCodes.Call, SharedScan);
                     // Labels and exception blocks move to the new instruction, so branches into
                     // the old call and try regions that start on it stay valid.
-                    shared.labels.AddRange(inst.labels);
-                    shared.blocks.AddRange(inst.blocks);
-                    yield return shared;
+                    replacement.labels.AddRange(inst.labels);
+                    replacement.blocks.AddRange(inst.blocks);
+                    yield return replacement;
                 }
                 else yield return inst;
             }

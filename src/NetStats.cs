@@ -58,7 +58,7 @@ namespace Overdrive
             var manager = AccessTools.TypeByName("UnboundLib.Networking.NetworkingManager");
             if (manager != null)
             {
-                var postfix2 = new HarmonyMethod(typeof(NetStats), nameof(CountUnboundRpc));
+                var unboundPostfix = new HarmonyMethod(typeof(NetStats), nameof(CountUnboundRpc));
                 foreach (var method in manager.GetMethods(BindingFlags.Static | BindingFlags.Public))
                 {
                     if (!method.Name.StartsWith("RPC")) continue;
@@ -66,7 +66,7 @@ namespace Overdrive
                     // Only five-parameter overloads that start with (Type, string) are patched,
                     // which matches the __0 and __1 that CountUnboundRpc binds.
                     if (parameters.Length != 5 || parameters[0].ParameterType != typeof(Type) || parameters[1].ParameterType != typeof(string)) continue;
-                    Plugin.Harmony.Patch(method, postfix: postfix2);
+                    Plugin.Harmony.Patch(method, postfix: unboundPostfix);
                 }
             }
         }

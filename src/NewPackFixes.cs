@@ -95,12 +95,12 @@ namespace Overdrive
         private static bool WebArtUpdate(MonoBehaviour __instance)
         {
             if (__instance == null) return false;
-            if (__instance.transform is RectTransform range)
+            if (__instance.transform is RectTransform rect)
             {
-                range.anchorMin = Vector2.zero;
-                range.anchorMax = Vector2.one;
-                range.pivot = new Vector2(0.5f, 0.5f);
-                range.sizeDelta = Vector2.zero;
+                rect.anchorMin = Vector2.zero;
+                rect.anchorMax = Vector2.one;
+                rect.pivot = new Vector2(0.5f, 0.5f);
+                rect.sizeDelta = Vector2.zero;
             }
             // Disabling the component stops further Updates, so the layout is applied once per
             // enable.

@@ -394,7 +394,7 @@ namespace Overdrive
                 }
             }
 
-            int swap = 0;
+            int hooked = 0;
             foreach (MethodBase tm in found)
             {
                 // Only patches that other mods have already applied when Install runs are found
@@ -413,7 +413,7 @@ namespace Overdrive
                         if (TryPatch(h, pp.PatchMethod, pre, fin,
                             "    (hook on " + tm.DeclaringType.Name + "." + tm.Name + ") " + pp.owner + ": "
                             + pp.PatchMethod.DeclaringType.FullName + "." + pp.PatchMethod.Name))
-                            swap++;
+                            hooked++;
                     }
             }
 
@@ -447,14 +447,14 @@ namespace Overdrive
                                 // that declares it.
                                 MethodInfo m = ct.GetMethod(mn, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
                                 if (m != null && TryPatch(h, m, pre, fin, "    (card) " + cardAsm.GetName().Name + ": " + ct.FullName + "." + mn))
-                                    swap++;
+                                    hooked++;
                             }
                         }
                     }
                 }
             }
 
-            Plugin.Log.LogInfo("Profiler: instrumented " + PatchedCount + " methods (" + swap + " mod hooks/card callbacks) in "
+            Plugin.Log.LogInfo("Profiler: instrumented " + PatchedCount + " methods (" + hooked + " mod hooks/card callbacks) in "
                 + sw.ElapsedMilliseconds + " ms (" + skipped + " skipped).");
         }
 
