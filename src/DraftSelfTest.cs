@@ -84,7 +84,7 @@ namespace Overdrive
             File.WriteAllText(reportPath, "status=running\n");
             Application.logMessageReceived += OnLog;
             AudioListener.volume = 0f;
-            Progress("offline draft integration test; Overdrive 1.2.1");
+            Progress("offline draft integration test; Overdrive " + Plugin.Version);
             StartCoroutine(Guarded(Run()));
         }
 
@@ -319,7 +319,7 @@ namespace Overdrive
                 // Success needs both players holding cards, two distinct pickers seen and
                 // battleOngoing. Any one alone is not enough.
                 bool allHaveCards = players.Length == 2;
-                foreach (Player painted in players) allHaveCards &= painted != null && painted.data.currentCards.Count > 0;
+                foreach (Player player in players) allHaveCards &= player != null && player.data.currentCards.Count > 0;
                 if (allHaveCards && observedPickers.Count == 2 && GameManager.instance.battleOngoing)
                 {
                     Progress("both players received drafted cards; normal match reached battleOngoing");
@@ -358,9 +358,9 @@ namespace Overdrive
                     object value = field != null ? field.GetValue(null) : null;
                     ICollection collection = value as ICollection;
                     PropertyInfo countProperty = value != null ? value.GetType().GetProperty("Count") : null;
-                    object v = collection != null ? (object)collection.Count :
+                    object count = collection != null ? (object)collection.Count :
                         countProperty != null ? countProperty.GetValue(value, null) : null;
-                    pool += ", " + fieldName + "=" + (v != null ? v.ToString() : "null");
+                    pool += ", " + fieldName + "=" + (count != null ? count.ToString() : "null");
                 }
                 Progress("map snapshot " + when + ": MapManager.levels=" + (manager != null && manager.levels != null ? manager.levels.Length.ToString() : "null") + pool + ", offline=" + PhotonNetwork.OfflineMode + ", inRoom=" + PhotonNetwork.InRoom + ", master=" + PhotonNetwork.IsMasterClient);
             }

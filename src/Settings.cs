@@ -397,22 +397,22 @@ internal class SkinGuard : MonoBehaviour
         // player 3 to "Player4".
         string layerName = "Player" + (p.playerID + 1);
         int expectedLayer = SortingLayer.NameToID(layerName);
-        var gun = particles[0].GetComponent<ParticleSystemRenderer>();
+        var bodyRenderer = particles[0].GetComponent<ParticleSystemRenderer>();
         // The body layer is read from the first particle's renderer only. Without a renderer it
         // falls back to the expected layer, so expectedLayer is then used for both the check and
         // the repair.
-        int actualLayer = gun != null ? gun.sortingLayerID : expectedLayer;
+        int actualLayer = bodyRenderer != null ? bodyRenderer.sortingLayerID : expectedLayer;
 
         // Inactive masks are included, so a mask that is currently switched off is still checked
         // and rewritten.
         var masks = p.GetComponentsInChildren<SpriteMask>(true);
         // With no masks the flag starts true, so a maskless player is never treated as having a
         // broken layer.
-        bool masksOnWrongLayer = masks.Length == 0;
+        bool masksOnBodyLayer = masks.Length == 0;
         foreach (var m in masks)
-            if (m.frontSortingLayerID == actualLayer || m.backSortingLayerID == actualLayer) { masksOnWrongLayer = true; break; }
+            if (m.frontSortingLayerID == actualLayer || m.backSortingLayerID == actualLayer) { masksOnBodyLayer = true; break; }
 
-        // body particle systems transparent with no IColorAffector to bring them back
+        // body particle systems transparent with no ColorEffect to bring them back
         bool transparent = true;
         foreach (var ps in particles)
         {
@@ -425,10 +425,10 @@ internal class SkinGuard : MonoBehaviour
         // effect is expected to bring the alpha back.
         bool colorEffect = HasColorEffect(p);
 
-        // masksOnWrongLayer is true when the player has no masks at all, or when any mask already
+        // masksOnBodyLayer is true when the player has no masks at all, or when any mask already
         // fronts or backs the body's layer. Its negation is therefore true only when masks exist
         // and none of them touch that layer.
-        bool layerBroken = !masksOnWrongLayer;
+        bool layerBroken = !masksOnBodyLayer;
         bool stuckTransparent = transparent && !colorEffect;
         if (!layerBroken && !stuckTransparent) return;
 
