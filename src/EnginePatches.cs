@@ -51,7 +51,7 @@ namespace Overdrive
             // A method with no Harmony patches has no foreign transpiler.
             if (info == null) return false;
             foreach (HarmonyLib.Patch patch in info.Transpilers)
-                if (!patch.owner.StartsWith("overdrive.rounds.performance")) return true;
+                if (!patch.owner.StartsWith(Plugin.ModId)) return true;
             return false;
         }
     }

@@ -56,9 +56,9 @@ namespace Overdrive
                 (!PhotonNetwork.InRoom || PhotonNetwork.OfflineMode) &&
                 (GameManager.instance == null || !GameManager.instance.isPlaying))
             {
-                var go = gameObject.AddComponent<Benchmark>();
-                go.Spec = new BenchSpec { Seeds = new[] { 1, 2, 3 }, Tag = "manual", Quit = false };
-                Flash($"Overdrive benchmark started - hands off for about two minutes...");
+                var bench = gameObject.AddComponent<Benchmark>();
+                bench.Spec = new BenchSpec { Seeds = new[] { 1, 2, 3 }, Tag = "manual", Quit = false };
+                Flash("Overdrive benchmark started - hands off for about two minutes...");
             }
 
             var want = show || Time.unscaledTime < flashUntil;
@@ -114,7 +114,7 @@ namespace Overdrive
                 var tail = FrameStats.Instance.Recent(1000);
                 sb.AppendFormat(
                     ci, "Overdrive {0}   {1:F0} fps   1% low {2:F0}   worst {3:F1} ms\n",
-                    "1.2.1", now.AvgFps, tail.Low1Fps, tail.MaxMs);
+                    Plugin.Version, now.AvgFps, tail.Low1Fps, tail.MaxMs);
                 sb.AppendFormat(
                     ci, "bullets {0}   GC {1} ({2})   heap {3:F0} MB\n",
                     BulletTracker.Live, GC.CollectionCount(0),

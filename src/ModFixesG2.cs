@@ -597,7 +597,7 @@ namespace Overdrive
             // Skipped when a Harmony instance with that ID already patches Update, so the listener
             // fix is never applied twice.
             if (HarmonyLib.Harmony.GetPatchInfo(update) != null
-                && HarmonyLib.Harmony.GetPatchInfo(update).Owners.Contains("overdrive.rounds.performance")) return false; // already fixed
+                && HarmonyLib.Harmony.GetPatchInfo(update).Owners.Contains(Plugin.ModId)) return false; // already fixed
             Plugin.Harmony.Patch(update, prefix: Hm("ConsumeUpdate"));
             return true;
         }

@@ -127,7 +127,7 @@ namespace Overdrive
 
         private static bool SpawnIndicatorPrefix(Player target, ref float damage, bool healing)
         {
-            if ((Object)target == (Object)null) return false;
+            if (target == null) return false;
             // Values from 0 up to, but not including, 0.5 are dropped before accumulation, so
             // small heals never add to the sum. Negative values pass through.
             if (damage >= 0f && damage < 0.5f) return false;
@@ -158,7 +158,7 @@ namespace Overdrive
         /// </summary>
         private static bool IndicatorUpdatePrefix(MonoBehaviour __instance, Transform ___target)
         {
-            if ((Object)___target != (Object)null) return true;
+            if (___target != null) return true;
             Object.Destroy(__instance.gameObject);
             return false;
         }
@@ -242,16 +242,16 @@ namespace Overdrive
 
         private static bool BlockedOwnerWithData(GameObject projectile)
         {
-            if ((Object)projectile == (Object)null) return false;
+            if (projectile == null) return false;
             ProjectileHit hit = projectile.GetComponent<ProjectileHit>();
-            return (Object)hit != (Object)null && (Object)hit.ownPlayer != (Object)null && (Object)hit.ownPlayer.data != (Object)null;
+            return hit != null && hit.ownPlayer != null && hit.ownPlayer.data != null;
         }
 
         private static bool BlockedOwner(GameObject projectile)
         {
-            if ((Object)projectile == (Object)null) return false;
+            if (projectile == null) return false;
             ProjectileHit hit = projectile.GetComponent<ProjectileHit>();
-            return (Object)hit != (Object)null && (Object)hit.ownPlayer != (Object)null;
+            return hit != null && hit.ownPlayer != null;
         }
 
         // ------------------------------------------------ Capitalist heal multiplicity
@@ -291,15 +291,15 @@ namespace Overdrive
             capFrame = f;
             capOwners.Clear();
             capComps.Clear();
-            if ((Object)PlayerManager.instance == (Object)null) return;
+            if (PlayerManager.instance == null) return;
             List<Player> ps = PlayerManager.instance.players;
             for (int i = 0; i < ps.Count; i++)
             {
                 Player player = ps[i];
-                if ((Object)player == (Object)null || (Object)player.data == (Object)null) continue;
+                if (player == null || player.data == null) continue;
                 // Players without any Capitalist component are skipped before collecting the full
                 // array.
-                if ((Object)player.data.GetComponentInChildren(capitalistType) == (Object)null) continue;
+                if (player.data.GetComponentInChildren(capitalistType) == null) continue;
                 capOwners.Add(player);
                 capComps.Add(player.data.GetComponentsInChildren(capitalistType));
             }
@@ -307,7 +307,7 @@ namespace Overdrive
 
         private static bool CapitalistHealPrefix(CharacterData __0, float __1)
         {
-            if ((Object)__0 == (Object)null || (Object)PlayerManager.instance == (Object)null) return true;
+            if (__0 == null || PlayerManager.instance == null) return true;
             // A zero heal or a heal at full health skips the original and calls no Capitalist at
             // all.
             if (__1 == 0f || __0.health == __0.maxHealth) return false;
@@ -317,17 +317,17 @@ namespace Overdrive
             for (int o = 0; o < capOwners.Count; o++)
             {
                 // The healed player's own Capitalist components are never triggered by that heal.
-                if ((Object)capOwners[o] == (Object)recipient) continue;
+                if (capOwners[o] == recipient) continue;
                 Component[] comps = capComps[o];
                 for (int i = 0; i < comps.Length; i++)
-                    if ((Object)comps[i] != (Object)null) capitalistHeal(comps[i], __1);
+                    if (comps[i] != null) capitalistHeal(comps[i], __1);
             }
             // The original patch method never runs while this prefix finds a target and a
             // PlayerManager.
             return false;
         }
 
-        // ------------------------------------------------ CardManager.CardByName cache
+        // ------------------------------------------------ Cards.GetCardWithObjectName cache
 
         // Name-to-card map built from the active, inactive and hidden card lists. It is rebuilt
         // whenever one of those list objects or its count changes; names not in the map run the
@@ -396,7 +396,7 @@ namespace Overdrive
 
         private static void AddCard(CardInfo c)
         {
-            if ((Object)c == (Object)null) return;
+            if (c == null) return;
             string n = c.name;
             // The first card with a given name wins, in the order active, then inactive, then
             // hidden.
@@ -414,7 +414,7 @@ namespace Overdrive
             CardInfo found;
             if (cardMap.TryGetValue(name, out found))
             {
-                if ((Object)found != (Object)null) { __result = found; return false; }
+                if (found != null) { __result = found; return false; }
                 return true;
             }
             // A remembered miss returns null without running the original.
@@ -426,7 +426,7 @@ namespace Overdrive
         private static void CardByNamePostfix(string name, CardInfo __result, bool __state)
         {
             if (!__state || name == null) return;
-            if ((Object)__result == (Object)null)
+            if (__result == null)
             {
                 // At 4096 misses, further misses are no longer remembered and run the original
                 // every time.
@@ -461,7 +461,7 @@ namespace Overdrive
         /// </summary>
         private static bool AimNeedsActions(CharacterData __1)
         {
-            return (Object)__1 != (Object)null && __1.playerActions != null;
+            return __1 != null && __1.playerActions != null;
         }
 
         // -------------------------------------------------- Wack curse predicate
@@ -531,16 +531,16 @@ namespace Overdrive
 
         private static bool WildShotsPrefix(object __instance, GameObject obj)
         {
-            if ((Object)obj == (Object)null) return true;
+            if (obj == null) return true;
             PhotonView pv = obj.GetComponent<PhotonView>();
-            if ((Object)pv == (Object)null) return true;
+            if (pv == null) return true;
             // ViewID is the same on every client, so the roll is too. The result falls in 0..99,
             // so a backwardsChance of 25 passes for values 0 through 24.
             if ((int)(Mix((uint)(pv.ViewID * unchecked((int)0x9e3779b1) ^ 0x5753)) % 100U) < wildChanceRef(__instance))
             {
                 ProjectileHit pb = obj.GetComponent<ProjectileHit>();
                 GameObject prefab = wildBulletMonoRef(__instance);
-                if ((Object)pb == (Object)null || (Object)prefab == (Object)null) return true;
+                if (pb == null || prefab == null) return true;
                 Transform t = pb.transform;
                 // The prefab is placed at the projectile's position and rotation as its child.
                 Object.Instantiate(prefab, t.position, t.rotation, t);
@@ -602,7 +602,7 @@ namespace Overdrive
         private static bool SwapPrefix(object __instance)
         {
             Player owner = swapPlayerRef(__instance);
-            if ((Object)owner == (Object)null || (Object)PlayerManager.instance == (Object)null) return true;
+            if (owner == null || PlayerManager.instance == null) return true;
             List<Player> players = PlayerManager.instance.players;
             swapCandidates.Clear();
             // The collection order does not matter because the list is sorted by playerID before
@@ -610,7 +610,7 @@ namespace Overdrive
             for (int i = players.Count - 1; i >= 0; i--)
             {
                 Player p = players[i];
-                if ((Object)p != (Object)null && p.teamID != owner.teamID) swapCandidates.Add(p);
+                if (p != null && p.teamID != owner.teamID) swapCandidates.Add(p);
             }
             int n;
             if (!swapCounters.TryGetValue(owner.playerID, out n)) n = 0;
@@ -622,15 +622,15 @@ namespace Overdrive
             // n is the value before the increment. Example: owner playerID 2 on its first swap
             // gives h = 2*7919 + 0 = 15838. The index is Mix(15838) % candidate count.
             uint h = (uint)owner.playerID * 7919U + (uint)n;
-            Component c = (Component)swapCandidates[(int)(Mix(h) % (uint)swapCandidates.Count)];
+            Player other = swapCandidates[(int)(Mix(h) % (uint)swapCandidates.Count)];
             // Cleared so the static list holds no player references between swaps.
             swapCandidates.Clear();
-            Vector3 ownerPos = owner.transform.position, otherPos = c.transform.position;
+            Vector3 ownerPos = owner.transform.position, otherPos = other.transform.position;
             // Both players ignore walls for two frames so the swap into each other's positions is
             // not blocked.
             owner.GetComponentInParent<PlayerCollision>().IgnoreWallForFrames(2);
-            c.GetComponentInParent<PlayerCollision>().IgnoreWallForFrames(2);
-            c.transform.position = ownerPos;
+            other.GetComponentInParent<PlayerCollision>().IgnoreWallForFrames(2);
+            other.transform.position = ownerPos;
             owner.transform.position = otherPos;
             return false;
         }
@@ -679,7 +679,7 @@ namespace Overdrive
 
         private static bool SyncDirPrefix(GameObject ___test)
         {
-            return (Object)___test != (Object)null;
+            return ___test != null;
         }
 
         private static int sentryRpcRewrites;
@@ -770,20 +770,20 @@ namespace Overdrive
         {
             // Without a view, Update is skipped. On clients that do not own the view, the original
             // always runs.
-            if ((Object)___view == (Object)null) return false;
+            if (___view == null) return false;
             if (!___view.IsMine) return true;
             // On the owner, an active trail needs its trail view. An inactive one needs the bullet
             // and its owner.
             return ___active
-                ? (Object)___trailView != (Object)null
-                : (Object)___bullet != (Object)null && (Object)___bullet.ownPlayer != (Object)null;
+                ? ___trailView != null
+                : ___bullet != null && ___bullet.ownPlayer != null;
         }
 
         private static bool TrailDestroyPrefix(bool ___active, PhotonView ___trailView, GameObject ___trailObject)
         {
             // An active effect needs its trail view and an inactive one its trail object,
             // otherwise OnDestroy is skipped.
-            return ___active ? (Object)___trailView != (Object)null : (Object)___trailObject != (Object)null;
+            return ___active ? ___trailView != null : ___trailObject != null;
         }
 
         // ------------------------------------------------ MADExplodeCooldown
@@ -818,9 +818,9 @@ namespace Overdrive
         private static void MadExplodePostfix(MonoBehaviour __instance)
         {
             // Offline, or on a client that does not own the view, no pause is recorded.
-            if (PhotonNetwork.OfflineMode || (Object)__instance == (Object)null) return;
+            if (PhotonNetwork.OfflineMode || __instance == null) return;
             PhotonView view = __instance.GetComponent<PhotonView>();
-            if ((Object)view == (Object)null || !view.IsMine) return;
+            if (view == null || !view.IsMine) return;
             // The table is cleared past 64 entries, which ends every pending pause.
             if (madPausedUntil.Count > 64) madPausedUntil.Clear();
             madPausedUntil[__instance.GetInstanceID()] = Time.time + 0.5f;
@@ -851,8 +851,8 @@ namespace Overdrive
         private static bool StandardHitPrefix(ProjectileHit __0, int __3, ref bool __result)
         {
             // the original prefix runs only when the owner, its data and the view are resolved
-            if (__3 != -1 && (Object)__0 != (Object)null && (Object)__0.ownPlayer != (Object)null
-                && (Object)__0.ownPlayer.data != (Object)null && (Object)PhotonNetwork.GetPhotonView(__3) != (Object)null)
+            if (__3 != -1 && __0 != null && __0.ownPlayer != null
+                && __0.ownPlayer.data != null && PhotonNetwork.GetPhotonView(__3) != null)
                 return true;
             // __result true makes the guarded prefix report that the original hit method should
             // continue, while the prefix body itself is skipped.

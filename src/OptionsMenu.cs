@@ -21,7 +21,7 @@ namespace Overdrive
 
         private static void Build(GameObject menu)
         {
-            MenuHandler.CreateText("Overdrive 1.2.1", menu, out _, 60);
+            MenuHandler.CreateText("Overdrive " + Plugin.Version, menu, out _, 60);
             // Single-space text lines only add vertical gaps between groups.
             MenuHandler.CreateText(" ", menu, out _, 20);
             // The key name is read when the page is built, so a rebound key shows up only the next
